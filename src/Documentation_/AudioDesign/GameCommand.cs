@@ -1,0 +1,34 @@
+namespace MoonThemedGame.Interactions
+{
+    public enum GameCommand
+    {
+        Forward,
+        Backward,
+        Left,
+        Right,
+        Interact,
+        Throw,
+        Repair,
+        VisualStyle,
+        RadioPrevious,
+        RadioNext,
+        RadioPlay,
+        RadioOff,
+        RobotPanel,
+        SatelliteOne,
+        SatelliteTwo,
+        SatelliteThree,
+        Menu,
+        RobotCameraReset,
+        RobotHandbrake,
+        RobotRecover,
+        Crouch,
+        Jump,
+        Sprint,
+        Reload,
+        LeanLeft,
+        LeanRight,
+        Flashlight,
+        Toolbox,
+    }
+}

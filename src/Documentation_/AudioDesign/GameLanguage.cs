@@ -1,0 +1,8 @@
+namespace MoonThemedGame
+{
+    public enum GameLanguage
+    {
+        English,
+        Russian,
+    }
+}

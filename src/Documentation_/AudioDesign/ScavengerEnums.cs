@@ -1,0 +1,44 @@
+namespace MoonThemedGame.Scavenger
+{
+    public enum LinkPhase
+    {
+        Off,
+        Connecting,
+        Live,
+        Terminating,
+    }
+
+    public enum RivalPhase
+    {
+        None,
+        Incoming,
+        Hijacked,
+    }
+
+    public enum RobotStatus
+    {
+        Online,
+        Failing,
+        Offline,
+        Evacuating,
+    }
+
+    public enum Upgrade
+    {
+        Capacity,
+        Drain,
+        Speed,
+        Headlights,
+        Cargo,
+        Arm,
+    }
+
+    public enum UplinkStatus
+    {
+        Ok,
+        NoSatellite,
+        OutOfRange,
+        Intercepted,
+        Hopping,
+    }
+}

@@ -1,0 +1,8 @@
+namespace MoonThemedGame.Rendering
+{
+    public enum VisualStyle
+    {
+        Retro,
+        ColorAscii,
+    }
+}

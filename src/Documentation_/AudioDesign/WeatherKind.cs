@@ -1,0 +1,14 @@
+namespace MoonThemedGame.Weather
+{
+    public enum WeatherKind
+    {
+        Sunny,
+        MoonDust,
+        Radiation,
+        MeteoriteRain,
+        DeepNight,
+        CryogenicFront,
+        AshenCalm,
+        Horde,
+    }
+}
