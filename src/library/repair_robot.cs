@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using MoonThemedGame.Field;
 
 namespace MoonThemedGame.Repair
 {

@@ -114,7 +114,7 @@ namespace MoonThemedGame.Scavenger
         /// <summary>The carrier currently held by the receiver.</summary>
         public int CarrierChannel { get; private set; }
         /// <summary>Channels blocked by the active intercept. Every other carrier remains usable.</summary>
-        public bool[] Jammed { get; private set; }
+        public bool[] Jammed { get; private set; } = new bool[0];
         private readonly RaycastHit[] hits = new RaycastHit[8];
         // negative means "not timed yet": the first attack uses its own window.
         private float rivalTimer = -1f;

@@ -19,5 +19,6 @@ namespace MoonThemedGame.Audio
         ConnectionLost, Engine, HackerLaugh, ItemGet, LosingConnection, Meteor, MoonAmbient,
         MoonRide, Radiation, Slowdown, RadioVoice, Bridge, DirtBang, GateOpen, MetalBang,
         ZombieBang, FenceBang, ConcreteRide, MetalRide, Dispenser, Flashlight, Connection, OperatorRoomAmbient,
+        Interact, Bite, Cork, PistolDraw, PistolHolster, ToolRelease, ToolEquip, WrenchStroke, AltWrenchStroke,
     }
 }

@@ -2,7 +2,7 @@ namespace MoonThemedGame.Repair
 {
     public enum Fastener
     {
-        Bolt,
+        Nut,
         Screw,
     }
 
@@ -14,17 +14,9 @@ namespace MoonThemedGame.Repair
         RunningGear,
     }
 
-    public enum RepairOrderTaskKind
-    {
-        None,
-        Wheel,
-        Connector,
-        Casing,
-    }
-
     public enum RepairRevivalStyle
     {
-        Scavenger,
+        Walker,
         Finder,
         Skate,
     }

@@ -23,16 +23,6 @@ namespace MoonThemedGame.Scavenger
         Evacuating,
     }
 
-    public enum Upgrade
-    {
-        Capacity,
-        Drain,
-        Speed,
-        Headlights,
-        Cargo,
-        Arm,
-    }
-
     public enum UplinkStatus
     {
         Ok,

@@ -93,7 +93,7 @@ namespace MoonThemedGame.Repair
                 int turnable = 0, screws = 0;
                 foreach (var entry in loose)
                     foreach (RepairBolt bolt in entry.Value)
-                        if (bolt && !bolt.Tight) { if (bolt.Kind == RepairBoltKind.Nut) turnable++; else screws++; }
+                        if (bolt && !bolt.Tight) { if (bolt.Kind == Fastener.Nut) turnable++; else screws++; }
                 if (turnable > 0) sb.Append('\n').Append(Loc.F("Bolts to tighten with the wrench: {0}", turnable));
                 if (screws > 0) sb.Append('\n').Append(Loc.F("Screws to drive with the screwdriver: {0}", screws));
                 if (Accepts) sb.Append('\n').Append(run);

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using MoonThemedGame.Audio;
-using MoonThemedGame.UI;
 using UnityEngine;
 using UnityEngine.UIElements;
 

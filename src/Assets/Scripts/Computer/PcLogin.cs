@@ -59,7 +59,7 @@ namespace MoonThemedGame.Computer
         void Relocalize()
         {
             if (terminal) terminal.SetLanguage(Loc.Russian
-                ? TerminalLanguage.Russian : TerminalLanguage.Eng);
+                ? TerminalLanguage.Russian : TerminalLanguage.English);
             if (overlay != null && stage == Stage.Waiting) Loc.Apply(overlay);
         }
 

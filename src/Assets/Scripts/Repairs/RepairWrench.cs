@@ -263,10 +263,10 @@ namespace MoonThemedGame.Repair
             model = Quaternion.AngleAxis(VisualFlexAngle, boltAxis) * model;
             Vector3 grip = bounds.center + handleAxis * (Vector3.Dot(bounds.extents, handleAxis) * .88f);
             float handoffFit = Mathf.InverseLerp(.88f, 1, working.Progress);
-            Vector3 target = working.transform.position + boltAxis
+            Vector3 seat = working.transform.position + boltAxis
                 * (Mathf.Lerp(.006f, .001f, handoffFit) * PlayerBody.Scale)
                 - model * Vector3.Scale(grip, transform.lossyScale);
-            transform.SetPositionAndRotation(Vector3.Lerp(transform.position, target, engage),
+            transform.SetPositionAndRotation(Vector3.Lerp(transform.position, seat, engage),
                 Quaternion.Slerp(transform.rotation, model, engage));
         }
         protected override void OnPutAway()

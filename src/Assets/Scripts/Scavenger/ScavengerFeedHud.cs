@@ -378,7 +378,7 @@ namespace MoonThemedGame.Scavenger
             if (clock)
             {
                 MoonThemedGame.Weather.WeatherForecast next = clock.Forecast(0);
-                bool frontNearby = next.kind != MoonThemedGame.Weather.WeatherKind.Clear
+                bool frontNearby = next.kind != MoonThemedGame.Weather.WeatherKind.Sunny
                     && next.kind != clock.Current && clock.Remaining < 20f;
                 if (frontNearby && !frontWarned)
                 {

@@ -110,7 +110,7 @@ namespace MoonThemedGame.Scavenger
                 return;
             }
 
-            var rivalIncoming = net.Rival != RivalPhase.Idle;
+            var rivalIncoming = net.Rival != RivalPhase.None;
 
             net.Repel(plugged);
 

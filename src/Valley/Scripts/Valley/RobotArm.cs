@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using MoonThemedGame.Audio;
-using MoonThemedGame.Characters;
+using MoonThemedGame.Scavenger;
 using MoonThemedGame.Rendering;
 using UnityEngine;
 

@@ -86,7 +86,7 @@ namespace MoonThemedGame.Scavenger
             {
                 return;
             }
-            if (state.Status == RobotStatus.Inactive)
+            if (state.Status == RobotStatus.Online)
             {
                 if (changed)
                 {

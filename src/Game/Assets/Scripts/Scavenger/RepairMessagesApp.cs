@@ -346,7 +346,7 @@ namespace MoonThemedGame.Scavenger
                 delivery.ConfigureSpecialStep(queueNumber, accepted.missingSlots);
                 var field = GetComponent<ScavengerLink>()?.Salvage;
                 if (debugAllOrders) field?.DebugSetOrderProgression(queueNumber);
-                else field?.ApplyOrderProgression(queueNumber, respawnMissing: false);
+                else field?.ApplyOrderProgression(queueNumber, ignoreEnergyBudget: false);
             }
             Refresh();
         }

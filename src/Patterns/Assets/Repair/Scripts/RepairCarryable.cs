@@ -196,7 +196,7 @@ namespace MoonThemedGame.Repair
         protected static bool MouseClicked()
             => Mouse.current != null && Mouse.current.leftButton.wasPressedThisFrame;
 
-        protected static float Scroll()
+        protected internal static float Scroll()
             => Mouse.current == null ? 0f : Mouse.current.scroll.ReadValue().y;
 
         // --- carried frame -----------------------------------------------------

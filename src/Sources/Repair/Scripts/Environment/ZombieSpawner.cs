@@ -3,7 +3,7 @@ using UnityEngine.SceneManagement;
 
 namespace MoonThemedGame.Repair {
 public static class ZombieSpawner {
-    public static ZombieActor Create(GameObject prefab, Vector3 position, Quaternion rotation, float scale) {
+    public static ZombieActor Create(GameObject prefab, Vector3 position, Quaternion rotation, float scale = 1f) {
         if (!prefab || !prefab.GetComponent<ZombieActor>()) return null;
         var root = new GameObject("Zombie / spawn staging");
         root.SetActive(false);

@@ -113,7 +113,7 @@ namespace MoonThemedGame.Audio
         public static void ToolStroke(Fastener kind, Vector3 point, float gain = .5f)
         {
             var service = Instance; if (!service || !Catalog) return;
-            Sound cue = kind == Fastener.Bolt ? Sound.AltWrenchStroke : Sound.WrenchStroke;
+            Sound cue = kind == Fastener.Nut ? Sound.AltWrenchStroke : Sound.WrenchStroke;
             if (!service.tool) service.tool = service.Source("Working tool");
             var source = service.tool;
             var clip = Catalog.Clip(cue); if (!clip) return;

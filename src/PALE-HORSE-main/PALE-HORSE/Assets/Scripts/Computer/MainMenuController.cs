@@ -83,7 +83,7 @@ namespace MoonThemedGame.Computer
             SceneManager.sceneLoaded -= Loaded;
         }
 
-        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void WatchScenes()
         {
             SceneManager.sceneLoaded -= Loaded;

@@ -1,0 +1,86 @@
+// Stand-in for Unity (UnityEngine.Rendering): enums, SubMeshDescriptor, CommandBuffer (records nothing), RenderPipelineManager.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum CullMode { Off = 0, Front = 1, Back = 2 }
+    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
+    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
+    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
+    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
+    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
+
+    public struct SubMeshDescriptor
+    {
+        public int indexStart, indexCount, baseVertex, firstVertex, vertexCount;
+        public MeshTopology topology;
+        public Bounds bounds { get; set; }
+        public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles)
+        {
+            this.indexStart = indexStart; this.indexCount = indexCount; this.topology = topology;
+            baseVertex = 0; firstVertex = 0; vertexCount = 0; bounds = default;
+        }
+    }
+
+    // Nothing is drawn: a command buffer records its commands; Graphics.ExecuteCommandBuffer runs them. Only render
+    // targets and clears have an effect (a render texture keeps the colour it was last cleared to).
+    public class CommandBuffer : IDisposable
+    {
+        public string name { get; set; } = "";
+        readonly List<Action<RenderTarget>> commands = new List<Action<RenderTarget>>();
+        internal sealed class RenderTarget { public RenderTexture texture; }
+        public int sizeInBytes => commands.Count * 16;
+        public CommandBuffer() { }
+        public void Clear() => commands.Clear();
+        public void Release() => commands.Clear();
+        public void Dispose() => Release();
+        internal void Execute()
+        {
+            var target = new RenderTarget { texture = RenderTexture.active };
+            foreach (var c in commands.ToArray()) c(target);
+        }
+        void Add(Action<RenderTarget> c) => commands.Add(c);
+        void Nop() => commands.Add(t => { });
+        public void SetRenderTarget(RenderTexture rt) => Add(t => t.texture = rt);
+        public void SetRenderTarget(RenderTexture rt, int mipLevel) => Add(t => t.texture = rt);
+        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) => ClearRenderTarget(clearDepth, clearColor, backgroundColor, 1f);
+        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor, float depth)
+            => Add(t => { if (clearColor) RenderTexture.Fill(t.texture, backgroundColor); });
+        public void SetViewport(Rect pixelRect) => Nop();
+        public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) => Nop();
+        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material) => Nop();
+        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex) => Nop();
+        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass) => Nop();
+        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass, MaterialPropertyBlock properties) => Nop();
+        public void DrawRenderer(Renderer renderer, Material material) => Nop();
+        public void DrawRenderer(Renderer renderer, Material material, int submeshIndex) => Nop();
+        public void DrawRenderer(Renderer renderer, Material material, int submeshIndex, int shaderPass) => Nop();
+        public void Blit(Texture source, RenderTexture dest) => Add(t => Graphics.Blit(source, dest));
+        public void Blit(Texture source, RenderTexture dest, Material mat) => Add(t => Graphics.Blit(source, dest, mat));
+        public void SetGlobalFloat(string name, float value) => Add(t => Shader.SetGlobalFloat(name, value));
+        public void SetGlobalVector(string name, Vector4 value) => Add(t => Shader.SetGlobalVector(name, value));
+        public void SetGlobalColor(string name, Color value) => Add(t => Shader.SetGlobalColor(name, value));
+    }
+
+    public struct ScriptableRenderContext { }
+
+    public static class RenderPipelineManager
+    {
+        public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
+        public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
+        public static event Action<ScriptableRenderContext, List<Camera>> beginContextRendering;
+        public static event Action<ScriptableRenderContext, List<Camera>> endContextRendering;
+        // Host side: nothing renders, but a part that wants to can raise these for a camera.
+        internal static void RaiseCamera(Camera camera)
+        {
+            var context = new ScriptableRenderContext();
+            beginCameraRendering?.Invoke(context, camera);
+            endCameraRendering?.Invoke(context, camera);
+        }
+    }
+
+    public enum GraphicsDeviceType { Null = 4, Direct3D11 = 2, OpenGLCore = 17, Vulkan = 21, Metal = 16 }
+}

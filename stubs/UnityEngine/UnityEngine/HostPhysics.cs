@@ -1,0 +1,26 @@
+// Stand-in for Unity (not Unity's API): the physics part of the host: the fixed step that integrates the
+// non-kinematic rigidbodies, and the reset at boot.
+namespace UnityEngine
+{
+    public static partial class Host
+    {
+        static partial void PhysicsStep(float fixedDeltaTime) { StepPhysics(fixedDeltaTime); }
+
+        static partial void ResetPhysics()
+        {
+            Physics.Reset();
+            AI.NavMesh.Reset();
+        }
+
+        internal static void StepPhysics(float dt)
+        {
+            if (dt <= 0f) return;
+            foreach (var body in Object.FindObjectsByType<Rigidbody>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
+            {
+                if (!body || !body.gameObject.activeInHierarchy) continue;
+                try { body.Step(dt); }
+                catch (System.Exception ex) { Debug.LogException(ex, body); }
+            }
+        }
+    }
+}

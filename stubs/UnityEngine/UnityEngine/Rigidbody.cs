@@ -1,0 +1,211 @@
+// Stand-in for Unity (UnityEngine): Rigidbody. The host's physics step integrates forces, gravity, damping and
+// velocities of non-kinematic bodies at the fixed step; there is no contact solving.
+namespace UnityEngine
+{
+    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
+    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
+
+    [System.Flags]
+    public enum RigidbodyConstraints
+    {
+        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32,
+        FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
+    }
+
+    public class Rigidbody : Component
+    {
+        Vector3 m_Velocity, m_AngularVelocity, m_Force, m_Torque, m_CenterOfMass;
+        bool m_CenterOfMassSet, m_Sleeping, m_InertiaSet;
+        Vector3 m_Inertia = Vector3.one;
+        float m_Mass = 1f;
+
+        public float mass { get { return m_Mass; } set { m_Mass = Mathf.Max(1e-7f, value); } }
+        public Vector3 linearVelocity { get { return m_Velocity; } set { m_Velocity = value; m_Sleeping = false; } }
+        public Vector3 velocity { get { return linearVelocity; } set { linearVelocity = value; } }
+        public Vector3 angularVelocity { get { return m_AngularVelocity; } set { m_AngularVelocity = value; m_Sleeping = false; } }
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        public bool detectCollisions { get; set; } = true;
+        public float linearDamping { get; set; }
+        public float angularDamping { get; set; } = 0.05f;
+        public float drag { get { return linearDamping; } set { linearDamping = value; } }
+        public float angularDrag { get { return angularDamping; } set { angularDamping = value; } }
+        public RigidbodyInterpolation interpolation { get; set; }
+        public CollisionDetectionMode collisionDetectionMode { get; set; }
+        public RigidbodyConstraints constraints { get; set; }
+        public int solverIterations { get; set; } = 6;
+        public int solverVelocityIterations { get; set; } = 1;
+        public float maxAngularVelocity { get; set; } = 50f;
+        public float maxLinearVelocity { get; set; } = 1e16f;
+        public float maxDepenetrationVelocity { get; set; } = 1e32f;
+        public float sleepThreshold { get; set; } = 0.005f;
+        public bool automaticCenterOfMass { get; set; } = true;
+        public bool automaticInertiaTensor { get; set; } = true;
+        public LayerMask includeLayers { get; set; }
+        public LayerMask excludeLayers { get; set; }
+        public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
+
+        public Vector3 inertiaTensor
+        {
+            get { return m_InertiaSet ? m_Inertia : ComputedInertia(); }
+            set { m_Inertia = value; m_InertiaSet = true; automaticInertiaTensor = false; }
+        }
+
+        // Local centre of mass: as set, or the centre of the attached colliders' bounds.
+        public Vector3 centerOfMass
+        {
+            get { return m_CenterOfMassSet ? m_CenterOfMass : ComputedCenterOfMass(); }
+            set { m_CenterOfMass = value; m_CenterOfMassSet = true; automaticCenterOfMass = false; }
+        }
+
+        public void ResetCenterOfMass() { m_CenterOfMassSet = false; automaticCenterOfMass = true; }
+        public void ResetInertiaTensor() { m_InertiaSet = false; automaticInertiaTensor = true; }
+
+        public Vector3 worldCenterOfMass { get { return transform.position + transform.rotation * centerOfMass; } }
+
+        public Vector3 position { get { return transform.position; } set { transform.position = value; } }
+        public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
+
+        public void MovePosition(Vector3 position) { transform.position = position; }
+        public void MoveRotation(Quaternion rot) { transform.rotation = rot; }
+        public void Move(Vector3 position, Quaternion rotation) { transform.SetPositionAndRotation(position, rotation); }
+
+        public void Sleep() { m_Sleeping = true; m_Velocity = Vector3.zero; m_AngularVelocity = Vector3.zero; }
+        public void WakeUp() { m_Sleeping = false; }
+        public bool IsSleeping() { return m_Sleeping; }
+
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+        {
+            if (isKinematic) return;
+            m_Sleeping = false;
+            switch (mode)
+            {
+                case ForceMode.Force: m_Force += force; break;
+                case ForceMode.Acceleration: m_Force += force * m_Mass; break;
+                case ForceMode.Impulse: m_Velocity += force / m_Mass; break;
+                case ForceMode.VelocityChange: m_Velocity += force; break;
+            }
+        }
+
+        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) { AddForce(new Vector3(x, y, z), mode); }
+
+        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) { AddForce(transform.rotation * force, mode); }
+
+        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
+        {
+            if (isKinematic) return;
+            m_Sleeping = false;
+            switch (mode)
+            {
+                case ForceMode.Force: m_Torque += torque; break;
+                case ForceMode.Acceleration: m_Torque += ScaleByInertia(torque); break;
+                case ForceMode.Impulse: m_AngularVelocity += DivideByInertia(torque); break;
+                case ForceMode.VelocityChange: m_AngularVelocity += torque; break;
+            }
+        }
+
+        public void AddTorque(float x, float y, float z, ForceMode mode = ForceMode.Force) { AddTorque(new Vector3(x, y, z), mode); }
+
+        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { AddTorque(transform.rotation * torque, mode); }
+
+        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
+        {
+            AddForce(force, mode);
+            AddTorque(PhysicsGeometry.Cross(position - worldCenterOfMass, force), mode);
+        }
+
+        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
+        {
+            Vector3 com = worldCenterOfMass, from = explosionPosition - Vector3.up * upwardsModifier;
+            Vector3 d = com - from; float l = PhysicsGeometry.Len(d);
+            if (explosionRadius > 0f && l > explosionRadius) return;
+            float k = explosionRadius > 0f ? 1f - l / explosionRadius : 1f;
+            AddForceAtPosition(PhysicsGeometry.Norm(d) * explosionForce * k, com, mode);
+        }
+
+        public Vector3 GetPointVelocity(Vector3 worldPoint)
+        {
+            return m_Velocity + PhysicsGeometry.Cross(m_AngularVelocity, worldPoint - worldCenterOfMass);
+        }
+
+        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) { return GetPointVelocity(transform.TransformPoint(relativePoint)); }
+
+        public Vector3 ClosestPointOnBounds(Vector3 position)
+        {
+            foreach (var c in GetComponentsInChildren<Collider>()) if (c.attachedRigidbody == this) return c.ClosestPointOnBounds(position);
+            return transform.position;
+        }
+
+        // ---- integration (the host's fixed step)
+        internal void Step(float dt)
+        {
+            if (isKinematic) { m_Force = m_Torque = Vector3.zero; return; }
+            if (m_Sleeping) { m_Force = m_Torque = Vector3.zero; return; }
+            var t = transform;
+            Vector3 v = m_Velocity + m_Force / m_Mass * dt;
+            if (useGravity) v += Physics.gravity * dt;
+            v *= 1f / (1f + dt * Mathf.Max(0f, linearDamping));
+            Vector3 w = m_AngularVelocity + DivideByInertia(m_Torque) * dt;
+            w *= 1f / (1f + dt * Mathf.Max(0f, angularDamping));
+            float wl = PhysicsGeometry.Len(w);
+            if (wl > maxAngularVelocity && wl > 0f) w *= maxAngularVelocity / wl;
+            var c = constraints;
+            if ((c & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0f;
+            if ((c & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0f;
+            if ((c & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0f;
+            if ((c & RigidbodyConstraints.FreezeRotationX) != 0) w.x = 0f;
+            if ((c & RigidbodyConstraints.FreezeRotationY) != 0) w.y = 0f;
+            if ((c & RigidbodyConstraints.FreezeRotationZ) != 0) w.z = 0f;
+            m_Velocity = v; m_AngularVelocity = w; m_Force = m_Torque = Vector3.zero;
+
+            Vector3 local = centerOfMass;
+            Quaternion rot = t.rotation;
+            Vector3 com = t.position + rot * local + v * dt;
+            wl = PhysicsGeometry.Len(w);
+            if (wl > 1e-9f) rot = Quaternion.AngleAxis(wl * dt * Mathf.Rad2Deg, w / wl) * rot;
+            t.SetPositionAndRotation(com - rot * local, rot);
+        }
+
+        Vector3 ComputedCenterOfMass()
+        {
+            bool any = false; Vector3 mn = Vector3.zero, mx = Vector3.zero;
+            foreach (var col in GetComponentsInChildren<Collider>())
+            {
+                if (!col.enabled || col.isTrigger || col.attachedRigidbody != this) continue;
+                var s = col.GetShape(); if (s == null || s.kind == ShapeKind.None) continue;
+                if (!any) { mn = s.min; mx = s.max; any = true; } else { mn = PhysicsGeometry.Min(mn, s.min); mx = PhysicsGeometry.Max(mx, s.max); }
+            }
+            if (!any) return Vector3.zero;
+            return Quaternion.Inverse(transform.rotation) * ((mn + mx) * 0.5f - transform.position);
+        }
+
+        // Inertia of a solid box the size of the colliders' bounds (in the body's axes, roughly).
+        Vector3 ComputedInertia()
+        {
+            bool any = false; Vector3 mn = Vector3.zero, mx = Vector3.zero;
+            foreach (var col in GetComponentsInChildren<Collider>())
+            {
+                if (!col.enabled || col.isTrigger || col.attachedRigidbody != this) continue;
+                var s = col.GetShape(); if (s == null || s.kind == ShapeKind.None) continue;
+                if (!any) { mn = s.min; mx = s.max; any = true; } else { mn = PhysicsGeometry.Min(mn, s.min); mx = PhysicsGeometry.Max(mx, s.max); }
+            }
+            Vector3 e = any ? mx - mn : Vector3.one;
+            float k = m_Mass / 12f;
+            return new Vector3(Mathf.Max(1e-4f, k * (e.y * e.y + e.z * e.z)), Mathf.Max(1e-4f, k * (e.x * e.x + e.z * e.z)), Mathf.Max(1e-4f, k * (e.x * e.x + e.y * e.y)));
+        }
+
+        Vector3 DivideByInertia(Vector3 torque)
+        {
+            Vector3 i = inertiaTensor; Quaternion r = transform.rotation * inertiaTensorRotation;
+            Vector3 l = Quaternion.Inverse(r) * torque;
+            return r * new Vector3(l.x / Mathf.Max(1e-7f, i.x), l.y / Mathf.Max(1e-7f, i.y), l.z / Mathf.Max(1e-7f, i.z));
+        }
+
+        Vector3 ScaleByInertia(Vector3 acceleration)
+        {
+            Vector3 i = inertiaTensor; Quaternion r = transform.rotation * inertiaTensorRotation;
+            Vector3 l = Quaternion.Inverse(r) * acceleration;
+            return r * new Vector3(l.x * i.x, l.y * i.y, l.z * i.z);
+        }
+    }
+}

@@ -1,0 +1,158 @@
+using MoonThemedGame;
+using MoonThemedGame.Computer;
+using MoonThemedGame.Interactions;
+using MoonThemedGame.Scavenger;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+// Jobs 9-12 and 24 in the Operator scene: wake-up and briefing, walking, aiming and interacting, charge screens, fired.
+public class StationTests
+{
+    // Operator as the game starts it there: the wake-up plays, then the first-morning radio briefing is skipped (Esc).
+    static FirstPersonController StartInOperator()
+    {
+        Placements.Boot("Operator");
+        Host.Wait(6.5f); // the operator wakes up, then the radio briefing begins
+        Host.Key("Escape");
+        Assert.False(OperatorRadioBriefing.IsPlaying);
+        return Object.FindFirstObjectByType<FirstPersonController>();
+    }
+
+    // Turns the operator's view to a point with the mouse (0.1 degree per pixel at the default sensitivity).
+    static void Aim(FirstPersonController player, Vector3 point)
+    {
+        var d = point - Camera.main.transform.position;
+        float yaw = Quaternion.LookRotation(new Vector3(d.x, 0f, d.z)).eulerAngles.y;
+        float pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
+        Host.MouseLook(Mathf.DeltaAngle(player.transform.eulerAngles.y, yaw) / 0.1f, (player.Pitch - pitch) / 0.1f);
+        Host.Frame(2);
+    }
+
+    [Fact]
+    public void StoryWakesOnTheBedThenTheRadioBriefs()
+    {
+        Placements.Boot("MENU");
+        Host.Frame(5);
+        Host.Click("wake");
+        Host.Wait(1.5f);
+        Host.Click("wake");
+        Host.Click("story");
+        Host.Wait(0.5f);
+        Assert.True(OperatorWakeUp.IsPlaying);
+        float lying = Camera.main.transform.position.y;
+        Host.Wait(6f);
+        Assert.False(OperatorWakeUp.IsPlaying);
+        Assert.True(Camera.main.transform.position.y > lying + 0.5f);
+        Host.Wait(3f);
+        Assert.True(OperatorRadioBriefing.IsPlaying);
+        var first = OperatorRadioBriefing.Active.CurrentSubtitle;
+        Assert.Contains("[SPACE] Next line", Host.ScreenText());
+        Host.Key("Space");
+        Host.Wait(0.5f);
+        Assert.NotEqual(first, OperatorRadioBriefing.Active.CurrentSubtitle);
+        Host.Key("Escape");
+        Assert.False(OperatorRadioBriefing.IsPlaying);
+        Assert.True(OperatorRadioBriefing.HasSeen);
+    }
+
+    [Fact]
+    public void OperatorWalksLooksJumpsCrouchesAndLights()
+    {
+        var player = StartInOperator();
+        var start = player.transform.position;
+        Host.Press("S");
+        Host.Wait(0.6f);
+        Host.Release("S");
+        Host.Frame(2);
+        Assert.True(player.transform.position.z < start.z - 0.5f);
+        float yaw = player.transform.eulerAngles.y;
+        Host.MouseLook(300f, 0f);
+        Host.Frame(2);
+        Assert.InRange(Mathf.DeltaAngle(yaw, player.transform.eulerAngles.y), 25f, 35f);
+        float ground = player.transform.position.y;
+        Host.Key("Space");
+        Host.Wait(0.2f);
+        Assert.True(player.transform.position.y > ground + 0.2f);
+        Host.Wait(1f);
+        Host.Press("LeftCtrl");
+        Host.Wait(0.5f);
+        Assert.True(player.IsCrouching);
+        Host.Release("LeftCtrl");
+        Host.Wait(2f);
+        Assert.False(player.IsCrouching);
+        Host.Key("F");
+        Assert.True(player.GetComponent<OperatorFlashlight>().IsOn);
+    }
+
+    [Fact]
+    public void DoorsNotesAndRadioAnswerTheOperator()
+    {
+        var player = StartInOperator();
+        var door = Object.FindFirstObjectByType<DoorInteractable>();
+        Aim(player, door.transform.position);
+        Assert.Contains("[E] Open", Host.ScreenText());
+        Host.Key("E");
+        Host.Wait(1f);
+        Assert.True(door.IsOpen);
+        Host.Key("E");
+        Host.Wait(1f);
+        Assert.False(door.IsOpen);
+
+        var radio = GameObject.Find("Radio").GetComponent<HeldProp>();
+        Aim(player, radio.transform.position);
+        Assert.Contains("Take radio", Host.ScreenText());
+        Host.Key("Up");
+        Assert.True(radio.RadioOn);
+        Host.Key("Down");
+        Assert.False(radio.RadioOn);
+
+        var note = Object.FindFirstObjectByType<NotesCredentials>();
+        Aim(player, note.transform.position);
+        Assert.Contains("Read note", Host.ScreenText());
+        Host.Key("E");
+        Host.Wait(1f);
+        Assert.True(note.GetComponent<NoteInspectable>().Viewing);
+        Host.Key("Escape");
+        Host.Wait(1f);
+        Assert.False(note.GetComponent<NoteInspectable>().Viewing);
+    }
+
+    [Fact]
+    public void ChargeScreensFollowTheLanguage()
+    {
+        StartInOperator();
+        var assets = Resources.Load<ChargeDisplayAssets>("ChargeDisplayAssets");
+        var screen = GameObject.Find("ChargeMonitor").GetComponent<MeshRenderer>().sharedMaterial;
+        Assert.Same(assets.english, screen.GetTexture("_BaseMap"));
+        Assert.Equal(6f, screen.GetFloat("_LetterCount"));
+        Loc.Set(GameLanguage.Russian);
+        Assert.Same(assets.russian, screen.GetTexture("_BaseMap"));
+        Assert.Equal(7f, screen.GetFloat("_LetterCount"));
+    }
+
+    [Fact]
+    public void OfflineRoverWithoutEvacuationFundsGetsTheOperatorFired()
+    {
+        StartInOperator();
+        var terminal = Object.FindFirstObjectByType<PcMonitorTerminal>();
+        var rover = Object.FindFirstObjectByType<ScavengerRobotState>();
+        for (int evacuation = 0; evacuation < 3; evacuation++)
+        {
+            rover.ApplyEnergyDamage(rover.capacity);
+            Host.Wait(rover.shutdownDelay + 0.5f);
+            Assert.Equal(RobotStatus.Offline, rover.Status);
+            Assert.True(rover.OrderEvacuation(terminal));
+            Host.Wait(rover.evacuationTime + 0.5f);
+        }
+        Assert.Equal(5, terminal.Credits);
+        rover.ApplyEnergyDamage(rover.capacity);
+        Host.Wait(rover.shutdownDelay + 0.5f);
+        Host.Frame(2);
+        Assert.Contains("YOU ARE FIRED", Host.ScreenText());
+        Assert.Equal(0f, Time.timeScale);
+        Assert.True(Host.Click("[RETURN TO MENU]"));
+        Host.Frame(3);
+        Assert.Equal("MENU", SceneManager.GetActiveScene().name);
+    }
+}
