@@ -20,10 +20,10 @@ namespace MoonThemedGame.Rendering
             bool autoPullAccent = false, bool autoPullIncome = false, bool concrete = false)
         {
             Material material = RepairFeedbackFx.DustMaterial;
-            if (!material || count <= 0) return;
+            if (!material) return;
             var holder = new GameObject(autoPullIncome ? "Immersion / sparks" : "Immersion / motes");
             holder.layer = owner.gameObject.layer;
-            if (holder.scene != owner.gameObject.scene) SceneManager.MoveGameObjectToScene(holder, owner.gameObject.scene);
+            SceneManager.MoveGameObjectToScene(holder, owner.gameObject.scene);
             holder.transform.position = point;
             float lifetime = autoPullIncome ? 0.4f : autoPullAccent ? 0.8f : 1.3f;
             var motes = WeatherImpactFx.MakeParticles(holder.transform, holder.name, material, lifetime, 0.03f * size, count, false);

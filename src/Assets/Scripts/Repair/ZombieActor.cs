@@ -107,7 +107,7 @@ namespace MoonThemedGame.Repair
         }
 
         /// <summary>A shot through a hit zone. False once the zombie is dead.</summary>
-        internal bool Damage(float amount, Vector3 point, Vector3 direction)
+        internal bool Damage(float amount, Vector3 direction)
         {
             if (IsDead) return false;
             ShotsReceived++;

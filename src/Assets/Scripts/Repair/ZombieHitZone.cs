@@ -30,7 +30,7 @@ namespace MoonThemedGame.Repair
 
         public bool Hit(float damage, Vector3 point, Vector3 normal, Vector3 direction)
         {
-            if (!actor.Damage(damage * Weight, point, direction)) return false;
+            if (!actor.Damage(damage * Weight, direction)) return false;
             ZombieImpact.Emit(point, normal, Mathf.Abs(actor.transform.lossyScale.y), null, false);
             return true;
         }

@@ -93,16 +93,12 @@ namespace MoonThemedGame.Scavenger
 
         private void Awake()
         {
-            if (!terminal) { terminal = GetComponent<PcMonitorTerminal>(); }
             hud = GetComponent<ScavengerFeedHud>();
-            if (!hud) { hud = gameObject.AddComponent<ScavengerFeedHud>(); }
             patch = GetComponent<RfPatchPanel>();
-            if (!patch) { patch = gameObject.AddComponent<RfPatchPanel>(); }
         }
 
         private void Start()
         {
-            if (!state) { state = robot.GetComponent<ScavengerRobotState>(); }
             Renderer[] parts = robot.GetComponentsInChildren<Renderer>();
             Bounds bounds = parts.Length > 0 ? parts[0].bounds : new Bounds(robot.position, Vector3.one);
             foreach (Renderer part in parts) { bounds.Encapsulate(part.bounds); }
@@ -111,7 +107,6 @@ namespace MoonThemedGame.Scavenger
             antennaHeight = bounds.max.y - robot.position.y;
 
             Drive = robot.GetComponent<ScavengerDrive>();
-            if (!Drive) { Drive = robot.gameObject.AddComponent<ScavengerDrive>(); }
             Drive.controllable = false;
             Drive.Setup(DetectForward(robot, bounds.center));
             hull = robot.GetComponentsInChildren<Collider>(true);
@@ -142,17 +137,11 @@ namespace MoonThemedGame.Scavenger
             }
 
             beam = robot.GetComponentInChildren<Light>(true);
-            if (!beam) { beam = CreateBeam(bounds); }
             powerFx = robot.GetComponent<RoverPowerFx>();
-            if (!powerFx) { powerFx = robot.gameObject.AddComponent<RoverPowerFx>(); }
             powerFx.Configure(beam, state);
-
             orbit = robotCamera.GetComponent<ScavengerOrbitCamera>();
-            if (!orbit) { orbit = robotCamera.gameObject.AddComponent<ScavengerOrbitCamera>(); }
-            robotCamera.enabled = false;
 
-            Salvage = GetComponent<SalvageField>();
-            if (!Salvage) { Salvage = gameObject.AddComponent<SalvageField>(); }
+            Salvage = gameObject.AddComponent<SalvageField>();
             Salvage.Setup(this, homePosition);
 
             Network = SatelliteNetwork.Instance;
@@ -264,7 +253,8 @@ namespace MoonThemedGame.Scavenger
         {
             if (state.Status == RobotStatus.Offline)
             {
-                state.OrderEvacuation(terminal);
+                int price = state.EvacuationPrice;
+                if (state.OrderEvacuation(terminal) && price > 0) { hud.Notify(Loc.F("EVACUATION ORDERED  -{0} CR", price)); }
                 return;
             }
             if (!HasPicture || state.Status != RobotStatus.Online) { return; }
@@ -374,21 +364,6 @@ namespace MoonThemedGame.Scavenger
                 ? new Vector3(Mathf.Sign(local.x), 0f, 0f) : new Vector3(0f, 0f, Mathf.Sign(local.z));
         }
 
-        // Stock headlights for a model that brings no light of its own.
-        private Light CreateBeam(Bounds bounds)
-        {
-            Light lamp = new GameObject("Rover / headlight beam").AddComponent<Light>();
-            lamp.transform.SetParent(robot, false);
-            lamp.transform.position = bounds.center + Drive.Forward * (Drive.Length * 0.5f);
-            lamp.transform.rotation = Quaternion.LookRotation(Drive.Forward - Vector3.up * 0.15f, Vector3.up);
-            lamp.type = LightType.Spot;
-            lamp.range = Drive.Length * 6f;
-            lamp.spotAngle = 60f;
-            lamp.intensity = 2f;
-            lamp.shadows = LightShadows.None;
-            return lamp;
-        }
-
         // The bought upgrades scale the rover's stock cells, drain, drive and cargo bay; fog lamps
         // throw a longer, brighter beam through the dust.
         private void ApplyUpgrades()
@@ -410,7 +385,7 @@ namespace MoonThemedGame.Scavenger
             GameAudio.RoverAttacked();
             terminal.SetCredits(terminal.Credits - Network.hijackCreditLoss);
             state.ApplyEnergyDamage(state.Charge * Network.hijackEnergyFraction);
-            hud.Notify(ScavengerFeedHud.Reason(UplinkStatus.Intercepted));
+            hud.Notify(Loc.F("SIGNAL HIJACKED BY {0}  DATA STOLEN -{1} CR", Network.rivalName, Network.hijackCreditLoss));
         }
 
         // The headlights come back with the power; an evacuated robot is set down at home.

@@ -48,7 +48,7 @@ namespace MoonThemedGame.Weather
 
         private void BuildDisplay()
         {
-            if (display || !assets || !screenRenderer) return;
+            if (display || !assets || !assets.layout || !screenRenderer) return;
             display = new RenderTexture(assets.resolution.x, assets.resolution.y, 0, RenderTextureFormat.ARGB32)
             {
                 name = "WEATHER MONITOR / live forecast",

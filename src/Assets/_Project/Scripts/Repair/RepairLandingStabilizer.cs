@@ -4,14 +4,15 @@ using UnityEngine;
 namespace MoonThemedGame.Repair
 {
     /// <summary>
-    /// Lands a dropped robot on the bay floor. Its suspension may sink only so far and its geometry never
-    /// goes below the floor; once it has come to rest its body turns kinematic so parts can be fitted.
+    /// Lands a dropped robot on the bay floor. It comes down level, its suspension may sink only so far and its
+    /// geometry never goes below the floor; once it has come to rest its body turns kinematic so parts can be fitted.
     /// </summary>
     [DisallowMultipleComponent]
     public sealed class RepairLandingStabilizer : MonoBehaviour
     {
         private Rigidbody body;
         private float floorY, maxSink, floor, resting;
+        private Quaternion level;
 
         public bool IsDescending { get; private set; }
 
@@ -23,12 +24,17 @@ namespace MoonThemedGame.Repair
             this.maxSink = maxSink;
             floor = Bottom() - (transform.position.y - floorY);
             resting = 0f;
+            level = transform.rotation;
             IsDescending = true;
         }
 
         private void FixedUpdate()
         {
             if (!IsDescending || !body) return;
+            // A robot missing wheels would tip onto its empty axle; the lift keeps it level until it rests.
+            body.angularVelocity = Vector3.zero;
+            body.rotation = level;
+            transform.rotation = level;
             float lift = Mathf.Max(floorY - maxSink - transform.position.y, floor - Bottom());
             if (lift > 0f)
             {
