@@ -1,6 +1,7 @@
 using MoonThemedGame;
 using MoonThemedGame.Computer;
 using MoonThemedGame.Interactions;
+using MoonThemedGame.Repair;
 using MoonThemedGame.Scavenger;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -116,6 +117,83 @@ public class StationTests
         Host.Key("Escape");
         Host.Wait(1f);
         Assert.False(note.GetComponent<NoteInspectable>().Viewing);
+    }
+
+    // The radio is carried and thrown; a door that the scene locks refuses the operator.
+    [Fact]
+    public void PropsAreCarriedAndThrownAndLockedDoorsRefuse()
+    {
+        var player = StartInOperator();
+        var radio = GameObject.Find("Radio").GetComponent<HeldProp>();
+        Aim(player, radio.transform.position);
+        Host.Key("E");
+        Assert.True(radio.IsHeld);
+        Assert.Contains("[G] Throw", Host.ScreenText());
+        var held = radio.transform.position;
+        Host.Key("G");
+        Assert.False(radio.IsHeld);
+        Host.Wait(0.3f);
+        Assert.True(Vector3.Distance(radio.transform.position, held) > 1f);
+
+        var door = Object.FindFirstObjectByType<DoorInteractable>();
+        door.locked = true; // as a scene locks it
+        Aim(player, door.transform.position);
+        Assert.DoesNotContain("[E] Open", Host.ScreenText());
+        Host.Key("E");
+        Host.Wait(1f);
+        Assert.False(door.IsOpen);
+    }
+
+    // The dispenser gives an apple that is eaten; the next is shot with the pistol, as is the room's lamp.
+    [Fact]
+    public void DispensedApplesAreEatenOrShotAndLampsBreak()
+    {
+        var player = StartInOperator();
+        var station = Object.FindFirstObjectByType<AppleStation>();
+        Aim(player, station.transform.position);
+        Host.Press("W");
+        Host.Wait(0.5f);
+        Host.Release("W");
+        Aim(player, station.transform.position);
+        Assert.Contains("Dispense Suspicious Apple", Host.ScreenText());
+        Host.Key("E");
+        var apple = GameObject.Find("Suspicious Apple").GetComponent<EdibleProp>();
+        Aim(player, apple.transform.position);
+        Host.Key("E");
+        Assert.Contains("[LMB] Eat", Host.ScreenText());
+        Host.MouseClick();
+        Host.Wait(apple.eatDuration + 0.1f);
+        Assert.False(apple);
+        Assert.True(player.GetComponent<OperatorIntoxication>().Dose > 0f);
+
+        Host.Key("F3+F4");
+        Host.Type("pistol");
+        Host.Key("Enter");
+        Host.Key("Escape");
+        Host.Press("Tab");
+        Host.Frame(2);
+        Host.MouseLook(300f, 0f); // to the pistol's holder on the belt
+        Host.Frame(2);
+        Host.Release("Tab");
+        Host.Wait(0.3f);
+        var pistol = Object.FindFirstObjectByType<PlayerPistol>();
+        Assert.True(pistol.IsCarried);
+        Aim(player, station.transform.position);
+        Host.Key("LeftAlt+E"); // E leans while the pistol is out
+        apple = GameObject.Find("Suspicious Apple").GetComponent<EdibleProp>();
+        Aim(player, apple.transform.position);
+        Host.MouseClick();
+        Assert.False(apple);
+        Assert.NotNull(Object.FindFirstObjectByType<AppleShotBurst>());
+
+        var lamp = Object.FindFirstObjectByType<BreakableLamp>();
+        Aim(player, lamp.glass.bounds.center);
+        Host.Wait(0.2f);
+        Host.MouseClick();
+        Assert.True(lamp.IsBroken);
+        Assert.False(lamp.glass.enabled);
+        Assert.NotEmpty(lamp.lights);
+        Assert.All(lamp.lights, light => Assert.False(light.enabled));
     }
 
     [Fact]

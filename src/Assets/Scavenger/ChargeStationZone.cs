@@ -15,18 +15,5 @@ namespace MoonThemedGame.Scavenger
             return Mathf.Abs(local.x) <= localSize.x * 0.5f && Mathf.Abs(local.y) <= localSize.y * 0.5f
                 && Mathf.Abs(local.z) <= localSize.z * 0.5f;
         }
-
-        /// <summary>The zone of a charge building, fitted to the whole building when it has none.</summary>
-        public static ChargeStationZone EnsureFor(Renderer building)
-        {
-            var zone = building.GetComponent<ChargeStationZone>();
-            if (zone) return zone;
-            zone = building.gameObject.AddComponent<ChargeStationZone>();
-            Bounds bounds = building.bounds;
-            Vector3 size = building.transform.InverseTransformVector(bounds.size);
-            zone.localCenter = building.transform.InverseTransformPoint(bounds.center);
-            zone.localSize = new Vector3(Mathf.Abs(size.x), Mathf.Abs(size.y), Mathf.Abs(size.z));
-            return zone;
-        }
     }
 }

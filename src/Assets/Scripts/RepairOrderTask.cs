@@ -337,7 +337,7 @@ namespace MoonThemedGame.Repair
                 GUI.color = previous;
                 var interactor = player.GetComponent<PlayerInteractor>();
                 if (!interactor || interactor.CurrentTarget != owner)
-                    RepairHud.Hint(x, y + 24f, Instruction + (Engaged ? "\n" + T("[RMB] Leave", "[ПКМ] Отойти") : ""), 14);
+                    InteractionHud.Prompt(x, y + 24f, Instruction + (Engaged ? "\n" + T("[RMB] Leave", "[ПКМ] Отойти") : ""), 14);
             }
             GUI.color = previous;
         }

@@ -2,7 +2,8 @@
 // rectangles. Absolute elements are placed from left/top/right/bottom/width/height (px or % of the parent); the others are
 // stacked in a column (or a row with flexDirection Row, wrapping with flexWrap Wrap), with margins, paddings and borders,
 // flexGrow/flexShrink sharing the free space, justifyContent and alignItems/alignSelf. Text is sized from its font size:
-// width = 0.6 * fontSize per character, height = 1.2 * fontSize per line (wrapped when whiteSpace is Normal).
+// width = 0.6 * fontSize per character, height = 1.2 * fontSize per line (wrapped when whiteSpace is Normal). An Image is
+// sized from its texture (or vector image) when its style gives no size.
 // Style sheets (USS) are not read: only inline styles count. display None takes no room and hides the subtree.
 using System;
 using System.Collections.Generic;
@@ -108,6 +109,7 @@ namespace UnityEngine.UIElements
                 case TextInputBaseField<string> f: return TextSize(e, f.text.Length > 0 ? f.DisplayText : " ", f.multiline ? availableWidth : float.NaN);
                 case Toggle g: { var s = TextSize(e, g.text ?? "", availableWidth); return new Vector2(s.x + 16f, Math.Max(16f, s.y)); }
                 case BaseSlider<float> _: case BaseSlider<int> _: return new Vector2(0f, 18f);
+                case Image i: return i.image != null ? new Vector2(i.image.width, i.image.height) : i.vectorImage != null ? new Vector2(i.vectorImage.width, i.vectorImage.height) : (Vector2?)null;
                 default: return null;
             }
         }

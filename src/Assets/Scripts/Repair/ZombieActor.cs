@@ -7,7 +7,8 @@ namespace MoonThemedGame.Repair
 {
     /// <summary>
     /// A shambling cosmonaut. Once its target (the operator unless another is set) comes within detectionRange it walks
-    /// to it, and within attackReach it strikes every attackInterval. Shots reach it through its ZombieHitZones; killed
+    /// to it, and once the target's surface is within attackReach of its centre it strikes every attackInterval (a reach
+    /// shorter than its body keeps it pressing against the target). Shots reach it through its ZombieHitZones; killed
     /// or run over, it drops as a corpse that stays for corpseLifetime. Ranges and speed are in the zombie's own scale.
     /// Disabling the component pauses it.
     /// </summary>
@@ -66,7 +67,7 @@ namespace MoonThemedGame.Repair
             {
                 Vector3 center = transform.TransformPoint(motor.center);
                 Vector3 contact = targetBody && targetBody.enabled ? targetBody.ClosestPoint(center) : goal.position;
-                float gap = Vector3.ProjectOnPlane(contact - center, Vector3.up).magnitude - motor.radius * unit;
+                float gap = Vector3.ProjectOnPlane(contact - center, Vector3.up).magnitude;
                 if (gap <= detectionRange * unit)
                 {
                     Vector3 waypoint = NavigationTarget != null ? NavigationTarget() : contact;

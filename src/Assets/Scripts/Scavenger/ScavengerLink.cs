@@ -130,7 +130,7 @@ namespace MoonThemedGame.Scavenger
                 homeRotation = robot.rotation;
             }
 
-            if (chargeBuilding) { baseCharger = ChargeStationZone.EnsureFor(chargeBuilding); }
+            baseCharger = chargeBuilding.GetComponent<ChargeStationZone>();
             foreach (ChargeStationZone zone in FindObjectsByType<ChargeStationZone>(FindObjectsSortMode.None))
             {
                 if (zone.gameObject.scene == gameObject.scene) { chargers.Add(zone); }

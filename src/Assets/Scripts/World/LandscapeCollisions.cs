@@ -9,10 +9,10 @@ namespace MoonThemedGame.World
     /// </summary>
     public static class LandscapeCollisions
     {
-        private static readonly string[] Surfaces = { "LAND", "LANDSCAPE", "TERRAIN", "GROUND", "MOONSURFACE", "MOONGROUND" };
+        private static readonly string[] Surfaces = { "LAND", "TERRAIN" };
         private static ScavengerLink link;
 
-        /// <summary>True for the name of a moon ground object or mesh ("LAND", "Terrain.002", "Moon_Surface"...).</summary>
+        /// <summary>True for the name of a moon ground object or mesh ("LAND", "Terrain.002"...), as the weather finds it.</summary>
         public static bool IsSurface(string name)
         {
             string key = Normalize(name);

@@ -268,7 +268,7 @@ namespace MoonThemedGame.Repair
         protected virtual void OnGUI()
         {
             if (!IsCarried || GameSettingsMenu.IsOpen || PlayerBody.BeltOpen) return;
-            RepairHud.Hint(Screen.width / 2f, Screen.height / 2f + 24f,
+            InteractionHud.Prompt(Screen.width / 2f, Screen.height / 2f + 24f,
                 CarryHint, 14);
             InteractionHud.Footer(Loc.F("[{0}] Drop", GameControls.Label(GameCommand.Throw)));
         }

@@ -1,0 +1,373 @@
+using System.Linq;
+using MoonThemedGame.Computer;
+using MoonThemedGame.Interactions;
+using MoonThemedGame.Scavenger;
+using UnityEngine;
+using Xunit;
+
+namespace MoonThemedGame.Tests
+{
+    /// <summary>The rover's jobs (25-29), driven from the PC's scavenger icon as the Operator scene holds it.</summary>
+    public class RoverTests
+    {
+        static string Screen => Host.ScreenText();
+
+        // Wakes up in the Operator scene, skips the briefing, sits at the PC and logs in with the note's password.
+        static PcMonitorTerminal LogIn()
+        {
+            Placements.Boot("Operator");
+            for (int i = 0; i < 600 && (OperatorWakeUp.IsPlaying || !OperatorRadioBriefing.IsPlaying); i++) Host.Wait(0.1f);
+            Host.Wait(0.5f);
+            Host.Key("Escape");
+            var terminal = Object.FindAnyObjectByType<PcMonitorTerminal>();
+            for (int i = 0; i < 120 && !terminal.TryGetPanelPosition(Camera.main, new Vector2(960f, 540f), out _); i++)
+            {
+                Host.MouseLook(0f, -4f);
+                Host.Frame();
+            }
+            Host.Key("E");
+            Host.Wait(terminal.focusDuration + 0.2f);
+            Host.Type("Apple\n");
+            Host.Type("12345\n");
+            Host.Wait(2.5f);
+            Assert.True(PcLogin.IsUnlocked(terminal));
+            return terminal;
+        }
+
+        // Clicks the desktop's scavenger icon and waits out the handshake.
+        static ScavengerLink Connect(PcMonitorTerminal terminal)
+        {
+            var link = terminal.GetComponent<ScavengerLink>();
+            Assert.True(Host.Click("scavenger"));
+            Host.Wait(link.handshakeDuration + 0.2f);
+            Assert.Equal(LinkPhase.Live, link.Phase);
+            return link;
+        }
+
+        static ScavengerLink Connect() => Connect(LogIn());
+
+        static void Hold(string key, float seconds)
+        {
+            Host.Press(key);
+            Host.Wait(seconds);
+            Host.Release(key);
+            Host.Frame();
+        }
+
+        static void WaitFor(System.Func<bool> condition, float seconds, string what)
+        {
+            for (float t = 0f; t < seconds && !condition(); t += 0.25f) Host.Wait(0.25f);
+            Assert.True(condition(), what);
+        }
+
+        // Clicks a point of the IMGUI screen (origin top-left, as the panel lays itself out).
+        static void ClickGui(Vector2 point)
+        {
+            Host.MoveMouse(point.x, UnityEngine.Screen.height - point.y);
+            Host.MouseClick();
+        }
+
+        // Patches a channel (none: the one plugged in stays) into the carrier tuner and presses [ TAKE OVER BOT ],
+        // at the spots where RfPatchPanel draws its jacks and button.
+        static void PatchAndLock(int channel, int count)
+        {
+            float height = Mathf.Min(UnityEngine.Screen.height * 0.7f, UnityEngine.Screen.width * 0.42f), width = height * 1.5f;
+            float line = height / 18f, left = (UnityEngine.Screen.width - width) * 0.5f, top = (UnityEngine.Screen.height - height) * 0.5f;
+            if (channel >= 0)
+            {
+                ClickGui(new Vector2(left + width * (0.2f + 0.6f * channel / (count - 1)), top + line * 11.2f));
+                ClickGui(new Vector2(left + width * 0.5f, top + line * 14.4f));
+            }
+            ClickGui(new Vector2(left + width * (0.96f - 0.15f), top + line * 16.8f));
+        }
+
+        // ---- the jobs -------------------------------------------------------------------------------------------
+
+        [Fact]
+        public void ScavengerIconConnectsTheFeedWasdDrivesAndEscReturnsToThePc()
+        {
+            var terminal = LogIn();
+            var link = terminal.GetComponent<ScavengerLink>();
+            Assert.True(Host.Click("scavenger"));
+            Host.Wait(0.5f);
+            Assert.Equal(LinkPhase.Connecting, link.Phase);
+            Assert.Contains("ESTABLISHING CONNECTION", Screen);
+            Host.Wait(link.handshakeDuration);
+            Assert.Equal(LinkPhase.Live, link.Phase);
+            Assert.True(link.robotCamera.enabled);
+            Assert.Contains("CHARGE 100%", Screen);
+            Assert.Contains("[H] TUNER   [ESC] BACK TO PC", Screen);
+
+            var start = link.robot.position;
+            Hold("W", 1f);
+            Assert.True(Vector3.Dot(link.robot.position - start, link.Drive.Forward) > 1f, "W did not drive the rover forward");
+            float yaw = link.robot.eulerAngles.y;
+            Host.Press("D");
+            Hold("W", 0.8f);
+            Host.Release("D");
+            Assert.True(Mathf.DeltaAngle(yaw, link.robot.eulerAngles.y) > 10f, "D did not steer right");
+
+            Host.Key("Escape");
+            Assert.Equal(LinkPhase.Terminating, link.Phase);
+            Assert.Contains("CONNECTION TERMINATED", Screen);
+            Host.Wait(link.terminateDuration + 0.2f);
+            Assert.Equal(LinkPhase.Off, link.Phase);
+            Assert.False(link.robotCamera.enabled);
+            Host.Wait(terminal.focusDuration + 0.2f);
+            Assert.True(terminal.IsFocused);
+        }
+
+        [Fact]
+        public void BatteryDrainsFailsGoesOfflineAndAFreeEvacuationBringsItHome()
+        {
+            var terminal = LogIn();
+            terminal.SetCredits(0);
+            var link = Connect(terminal);
+            var home = link.robot.position;
+            Hold("S", 0.8f);
+            Assert.True(Vector3.Distance(link.robot.position, home) > 0.5f);
+
+            WaitFor(() => link.state.Status == RobotStatus.Failing, 130f, "the battery never ran down");
+            Assert.Contains("SIGNAL LOSS IN", Screen);
+            Hold("S", 0.5f);
+            WaitFor(() => link.state.Status == RobotStatus.Offline, 12f, "the failing robot never went offline");
+            Assert.Contains("ROBOT OFFLINE", Screen);
+            Assert.Contains("[E] FREE EVACUATION [2 LEFT]", Screen);
+
+            Host.Key("E");
+            Assert.Equal(RobotStatus.Evacuating, link.state.Status);
+            Assert.Contains("EVACUATION EN ROUTE", Screen);
+            Host.Wait(link.state.evacuationTime + 0.2f);
+            Assert.Equal(RobotStatus.Online, link.state.Status);
+            Assert.Equal(link.state.capacity, link.state.Charge, 0);
+            Assert.True(Vector3.Distance(link.robot.position, home) < 0.5f, "the evacuated robot is not back home");
+            Assert.Equal(0, terminal.Credits);
+        }
+
+        [Fact]
+        public void PartOfTheOrderIsPickedUpWithEAndUnloadedAtTheChargeBuilding()
+        {
+            var terminal = LogIn();
+            Assert.True(Host.Click("messages"));
+            Host.Frame(2);
+            Assert.True(Host.Click("[ACCEPT ORDER]"));
+            Host.Wait(1.5f);
+            var link = Connect(terminal);
+            // The feed marks the parts the order needs, and the route line leads to one of them.
+            var trail = terminal.GetComponent<RoverRouteTrail>();
+            WaitFor(() => trail.HasRoute, 5f, "no route line to a part");
+            var piece = trail.Target;
+            Assert.True(link.Salvage.IsOrderTarget(piece));
+            Assert.Contains(Mathf.CeilToInt(Vector3.Distance(link.robot.position, piece.transform.position)) + " m", Screen);
+
+            // The drive out to the part and back to the base is too long to script: the rover is set down beside
+            // the part, facing it, and later inside the charge building.
+            var toPart = piece.transform.position - link.robot.position;
+            toPart.y = 0f;
+            link.Drive.PlaceAt(piece.transform.position - toPart.normalized * 1.6f + Vector3.up * 0.35f, Quaternion.LookRotation(toPart));
+            Host.Wait(0.5f);
+            string part = SalvageField.PartName(piece.prefab);
+            Assert.Contains("[E] PICK UP " + part, Screen);
+            Host.Key("E");
+            Assert.Contains(part + " LOADED  CARGO 1/2", Screen);
+            Assert.Equal(1, link.state.Cargo);
+            Host.Wait(0.6f);
+            Assert.False(piece);
+
+            var building = link.chargeBuilding.bounds.center;
+            link.Drive.PlaceAt(new Vector3(building.x, 0.35f, building.z), Quaternion.identity);
+            Host.Wait(0.5f);
+            Assert.Contains("UNLOADED 1 PARTS TO THE REPAIR BAY", Screen);
+            Assert.Equal(0, link.state.Cargo);
+        }
+
+        [Fact]
+        public void WithTheArmBoughtTheRoverPullsTheLeverAndTheGateOpens()
+        {
+            var terminal = LogIn();
+            terminal.SetCredits(25);
+            Host.Wait(2f);
+            Assert.True(Host.Click("shop"));
+            Host.Frame(2);
+            Assert.True(Host.Click("shop-" + nameof(Upgrade.Arm)));
+            Host.Frame(2);
+            Assert.True(RobotUpgrades.HasArm);
+            Host.Key("Escape");
+            var link = Connect(terminal);
+            var lever = Object.FindAnyObjectByType<RobotLever>();
+            var gate = Object.FindAnyObjectByType<LocationGate>();
+            Assert.Equal(lever, link.NearLever);
+            Assert.Contains("LEVER - DRIVE CLOSER, ARM CAN'T REACH", Screen);
+
+            // Short bursts of throttle, each held back with the handbrake, until the arm reaches the grip.
+            for (int i = 0; i < 12 && !link.ArmCanReach(lever); i++)
+            {
+                Hold("W", 0.15f);
+                Hold("Space", 0.6f);
+            }
+            Assert.Contains("[E] PULL LEVER  (OFF)", Screen);
+            Host.Key("E");
+            Assert.Contains("ARM ENGAGED...", Screen);
+            Host.Wait(1f);
+            Assert.True(lever.on);
+            WaitFor(() => gate.IsOpen, 3f, "the gate did not open");
+            Assert.True(gate.transform.position.y > 4f);
+        }
+
+        [Fact]
+        public void RivalJamsTheCarrierAndAFreeChannelPatchedInTheTunerRepelsIt()
+        {
+            var link = Connect();
+            var network = link.Network;
+            WaitFor(() => network.Rival == RivalPhase.Incoming, 100f, "the rival never attacked");
+            Assert.Contains("HACK", Screen);
+            Host.Key("H");
+            Assert.Contains("RCVR-2 [CARRIER TUNER]", Screen);
+            Assert.Contains("ALERT  CERBERUS IS JAMMING THE CARRIER", Screen);
+            int free = Enumerable.Range(0, network.channels.Length).First(i => !network.IsJammed(i));
+            Assert.Contains("CH" + (free + 1) + " " + network.channels[free].ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + " GHz", Screen);
+
+            PatchAndLock(free, network.channels.Length);
+            Assert.Equal(RivalPhase.None, network.Rival);
+            Assert.Equal(free, network.CarrierChannel);
+            Assert.Contains("CARRIER LOCKED CH" + (free + 1) + " - CERBERUS LOST THE SIGNAL", Screen);
+            Host.Wait(1.6f);
+            Assert.DoesNotContain("RCVR-2 [CARRIER TUNER]", Screen);
+        }
+
+        // ---- the rules these jobs rest on ----------------------------------------------------------------------
+
+        [Fact]
+        public void AnOverturnedRoverOffersRightTheRobotAndRSetsItUpright()
+        {
+            var link = Connect();
+            // Rolling the rover over is too long to script: it is set down on its roof. The stand-in's bodies have no
+            // contact solving, so the hull is held kinematic where it lies instead of resting on the ground.
+            link.Drive.PlaceAt(link.robot.position, Quaternion.Euler(0f, 0f, 180f));
+            link.Drive.Body.isKinematic = true;
+            Host.Wait(0.3f);
+            Assert.DoesNotContain("RIGHT THE ROBOT", Screen);
+            Host.Wait(0.5f);
+            Assert.True(link.Drive.IsOverturned);
+            Assert.Contains("[R] RIGHT THE ROBOT", Screen);
+            Host.Key("R");
+            Host.Wait(0.5f);
+            Assert.False(link.Drive.IsOverturned);
+            Assert.DoesNotContain("RIGHT THE ROBOT", Screen);
+        }
+
+        [Fact]
+        public void EvacuationIsFreeTwiceThenCostsFifteenCredits()
+        {
+            var terminal = LogIn();
+            terminal.SetCredits(20);
+            var link = Connect(terminal);
+            // A meteor strike empties the cells at once, as MoonWeatherSystem's impacts do.
+            void Strike()
+            {
+                link.state.ApplyEnergyDamage(link.state.capacity);
+                WaitFor(() => link.state.Status == RobotStatus.Offline, 12f, "the emptied robot did not go offline");
+            }
+            for (int left = 2; left > 0; left--)
+            {
+                Strike();
+                Assert.Contains("[E] FREE EVACUATION [" + left + " LEFT]", Screen);
+                Host.Key("E");
+                Host.Wait(link.state.evacuationTime + 0.2f);
+                Assert.Equal(RobotStatus.Online, link.state.Status);
+            }
+            Strike();
+            var at = link.robot.position;
+            Hold("W", 0.8f);
+            Assert.True(Vector3.Distance(at, link.robot.position) < 0.05f, "an offline rover still drives");
+            Assert.Contains("[E] ORDER EVACUATION - 15 CR   BALANCE 20 CR", Screen);
+            Host.Key("E");
+            Assert.Equal(RobotStatus.Evacuating, link.state.Status);
+            Assert.Equal(5, terminal.Credits);
+            Assert.Contains("EVACUATION ORDERED  -15 CR", Screen);
+        }
+
+        [Fact]
+        public void BoughtUpgradesChangeTheRoverAndItChargesInsideTheChargeBuilding()
+        {
+            var terminal = LogIn();
+            terminal.SetCredits(100);
+            // The shop's cards buy through RobotUpgrades.TryBuy (the shop itself is played in PcTests).
+            foreach (var upgrade in new[] { Upgrade.Capacity, Upgrade.Drain, Upgrade.Speed, Upgrade.Headlights, Upgrade.Cargo })
+                Assert.True(RobotUpgrades.TryBuy(upgrade, terminal));
+            var link = Connect(terminal);
+            Assert.Contains("CARGO 0/3", Screen);
+            Assert.Equal(140f, link.state.capacity, 3);
+            Assert.Equal(0.8f, link.state.drainPerSecond, 3);
+            Assert.Equal(4.2f * 1.2f, link.Drive.maxSpeed, 3);
+            var beam = link.robot.GetComponentInChildren<Light>();
+            Assert.Equal(3f, beam.intensity, 3);
+            Assert.Equal(8f / 0.35f, beam.range, 3);
+
+            Host.Wait(10f);
+            float drained = link.state.Charge;
+            Assert.InRange(drained, 100f - 0.8f * 10.5f - 1f, 100f - 0.8f * 9.5f);
+            Host.Press("W");
+            WaitFor(() => link.InChargeBuilding, 4f, "the rover never drove into the charge building");
+            Host.Release("W");
+            Hold("S", 0.4f);
+            Host.Wait(0.5f);
+            Assert.True(link.InChargeBuilding);
+            Assert.True(link.state.Charging);
+            Host.Wait(2f);
+            Assert.True(link.state.Charge > drained + 10f, "the rover did not charge in the charge building");
+        }
+
+        [Fact]
+        public void WithoutTheArmTheLeverStaysAsItIs()
+        {
+            var link = Connect();
+            var lever = Object.FindAnyObjectByType<RobotLever>();
+            Assert.Contains("LEVER - MANIPULATOR ARM REQUIRED (SHOP)", Screen);
+            for (int i = 0; i < 12 && !link.ArmCanReach(lever); i++)
+            {
+                Hold("W", 0.15f);
+                Hold("Space", 0.6f);
+            }
+            Assert.True(link.ArmCanReach(lever));
+            Host.Key("E");
+            Host.Wait(1.5f);
+            Assert.False(lever.on);
+            Assert.False(link.ArmBusy);
+            Assert.False(Object.FindAnyObjectByType<LocationGate>().IsOpen);
+        }
+
+        [Fact]
+        public void AJammedLockFeedsTheRivalAHijackCostsCreditsAndChargeAndTheTrucePacifiesIt()
+        {
+            var terminal = LogIn();
+            terminal.SetCredits(20);
+            var link = Connect(terminal);
+            var network = link.Network;
+            WaitFor(() => network.Rival == RivalPhase.Incoming, 100f, "the rival never attacked");
+            Host.Key("H");
+            // The tuner opens on the current carrier, which the rival jams.
+            int jammed = network.CarrierChannel;
+            Assert.True(network.IsJammed(jammed));
+            float progress = network.RivalProgress;
+            PatchAndLock(-1, network.channels.Length);
+            Assert.Contains("ERR NO LOCK - CH" + (jammed + 1) + " IS JAMMED  +15% TO RIVAL", Screen);
+            Assert.InRange(network.RivalProgress, progress + 0.15f, progress + 0.2f);
+            Host.Key("Escape");
+            Assert.DoesNotContain("RCVR-2 [CARRIER TUNER]", Screen);
+            Assert.Equal(LinkPhase.Live, link.Phase);
+
+            float charge = link.state.Charge;
+            WaitFor(() => network.Rival == RivalPhase.None, 20f, "the intercept never completed");
+            Assert.Equal(15, terminal.Credits);
+            Assert.InRange(link.state.Charge, charge * 0.75f - 20f, charge * 0.75f);
+            Assert.Contains("SIGNAL HIJACKED BY CERBERUS  DATA STOLEN -5 CR", Screen);
+
+            // The MoonFinder truce (CERBERUS's reward, played in its own tests) calls the rival off for good.
+            network.PacifyRival();
+            Host.Wait(125f);
+            Assert.Equal(RivalPhase.None, network.Rival);
+            Assert.Equal(15, terminal.Credits);
+        }
+    }
+}
