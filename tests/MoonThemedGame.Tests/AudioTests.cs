@@ -28,9 +28,7 @@ public class AudioTests
     [Fact]
     public void OperatorAmbienceAndFootstepsPlay()
     {
-        Placements.Boot("Operator");
-        Host.Wait(6.5f); // the operator wakes up, then the radio briefing begins
-        Host.Key("Escape"); // skips the radio briefing
+        Play.StartInOperator(); // the operator wakes up, then Esc skips the radio briefing
         Host.Wait(1f);
         Assert.True(Source("BaseAmbient").isPlaying);
         Assert.True(Source("Ventilation").isPlaying);

@@ -18,64 +18,18 @@ namespace MoonThemedGame.Tests
         static T App<T>() where T : Component => Terminal.GetComponent<T>();
         static string Screen => Host.ScreenText();
 
-        // Wakes up in the Operator scene and skips the radio briefing with Esc, as the player may.
-        static PcMonitorTerminal Wake()
-        {
-            Placements.Boot("Operator");
-            for (int i = 0; i < 600 && (OperatorWakeUp.IsPlaying || !OperatorRadioBriefing.IsPlaying); i++) Host.Wait(0.1f);
-            Assert.True(OperatorRadioBriefing.IsPlaying, "the radio briefing never started");
-            Host.Wait(0.5f);
-            Host.Key("Escape");
-            for (int i = 0; i < 100 && OperatorRadioBriefing.IsPlaying; i++) Host.Wait(0.1f);
-            Assert.False(OperatorRadioBriefing.IsPlaying, "Esc did not skip the briefing");
-            return Terminal;
-        }
-
-        // Looks down at the screen from where the operator stands, then presses E.
-        static PcMonitorTerminal SitDown()
-        {
-            var terminal = Wake();
-            for (int i = 0; i < 120 && !terminal.TryGetPanelPosition(Camera.main, ScreenCentre, out _); i++)
-            {
-                Host.MouseLook(0f, -4f);
-                Host.Frame();
-            }
-            Assert.True(terminal.TryGetPanelPosition(Camera.main, ScreenCentre, out _), "the operator cannot aim at the PC screen");
-            Host.Key("E");
-            Host.Wait(terminal.focusDuration + 0.2f);
-            Assert.True(terminal.IsFocused);
-            return terminal;
-        }
-
-        // Sits down at the PC and logs in with the note's credentials (also the way to the rover's tests).
-        internal static PcMonitorTerminal LogIn()
-        {
-            var terminal = SitDown();
-            Host.Type("Apple\n");
-            Host.Type("12345\n");
-            Host.Wait(2.5f);
-            Assert.True(PcLogin.IsUnlocked(terminal));
-            return terminal;
-        }
-
-        static void Click(string nameOrText)
-        {
-            Assert.True(Host.Click(nameOrText), "nothing to click called " + nameOrText);
-            Host.Frame(2);
-        }
-
         // Buys an app with just enough credits: the first card (an upgrade, 10 CR) puts the pointer on the
         // listing, whose wheel then scrolls down to the apps.
         static void Buy(PcMonitorTerminal terminal, string card, int price)
         {
             terminal.SetCredits(10 + price);
             Host.Wait(2f);
-            if (!App<ShopApp>().IsOpen) Click("shop");
+            if (!App<ShopApp>().IsOpen) Play.Click("shop");
             Assert.True(App<ShopApp>().IsOpen);
-            Click("shop-" + nameof(Upgrade.Capacity));
+            Play.Click("shop-" + nameof(Upgrade.Capacity));
             Host.Scroll(-6f);
             Host.Frame(2);
-            Click(card);
+            Play.Click(card);
         }
 
         static void AssertNothingMissing()
@@ -88,14 +42,14 @@ namespace MoonThemedGame.Tests
         [Fact]
         public void TerminalFocusesShowsTheDesktopAndEscBacksOutOneAppAtATime()
         {
-            var terminal = LogIn();
+            var terminal = Play.LogIn();
             Assert.Contains("DEPOT", Screen);
             Assert.Contains("SCAVENGER", Screen);
             Assert.Contains("MESSAGES", Screen);
             Assert.Contains("CREDITS", Screen);
             Assert.Contains(terminal.Credits.ToString(), Screen);
 
-            Click("shop");
+            Play.Click("shop");
             Assert.True(App<ShopApp>().IsOpen);
             Assert.Contains("DEPOT [PARTS & SOFTWARE]", Screen);
             Host.Key("Escape");
@@ -111,7 +65,8 @@ namespace MoonThemedGame.Tests
         [Fact]
         public void LoginDeniesAWrongPasswordAndGrantsTheNotesOne()
         {
-            var terminal = SitDown();
+            Play.StartInOperator();
+            var terminal = Play.SitDown();
             Assert.Contains("OPERATOR LOGIN", Screen);
             Host.Type("Apple\n");
             Host.Type("54321\n");
@@ -131,28 +86,28 @@ namespace MoonThemedGame.Tests
         [Fact]
         public void ShopSellsUpgradesForCreditsAndInstallsTheApps()
         {
-            var terminal = LogIn();
+            var terminal = Play.LogIn();
             terminal.SetCredits(15);
             Host.Wait(2f);
-            Click("shop");
-            Click("shop-" + nameof(Upgrade.Capacity));
+            Play.Click("shop");
+            Play.Click("shop-" + nameof(Upgrade.Capacity));
             Assert.Equal(5, terminal.Credits);
             Assert.Equal(1, RobotUpgrades.Level(Upgrade.Capacity));
             Assert.Contains("INSTALLED: BATTERY CELLS MK2  -10 CR", Screen);
-            Click("shop-" + nameof(Upgrade.Arm));
+            Play.Click("shop-" + nameof(Upgrade.Arm));
             Assert.Contains("NOT ENOUGH CREDITS - NEED 25 CR", Screen);
             Assert.Equal(5, terminal.Credits);
 
             terminal.SetCredits(200);
             Host.Wait(2f);
-            Click("shop-" + nameof(Upgrade.Arm));
-            Click("shop-" + nameof(Upgrade.Arm));
+            Play.Click("shop-" + nameof(Upgrade.Arm));
+            Play.Click("shop-" + nameof(Upgrade.Arm));
             Assert.Contains("MANIPULATOR ARM ALREADY AT MAX", Screen);
             Assert.Equal(175, terminal.Credits);
 
             Host.Scroll(-6f);
             Host.Frame(2);
-            foreach (var card in new[] { "shop-moneyget", "shop-moonfinder", "shop-lanrira" }) Click(card);
+            foreach (var card in new[] { "shop-moneyget", "shop-moonfinder", "shop-lanrira" }) Play.Click(card);
             Assert.True(App<MoneyGetApp>().Purchased);
             Assert.True(App<MoonFinderApp>().Purchased);
             Assert.True(App<LanriRaApp>().Purchased);
@@ -168,12 +123,12 @@ namespace MoonThemedGame.Tests
         [Fact]
         public void MoneyGetTradesLongAndShortAndSettlesCredits()
         {
-            var terminal = LogIn();
+            var terminal = Play.LogIn();
             Buy(terminal, "shop-moneyget", 40);
             var money = App<MoneyGetApp>();
             Assert.True(money.Purchased);
             Host.Key("Escape");
-            Click("moneyget");
+            Play.Click("moneyget");
             Assert.True(money.IsOpen);
             Assert.Contains("REGOLITH MINING", Screen);
             var before = money.Market.Quotes[0].price;
@@ -182,23 +137,23 @@ namespace MoonThemedGame.Tests
 
             terminal.SetCredits(100);
             Host.Wait(2f);
-            Click("moneyget-plus5");
-            Click("moneyget-leverage-2");
-            Click("moneyget-long");
+            Play.Click("moneyget-plus5");
+            Play.Click("moneyget-leverage-2");
+            Play.Click("moneyget-long");
             Assert.Single(money.Market.Positions);
             Assert.True(terminal.Credits < 100);
             Assert.Contains("REGOLITH MINING [LONG 6 x2 OPENED]", Screen);
 
-            Click("moneyget-stock-1");
-            Click("moneyget-stop");
-            Click("moneyget-take");
+            Play.Click("moneyget-stock-1");
+            Play.Click("moneyget-stop");
+            Play.Click("moneyget-take");
             Assert.Contains("[ ] SL -20%", Screen);
-            Click("moneyget-short");
+            Play.Click("moneyget-short");
             Assert.Contains("PALE HORSE CO. [SHORT 6 x2 OPENED]", Screen);
             Host.Wait(4f);
-            Click("moneyget-exit-1");
+            Play.Click("moneyget-exit-1");
             Assert.Contains("PALE HORSE CO. [CLOSED ", Screen);
-            Click("moneyget-close-all");
+            Play.Click("moneyget-close-all");
             Assert.Empty(money.Market.Positions);
             Assert.Equal(100 + money.Market.RealizedProfit, terminal.Credits);
             Host.Key("Escape");
@@ -238,16 +193,16 @@ namespace MoonThemedGame.Tests
         [Fact]
         public void LanriRaWavesPayCreditsUnlockTheHordeAndDeathLocksPlay()
         {
-            var terminal = LogIn();
+            var terminal = Play.LogIn();
             Buy(terminal, "shop-lanrira", 10);
             var game = App<LanriRaApp>();
             Assert.True(game.Purchased);
             Host.Key("Escape");
-            Click("lanrira");
+            Play.Click("lanrira");
             Assert.True(game.IsOpen);
             Assert.Contains("LANRIRA [PALE HORSE ARCADE]", Screen);
 
-            Click("crazy-primary");
+            Play.Click("crazy-primary");
             Assert.Equal(LanriRaState.Playing, game.State);
             Assert.Equal(1, game.Wave);
             Assert.Contains("WAVE 1   [INFECTED 3]", Screen);
@@ -261,13 +216,13 @@ namespace MoonThemedGame.Tests
             Assert.Equal(credits + 3, terminal.Credits);
             Assert.True(game.Player.ShotsFired >= 3);
 
-            Click("crazy-primary");
+            Play.Click("crazy-primary");
             Assert.Equal(2, game.Wave);
             ClearWave(game);
             Assert.Equal(LanriRaState.Intermission, game.State);
             Assert.True(MoonWeatherSystem.Active.HordeUnlocked);
 
-            Click("crazy-primary");
+            Play.Click("crazy-primary");
             for (int i = 0; i < 120 && game.State == LanriRaState.Playing; i++) Host.Wait(1f);
             Assert.Equal(LanriRaState.Dead, game.State);
             Assert.Equal(0, game.Health);
@@ -281,7 +236,7 @@ namespace MoonThemedGame.Tests
         static void Say(MoonFinderApp app, string choice)
         {
             for (int i = 0; i < 100 && app.IsTyping; i++) Host.Wait(0.1f);
-            Click("> " + choice);
+            Play.Click("> " + choice);
             for (int i = 0; i < 100 && app.IsTyping; i++) Host.Wait(0.1f);
             Host.Wait(0.2f);
         }
@@ -289,12 +244,12 @@ namespace MoonThemedGame.Tests
         [Fact]
         public void MoonFinderChatsRomanceGivesRewardsAndTheAppleNeedsClicks()
         {
-            var terminal = LogIn();
+            var terminal = Play.LogIn();
             Buy(terminal, "shop-moonfinder", 40);
             var app = App<MoonFinderApp>();
             Assert.True(app.Purchased);
             Host.Key("Escape");
-            Click("moonfinder");
+            Play.Click("moonfinder");
             Assert.True(app.IsOpen);
             Assert.True(Object.FindAnyObjectByType<MoonFinderWorldRewards>().garage.locked);
             Assert.Equal("luna", app.Selected);
@@ -317,12 +272,12 @@ namespace MoonThemedGame.Tests
             Assert.True(rewards.garage.IsOpen);
             Assert.True(rewards.garage.transform.position.y > closed + 4f);
 
-            Click("moonfinder-profile-apple");
+            Play.Click("moonfinder-profile-apple");
             for (int i = 0; i < 100 && app.IsTyping; i++) Host.Wait(0.1f);
             for (int i = 0; i < 5; i++)
             {
                 Assert.False(app.IsRomanced("apple"));
-                Click("moonfinder-apple");
+                Play.Click("moonfinder-apple");
                 for (int j = 0; j < 100 && app.IsTyping; j++) Host.Wait(0.1f);
             }
             Assert.Equal(5, app.AppleClicks);
@@ -351,22 +306,22 @@ namespace MoonThemedGame.Tests
         [Fact]
         public void RouteLinkMapSurveysZoomsAndSetsAndClearsAWaypoint()
         {
-            var terminal = LogIn();
+            var terminal = Play.LogIn();
             var map = App<RoutePlannerApp>();
             Host.Wait(1f);
             Assert.True(map.SurveyReady);
             // An accepted order lays its salvage pieces on the moon, each pinned on the map.
-            Click("messages");
-            Click("[ACCEPT ORDER]");
+            Play.Click("messages");
+            Play.Click("[ACCEPT ORDER]");
             Host.Wait(1.5f);
             Host.Key("Escape");
             var piece = SalvagePiece.All.First();
-            Click("route-map");
+            Play.Click("route-map");
             Assert.True(map.IsOpen);
             Assert.Contains("ROUTE-LINK [TOP-DOWN SCAN]", Screen);
             Assert.Contains("NO WAYPOINT", Screen);
             Assert.Contains("PASSAGES FOUND", Screen);
-            Click("[+]");
+            Play.Click("[+]");
             Assert.Contains("ZOOM [1.4x]", Screen);
 
             // The surface scan is drawn on the GPU (blank here): the click goes to the piece's pin, where the map
@@ -381,7 +336,7 @@ namespace MoonThemedGame.Tests
             Assert.True(map.HasWaypoint);
             Assert.Equal(piece.PickupPosition, map.Waypoint);
             Assert.Contains("WAYPOINT [", Screen);
-            Click("route-map-clear");
+            Play.Click("route-map-clear");
             Assert.False(map.HasWaypoint);
 
             Host.Key("Escape");

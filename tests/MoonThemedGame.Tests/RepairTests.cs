@@ -9,65 +9,16 @@ using Xunit;
 // Jobs 20-23 in the Operator scene: repair orders, the repair bay, the toolbox belt and body, the AURINKO finale.
 public class RepairTests
 {
-    static FirstPersonController Player => Object.FindFirstObjectByType<FirstPersonController>();
     static RepairRobotDropper Dropper => Object.FindFirstObjectByType<RepairRobotDropper>();
     static string Screen => Host.ScreenText();
-
-    // Operator as the game starts it there, the radio briefing skipped (Esc).
-    static void StartInOperator()
-    {
-        Placements.Boot("Operator");
-        Host.Wait(6.5f);
-        Host.Key("Escape");
-    }
 
     // Sits at the PC, logs in with the note's credentials and opens the messages app.
     static PcMonitorTerminal OpenMessages()
     {
-        var terminal = Object.FindFirstObjectByType<PcMonitorTerminal>();
-        var centre = new Vector2(960f, 540f);
-        for (int i = 0; i < 120 && !terminal.TryGetPanelPosition(Camera.main, centre, out _); i++)
-        {
-            Host.MouseLook(0f, -4f);
-            Host.Frame();
-        }
-        Host.Key("E");
-        Host.Wait(terminal.focusDuration + 0.2f);
-        Host.Type("Apple\n");
-        Host.Type("12345\n");
-        Host.Wait(2.5f);
-        Click("messages");
+        var terminal = Play.SitDown();
+        Play.EnterPassword(terminal);
+        Play.Click("messages");
         return terminal;
-    }
-
-    static void Click(string nameOrText)
-    {
-        Assert.True(Host.Click(nameOrText), "nothing to click called " + nameOrText);
-        Host.Frame(2);
-    }
-
-    // Types commands into the developer console (F3+F4) and closes it if the last one left it open.
-    static string Console(params string[] commands)
-    {
-        Host.Key("F3+F4");
-        foreach (var command in commands)
-        {
-            Host.Type(command);
-            Host.Key("Enter");
-        }
-        string screen = Screen;
-        if (DeveloperConsole.IsOpen) Host.Key("Escape");
-        return screen;
-    }
-
-    // Turns the view to a point with the mouse (0.1 degree per pixel at the default sensitivity).
-    static void Aim(Vector3 point)
-    {
-        var d = point - Camera.main.transform.position;
-        float yaw = Quaternion.LookRotation(new Vector3(d.x, 0f, d.z)).eulerAngles.y;
-        float pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
-        Host.MouseLook(Mathf.DeltaAngle(Player.transform.eulerAngles.y, yaw) / 0.1f, (Player.Pitch - pitch) / 0.1f);
-        Host.Frame(2);
     }
 
     // Walks (W) to a spot on the floor, turning toward it as it goes.
@@ -76,10 +27,10 @@ public class RepairTests
         Host.Press("W");
         for (int i = 0; i < 300; i++)
         {
-            var flat = new Vector3(x, 0f, z) - Player.transform.position;
+            var flat = new Vector3(x, 0f, z) - Play.Player.transform.position;
             flat.y = 0f;
             if (flat.magnitude < 0.2f) break;
-            Aim(new Vector3(x, Camera.main.transform.position.y, z));
+            Play.Aim(new Vector3(x, Camera.main.transform.position.y, z));
         }
         Host.Release("W");
         Host.Wait(0.3f);
@@ -104,7 +55,7 @@ public class RepairTests
             part = Object.FindFirstObjectByType<RepairPartProp>();
         }
         Assert.NotNull(part);
-        Aim(part.RendererBounds().center);
+        Play.Aim(part.RendererBounds().center);
         return part;
     }
 
@@ -123,7 +74,7 @@ public class RepairTests
     // circles clockwise (tighten) or counter-clockwise for a screw, until it is tight or loose; RMB leaves it.
     static void Turn(RepairBolt bolt, bool tighten)
     {
-        Aim(bolt.transform.position);
+        Play.Aim(bolt.transform.position);
         for (int stroke = 0; stroke < 60 && (tighten ? !bolt.Tight : bolt.Progress > 0.0001f); stroke++)
         {
             Host.Press("LMB");
@@ -149,11 +100,11 @@ public class RepairTests
     [Fact]
     public void AcceptedOrderDropsTheRobotAndItsRepairPaysAndOpensTheNextOrder()
     {
-        StartInOperator();
+        Play.StartInOperator();
         var terminal = OpenMessages();
         Assert.Contains("WHEEL ×2  /  BATTERY ×1", Screen);
         Assert.Contains("REWARD  +15 CR", Screen);
-        Click("[ACCEPT ORDER]");
+        Play.Click("[ACCEPT ORDER]");
         Assert.Contains("[IN PROGRESS]", Screen);
         var robot = Dropper.CurrentRobot;
         Assert.Equal("Repair robot / SCAV_BOT", robot.name);
@@ -163,7 +114,7 @@ public class RepairTests
         Assert.InRange(robot.GetComponentsInChildren<MeshRenderer>().Min(r => r.bounds.min.y), 0f, 0.1f);
 
         // Fitting the parts by hand is the bay's test: the console's repair finishes this robot.
-        Console("repair");
+        Play.Console("repair");
         Assert.Equal(35, terminal.Credits);
         for (int i = 0; i < 100 && robot; i++) Host.Wait(0.1f);
         Assert.True(robot == null, "the crane did not collect the repaired robot");
@@ -175,11 +126,11 @@ public class RepairTests
     [Fact]
     public void BayPartComesThroughTheTubeIsFittedHammeredAndBoltedAndTheCraneCollects()
     {
-        StartInOperator();
-        Console("order 1");
+        Play.StartInOperator();
+        Play.Console("order 1");
         var robot = Dropper.CurrentRobot;
         WalkTo(9.5f, 0.8f);
-        Console("deliver wheel");
+        Play.Console("deliver wheel");
         var part = AimAtPartFromTube();
         Assert.Contains("[E] Take WHEEL", Screen);
         Host.Key("E");
@@ -189,7 +140,7 @@ public class RepairTests
         var slot = robot.transform.Find("Wheel.001").gameObject;
         Assert.NotSame(slot, robot.SpecialStep.Part);
         WalkTo(9.1f, 3.4f);
-        Aim(Centre(slot));
+        Play.Aim(Centre(slot));
         Assert.Contains("[LMB] fit WHEEL", Screen);
         Host.MouseClick();
         Host.Wait(1f);
@@ -199,7 +150,7 @@ public class RepairTests
 
         Belt(2);
         Assert.IsType<RepairTool>(RepairCarryable.Current);
-        Aim(Centre(slot));
+        Play.Aim(Centre(slot));
         for (int hit = 0; hit < 3; hit++)
         {
             Host.MouseClick();
@@ -210,14 +161,14 @@ public class RepairTests
         Belt(-2);
         Assert.IsType<RepairWrench>(RepairCarryable.Current);
         var nut = slot.GetComponentsInChildren<RepairBolt>()[0];
-        Aim(nut.transform.position);
+        Play.Aim(nut.transform.position);
         Assert.Contains("CATCH THE THREAD  0%", Screen);
         Turn(nut, true);
         Assert.Contains("TIGHT  100%", Screen);
 
         // The other nuts, the battery's screws and the special wheel take the same strokes: the console finishes them.
-        Assert.Contains("Robot fully repaired", Console("repair"));
-        Aim(Centre(robot.gameObject));
+        Assert.Contains("Robot fully repaired", Play.Console("repair"));
+        Play.Aim(Centre(robot.gameObject));
         Host.Wait(1f);
         Assert.Contains("SYSTEM CHECK [LIGHTS]", Screen);
         Host.Wait(3f);
@@ -229,8 +180,8 @@ public class RepairTests
     [Fact]
     public void TabOpensTheBeltToTakeAndStowToolsAndTheConsoleGrantsThePistol()
     {
-        StartInOperator();
-        Assert.Contains(Player.GetComponentsInChildren<Transform>(), part => part.name == "Cosmonaut / player skin");
+        Play.StartInOperator();
+        Assert.Contains(Play.Player.GetComponentsInChildren<Transform>(), part => part.name == "Cosmonaut / player skin");
         Host.Press("Tab");
         Host.Frame(2);
         Assert.Contains("TOOL BELT", Screen);
@@ -250,7 +201,7 @@ public class RepairTests
         Host.Frame(2);
         Assert.Null(RepairCarryable.Current);
 
-        Assert.Contains("Pistol available in toolbox", Console("pistol"));
+        Assert.Contains("Pistol available in toolbox", Play.Console("pistol"));
         Belt(3);
         Assert.IsType<PlayerPistol>(RepairCarryable.Current);
     }
@@ -258,20 +209,20 @@ public class RepairTests
     [Fact]
     public void AurinkoIsDismantledThenThanksTheCraneTakesItAndTheCreditsOpenEndless()
     {
-        StartInOperator();
-        Console("end");
+        Play.StartInOperator();
+        Play.Console("end");
         var robot = Dropper.CurrentRobot;
         Assert.NotNull(robot.GetComponent<AurinkoDismantling>());
         Host.Wait(2f);
         var headlights = robot.transform.Find("Headlights").GetComponent<AurinkoModule>();
         WalkTo(8f, 4.4f);
-        Aim(Centre(headlights.gameObject));
+        Play.Aim(Centre(headlights.gameObject));
         Assert.Contains("Fasteners to loosen: 2", Screen);
 
         Belt(1);
         Assert.Equal(Fastener.Screw, ((RepairWrench)RepairCarryable.Current).drives);
         foreach (var screw in headlights.GetComponentsInChildren<RepairBolt>()) Turn(screw, false);
-        Aim(Centre(headlights.gameObject));
+        Play.Aim(Centre(headlights.gameObject));
         Assert.Contains("[E] Remove module", Screen);
         Host.Key("E");
         Assert.True(headlights.Removed);
@@ -279,14 +230,14 @@ public class RepairTests
         Assert.Contains("1/8", robot.GetComponent<AurinkoDismantling>().Status);
 
         // The seven other modules come off the same way: the console's dismantle removes them.
-        Console("dismantle");
+        Play.Console("dismantle");
         Assert.True(robot.GetComponent<AurinkoDismantling>().Complete);
         Host.Wait(1f);
         Assert.Contains("Thank you", Screen);
 
         Host.Key("G"); // tosses the headlights away
         WalkTo(6.5f, 0.2f);
-        Aim(GameObject.Find("Button").transform.position);
+        Play.Aim(GameObject.Find("Button").transform.position);
         Assert.Contains("[E] Call crane", Screen);
         Host.Key("E");
         Host.Wait(2f);
@@ -297,7 +248,7 @@ public class RepairTests
         Assert.Contains("THANK YOU FOR PLAYING PALE HORSE", Screen);
         Assert.Contains("ENDLESS MODE OPENED", Screen);
         Host.Wait(5f);
-        Click("[CONTINUE / ENDLESS]");
+        Play.Click("[CONTINUE / ENDLESS]");
         Assert.False(StationStoryFlow.Active.CreditsVisible);
         Assert.Equal(StationGameMode.Endless, StationRun.Mode);
         Assert.Equal(1f, Time.timeScale);
@@ -307,28 +258,28 @@ public class RepairTests
     [Fact]
     public void UnseatedPartRefusesTheWrenchAndFailsTheFinalCheck()
     {
-        StartInOperator();
-        Console("order 1");
+        Play.StartInOperator();
+        Play.Console("order 1");
         var robot = Dropper.CurrentRobot;
         WalkTo(9.5f, 0.8f);
-        Console("deliver wheel");
+        Play.Console("deliver wheel");
         AimAtPartFromTube();
         Host.Key("E");
         var slot = robot.transform.Find("Wheel.001").gameObject;
         WalkTo(9.1f, 3.4f);
-        Aim(Centre(slot));
+        Play.Aim(Centre(slot));
         Host.MouseClick();
         Host.Wait(1f);
 
         Belt(0);
         var nut = slot.GetComponentsInChildren<RepairBolt>()[0];
-        Aim(nut.transform.position);
+        Play.Aim(nut.transform.position);
         Assert.Contains("Wait for fitting / seat the part with the hammer", Screen);
         Turn(nut, true);
         Assert.Equal(0f, nut.Progress);
 
         Belt(0); // hangs the wrench back: hands free for the robot
-        Aim(Centre(robot.gameObject));
+        Play.Aim(Centre(robot.gameObject));
         Host.Key("E");
         Assert.Contains("SYSTEM CHECK [POWER]", Screen);
         Host.Wait(3.6f);
@@ -349,10 +300,10 @@ public class RepairTests
         Placements.Boot("MENU");
         StationRun.UnlockEndless();
         Host.Frame(5);
-        Click("wake");
+        Play.Click("wake");
         Host.Wait(1.5f);
-        Click("wake");
-        Click("endless");
+        Play.Click("wake");
+        Play.Click("endless");
         Host.Wait(8f);
         Assert.Equal(StationGameMode.Endless, StationRun.Mode);
         var terminal = OpenMessages();
@@ -360,17 +311,17 @@ public class RepairTests
         Assert.Contains("RANDOM ORDER", Screen);
         string First() => Screen.Split('\n').First(line => line.StartsWith("MISSING PARTS"));
         string rolled = First();
-        Click("[REROLL]");
+        Play.Click("[REROLL]");
         Assert.NotEqual(rolled, First());
         int parts = First().Split('×').Skip(1).Sum(count => int.Parse(count.Split(' ')[0]));
         Assert.Contains($"REWARD  +{parts * 2} CR", Screen);
         int credits = terminal.Credits;
         string contract = First();
 
-        Click("[ACCEPT ORDER]");
+        Play.Click("[ACCEPT ORDER]");
         var robot = Dropper.CurrentRobot;
         Host.Wait(2f);
-        Console("repair");
+        Play.Console("repair");
         Assert.Equal(credits + parts * 2, terminal.Credits);
         for (int i = 0; i < 100 && robot; i++) Host.Wait(0.1f);
         Assert.True(robot == null, "the crane did not collect the repaired robot");

@@ -12,48 +12,6 @@ namespace MoonThemedGame.Tests
     {
         static string Screen => Host.ScreenText();
 
-        // Wakes up in the Operator scene, skips the briefing, sits at the PC and logs in with the note's password.
-        static PcMonitorTerminal LogIn()
-        {
-            Placements.Boot("Operator");
-            for (int i = 0; i < 600 && (OperatorWakeUp.IsPlaying || !OperatorRadioBriefing.IsPlaying); i++) Host.Wait(0.1f);
-            Host.Wait(0.5f);
-            Host.Key("Escape");
-            var terminal = Object.FindAnyObjectByType<PcMonitorTerminal>();
-            for (int i = 0; i < 120 && !terminal.TryGetPanelPosition(Camera.main, new Vector2(960f, 540f), out _); i++)
-            {
-                Host.MouseLook(0f, -4f);
-                Host.Frame();
-            }
-            Host.Key("E");
-            Host.Wait(terminal.focusDuration + 0.2f);
-            Host.Type("Apple\n");
-            Host.Type("12345\n");
-            Host.Wait(2.5f);
-            Assert.True(PcLogin.IsUnlocked(terminal));
-            return terminal;
-        }
-
-        // Clicks the desktop's scavenger icon and waits out the handshake.
-        static ScavengerLink Connect(PcMonitorTerminal terminal)
-        {
-            var link = terminal.GetComponent<ScavengerLink>();
-            Assert.True(Host.Click("scavenger"));
-            Host.Wait(link.handshakeDuration + 0.2f);
-            Assert.Equal(LinkPhase.Live, link.Phase);
-            return link;
-        }
-
-        static ScavengerLink Connect() => Connect(LogIn());
-
-        static void Hold(string key, float seconds)
-        {
-            Host.Press(key);
-            Host.Wait(seconds);
-            Host.Release(key);
-            Host.Frame();
-        }
-
         static void WaitFor(System.Func<bool> condition, float seconds, string what)
         {
             for (float t = 0f; t < seconds && !condition(); t += 0.25f) Host.Wait(0.25f);
@@ -86,7 +44,7 @@ namespace MoonThemedGame.Tests
         [Fact]
         public void ScavengerIconConnectsTheFeedWasdDrivesAndEscReturnsToThePc()
         {
-            var terminal = LogIn();
+            var terminal = Play.LogIn();
             var link = terminal.GetComponent<ScavengerLink>();
             Assert.True(Host.Click("scavenger"));
             Host.Wait(0.5f);
@@ -99,11 +57,11 @@ namespace MoonThemedGame.Tests
             Assert.Contains("[H] TUNER   [ESC] BACK TO PC", Screen);
 
             var start = link.robot.position;
-            Hold("W", 1f);
+            Play.Hold("W", 1f);
             Assert.True(Vector3.Dot(link.robot.position - start, link.Drive.Forward) > 1f, "W did not drive the rover forward");
             float yaw = link.robot.eulerAngles.y;
             Host.Press("D");
-            Hold("W", 0.8f);
+            Play.Hold("W", 0.8f);
             Host.Release("D");
             Assert.True(Mathf.DeltaAngle(yaw, link.robot.eulerAngles.y) > 10f, "D did not steer right");
 
@@ -120,16 +78,16 @@ namespace MoonThemedGame.Tests
         [Fact]
         public void BatteryDrainsFailsGoesOfflineAndAFreeEvacuationBringsItHome()
         {
-            var terminal = LogIn();
+            var terminal = Play.LogIn();
             terminal.SetCredits(0);
-            var link = Connect(terminal);
+            var link = Play.ConnectRover(terminal);
             var home = link.robot.position;
-            Hold("S", 0.8f);
+            Play.Hold("S", 0.8f);
             Assert.True(Vector3.Distance(link.robot.position, home) > 0.5f);
 
             WaitFor(() => link.state.Status == RobotStatus.Failing, 130f, "the battery never ran down");
             Assert.Contains("SIGNAL LOSS IN", Screen);
-            Hold("S", 0.5f);
+            Play.Hold("S", 0.5f);
             WaitFor(() => link.state.Status == RobotStatus.Offline, 12f, "the failing robot never went offline");
             Assert.Contains("ROBOT OFFLINE", Screen);
             Assert.Contains("[E] FREE EVACUATION [2 LEFT]", Screen);
@@ -141,18 +99,20 @@ namespace MoonThemedGame.Tests
             Assert.Equal(RobotStatus.Online, link.state.Status);
             Assert.Equal(link.state.capacity, link.state.Charge, 0);
             Assert.True(Vector3.Distance(link.robot.position, home) < 0.5f, "the evacuated robot is not back home");
+            Host.Frame(2);
+            Assert.True(link.robot.GetComponentInChildren<Light>().enabled, "the recharged robot's headlights stay dark");
             Assert.Equal(0, terminal.Credits);
         }
 
         [Fact]
         public void PartOfTheOrderIsPickedUpWithEAndUnloadedAtTheChargeBuilding()
         {
-            var terminal = LogIn();
+            var terminal = Play.LogIn();
             Assert.True(Host.Click("messages"));
             Host.Frame(2);
             Assert.True(Host.Click("[ACCEPT ORDER]"));
             Host.Wait(1.5f);
-            var link = Connect(terminal);
+            var link = Play.ConnectRover(terminal);
             // The feed marks the parts the order needs, and the route line leads to one of them.
             var trail = terminal.GetComponent<RoverRouteTrail>();
             WaitFor(() => trail.HasRoute, 5f, "no route line to a part");
@@ -184,7 +144,7 @@ namespace MoonThemedGame.Tests
         [Fact]
         public void WithTheArmBoughtTheRoverPullsTheLeverAndTheGateOpens()
         {
-            var terminal = LogIn();
+            var terminal = Play.LogIn();
             terminal.SetCredits(25);
             Host.Wait(2f);
             Assert.True(Host.Click("shop"));
@@ -193,7 +153,7 @@ namespace MoonThemedGame.Tests
             Host.Frame(2);
             Assert.True(RobotUpgrades.HasArm);
             Host.Key("Escape");
-            var link = Connect(terminal);
+            var link = Play.ConnectRover(terminal);
             var lever = Object.FindAnyObjectByType<RobotLever>();
             var gate = Object.FindAnyObjectByType<LocationGate>();
             Assert.Equal(lever, link.NearLever);
@@ -202,8 +162,8 @@ namespace MoonThemedGame.Tests
             // Short bursts of throttle, each held back with the handbrake, until the arm reaches the grip.
             for (int i = 0; i < 12 && !link.ArmCanReach(lever); i++)
             {
-                Hold("W", 0.15f);
-                Hold("Space", 0.6f);
+                Play.Hold("W", 0.15f);
+                Play.Hold("Space", 0.6f);
             }
             Assert.Contains("[E] PULL LEVER  (OFF)", Screen);
             Host.Key("E");
@@ -217,7 +177,7 @@ namespace MoonThemedGame.Tests
         [Fact]
         public void RivalJamsTheCarrierAndAFreeChannelPatchedInTheTunerRepelsIt()
         {
-            var link = Connect();
+            var link = Play.ConnectRover();
             var network = link.Network;
             WaitFor(() => network.Rival == RivalPhase.Incoming, 100f, "the rival never attacked");
             Assert.Contains("HACK", Screen);
@@ -240,7 +200,7 @@ namespace MoonThemedGame.Tests
         [Fact]
         public void AnOverturnedRoverOffersRightTheRobotAndRSetsItUpright()
         {
-            var link = Connect();
+            var link = Play.ConnectRover();
             // Rolling the rover over is too long to script: it is set down on its roof. The stand-in's bodies have no
             // contact solving, so the hull is held kinematic where it lies instead of resting on the ground.
             link.Drive.PlaceAt(link.robot.position, Quaternion.Euler(0f, 0f, 180f));
@@ -259,9 +219,9 @@ namespace MoonThemedGame.Tests
         [Fact]
         public void EvacuationIsFreeTwiceThenCostsFifteenCredits()
         {
-            var terminal = LogIn();
+            var terminal = Play.LogIn();
             terminal.SetCredits(20);
-            var link = Connect(terminal);
+            var link = Play.ConnectRover(terminal);
             // A meteor strike empties the cells at once, as MoonWeatherSystem's impacts do.
             void Strike()
             {
@@ -278,7 +238,7 @@ namespace MoonThemedGame.Tests
             }
             Strike();
             var at = link.robot.position;
-            Hold("W", 0.8f);
+            Play.Hold("W", 0.8f);
             Assert.True(Vector3.Distance(at, link.robot.position) < 0.05f, "an offline rover still drives");
             Assert.Contains("[E] ORDER EVACUATION - 15 CR   BALANCE 20 CR", Screen);
             Host.Key("E");
@@ -290,12 +250,12 @@ namespace MoonThemedGame.Tests
         [Fact]
         public void BoughtUpgradesChangeTheRoverAndItChargesInsideTheChargeBuilding()
         {
-            var terminal = LogIn();
+            var terminal = Play.LogIn();
             terminal.SetCredits(100);
             // The shop's cards buy through RobotUpgrades.TryBuy (the shop itself is played in PcTests).
             foreach (var upgrade in new[] { Upgrade.Capacity, Upgrade.Drain, Upgrade.Speed, Upgrade.Headlights, Upgrade.Cargo })
                 Assert.True(RobotUpgrades.TryBuy(upgrade, terminal));
-            var link = Connect(terminal);
+            var link = Play.ConnectRover(terminal);
             Assert.Contains("CARGO 0/3", Screen);
             Assert.Equal(140f, link.state.capacity, 3);
             Assert.Equal(0.8f, link.state.drainPerSecond, 3);
@@ -310,7 +270,7 @@ namespace MoonThemedGame.Tests
             Host.Press("W");
             WaitFor(() => link.InChargeBuilding, 4f, "the rover never drove into the charge building");
             Host.Release("W");
-            Hold("S", 0.4f);
+            Play.Hold("S", 0.4f);
             Host.Wait(0.5f);
             Assert.True(link.InChargeBuilding);
             Assert.True(link.state.Charging);
@@ -321,13 +281,13 @@ namespace MoonThemedGame.Tests
         [Fact]
         public void WithoutTheArmTheLeverStaysAsItIs()
         {
-            var link = Connect();
+            var link = Play.ConnectRover();
             var lever = Object.FindAnyObjectByType<RobotLever>();
             Assert.Contains("LEVER - MANIPULATOR ARM REQUIRED (SHOP)", Screen);
             for (int i = 0; i < 12 && !link.ArmCanReach(lever); i++)
             {
-                Hold("W", 0.15f);
-                Hold("Space", 0.6f);
+                Play.Hold("W", 0.15f);
+                Play.Hold("Space", 0.6f);
             }
             Assert.True(link.ArmCanReach(lever));
             Host.Key("E");
@@ -340,9 +300,9 @@ namespace MoonThemedGame.Tests
         [Fact]
         public void AJammedLockFeedsTheRivalAHijackCostsCreditsAndChargeAndTheTrucePacifiesIt()
         {
-            var terminal = LogIn();
+            var terminal = Play.LogIn();
             terminal.SetCredits(20);
-            var link = Connect(terminal);
+            var link = Play.ConnectRover(terminal);
             var network = link.Network;
             WaitFor(() => network.Rival == RivalPhase.Incoming, 100f, "the rival never attacked");
             Host.Key("H");

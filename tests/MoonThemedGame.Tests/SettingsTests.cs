@@ -63,9 +63,7 @@ public class SettingsTests
     [Fact]
     public void MainMenuButtonReturnsFromOperator()
     {
-        Placements.Boot("Operator");
-        Host.Wait(6.5f); // the operator wakes up, then the radio briefing begins
-        Host.Key("Escape"); // skips the radio briefing
+        Play.StartInOperator(); // the operator wakes up, then Esc skips the radio briefing
         Host.Key("Escape");
         Assert.True(GameSettingsMenu.IsOpen);
         Host.Click("main-menu");

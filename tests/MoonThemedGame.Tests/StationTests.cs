@@ -10,26 +10,6 @@ using Xunit;
 // Jobs 9-12 and 24 in the Operator scene: wake-up and briefing, walking, aiming and interacting, charge screens, fired.
 public class StationTests
 {
-    // Operator as the game starts it there: the wake-up plays, then the first-morning radio briefing is skipped (Esc).
-    static FirstPersonController StartInOperator()
-    {
-        Placements.Boot("Operator");
-        Host.Wait(6.5f); // the operator wakes up, then the radio briefing begins
-        Host.Key("Escape");
-        Assert.False(OperatorRadioBriefing.IsPlaying);
-        return Object.FindFirstObjectByType<FirstPersonController>();
-    }
-
-    // Turns the operator's view to a point with the mouse (0.1 degree per pixel at the default sensitivity).
-    static void Aim(FirstPersonController player, Vector3 point)
-    {
-        var d = point - Camera.main.transform.position;
-        float yaw = Quaternion.LookRotation(new Vector3(d.x, 0f, d.z)).eulerAngles.y;
-        float pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
-        Host.MouseLook(Mathf.DeltaAngle(player.transform.eulerAngles.y, yaw) / 0.1f, (player.Pitch - pitch) / 0.1f);
-        Host.Frame(2);
-    }
-
     [Fact]
     public void StoryWakesOnTheBedThenTheRadioBriefs()
     {
@@ -60,7 +40,7 @@ public class StationTests
     [Fact]
     public void OperatorWalksLooksJumpsCrouchesAndLights()
     {
-        var player = StartInOperator();
+        var player = Play.StartInOperator();
         var start = player.transform.position;
         Host.Press("S");
         Host.Wait(0.6f);
@@ -89,9 +69,9 @@ public class StationTests
     [Fact]
     public void DoorsNotesAndRadioAnswerTheOperator()
     {
-        var player = StartInOperator();
+        Play.StartInOperator();
         var door = Object.FindFirstObjectByType<DoorInteractable>();
-        Aim(player, door.transform.position);
+        Play.Aim(door.transform.position);
         Assert.Contains("[E] Open", Host.ScreenText());
         Host.Key("E");
         Host.Wait(1f);
@@ -101,7 +81,7 @@ public class StationTests
         Assert.False(door.IsOpen);
 
         var radio = GameObject.Find("Radio").GetComponent<HeldProp>();
-        Aim(player, radio.transform.position);
+        Play.Aim(radio.transform.position);
         Assert.Contains("Take radio", Host.ScreenText());
         Host.Key("Up");
         Assert.True(radio.RadioOn);
@@ -109,7 +89,7 @@ public class StationTests
         Assert.False(radio.RadioOn);
 
         var note = Object.FindFirstObjectByType<NotesCredentials>();
-        Aim(player, note.transform.position);
+        Play.Aim(note.transform.position);
         Assert.Contains("Read note", Host.ScreenText());
         Host.Key("E");
         Host.Wait(1f);
@@ -123,9 +103,9 @@ public class StationTests
     [Fact]
     public void PropsAreCarriedAndThrownAndLockedDoorsRefuse()
     {
-        var player = StartInOperator();
+        Play.StartInOperator();
         var radio = GameObject.Find("Radio").GetComponent<HeldProp>();
-        Aim(player, radio.transform.position);
+        Play.Aim(radio.transform.position);
         Host.Key("E");
         Assert.True(radio.IsHeld);
         Assert.Contains("[G] Throw", Host.ScreenText());
@@ -137,7 +117,7 @@ public class StationTests
 
         var door = Object.FindFirstObjectByType<DoorInteractable>();
         door.locked = true; // as a scene locks it
-        Aim(player, door.transform.position);
+        Play.Aim(door.transform.position);
         Assert.DoesNotContain("[E] Open", Host.ScreenText());
         Host.Key("E");
         Host.Wait(1f);
@@ -148,17 +128,17 @@ public class StationTests
     [Fact]
     public void DispensedApplesAreEatenOrShotAndLampsBreak()
     {
-        var player = StartInOperator();
+        var player = Play.StartInOperator();
         var station = Object.FindFirstObjectByType<AppleStation>();
-        Aim(player, station.transform.position);
+        Play.Aim(station.transform.position);
         Host.Press("W");
         Host.Wait(0.5f);
         Host.Release("W");
-        Aim(player, station.transform.position);
+        Play.Aim(station.transform.position);
         Assert.Contains("Dispense Suspicious Apple", Host.ScreenText());
         Host.Key("E");
         var apple = GameObject.Find("Suspicious Apple").GetComponent<EdibleProp>();
-        Aim(player, apple.transform.position);
+        Play.Aim(apple.transform.position);
         Host.Key("E");
         Assert.Contains("[LMB] Eat", Host.ScreenText());
         Host.MouseClick();
@@ -166,10 +146,7 @@ public class StationTests
         Assert.False(apple);
         Assert.True(player.GetComponent<OperatorIntoxication>().Dose > 0f);
 
-        Host.Key("F3+F4");
-        Host.Type("pistol");
-        Host.Key("Enter");
-        Host.Key("Escape");
+        Play.Console("pistol");
         Host.Press("Tab");
         Host.Frame(2);
         Host.MouseLook(300f, 0f); // to the pistol's holder on the belt
@@ -178,16 +155,16 @@ public class StationTests
         Host.Wait(0.3f);
         var pistol = Object.FindFirstObjectByType<PlayerPistol>();
         Assert.True(pistol.IsCarried);
-        Aim(player, station.transform.position);
+        Play.Aim(station.transform.position);
         Host.Key("LeftAlt+E"); // E leans while the pistol is out
         apple = GameObject.Find("Suspicious Apple").GetComponent<EdibleProp>();
-        Aim(player, apple.transform.position);
+        Play.Aim(apple.transform.position);
         Host.MouseClick();
         Assert.False(apple);
         Assert.NotNull(Object.FindFirstObjectByType<AppleShotBurst>());
 
         var lamp = Object.FindFirstObjectByType<BreakableLamp>();
-        Aim(player, lamp.glass.bounds.center);
+        Play.Aim(lamp.glass.bounds.center);
         Host.Wait(0.2f);
         Host.MouseClick();
         Assert.True(lamp.IsBroken);
@@ -199,7 +176,7 @@ public class StationTests
     [Fact]
     public void ChargeScreensFollowTheLanguage()
     {
-        StartInOperator();
+        Play.StartInOperator();
         var assets = Resources.Load<ChargeDisplayAssets>("ChargeDisplayAssets");
         var screen = GameObject.Find("ChargeMonitor").GetComponent<MeshRenderer>().sharedMaterial;
         Assert.Same(assets.english, screen.GetTexture("_BaseMap"));
@@ -212,7 +189,7 @@ public class StationTests
     [Fact]
     public void OfflineRoverWithoutEvacuationFundsGetsTheOperatorFired()
     {
-        StartInOperator();
+        Play.StartInOperator();
         var terminal = Object.FindFirstObjectByType<PcMonitorTerminal>();
         var rover = Object.FindFirstObjectByType<ScavengerRobotState>();
         for (int evacuation = 0; evacuation < 3; evacuation++)

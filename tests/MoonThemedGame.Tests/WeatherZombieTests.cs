@@ -13,57 +13,6 @@ using Xunit;
 // zombies; then the style switch on F6 and the rules these rest on.
 public class WeatherZombieTests
 {
-    // Operator as the game starts it there: the wake-up plays, then the first-morning radio briefing is skipped (Esc).
-    static FirstPersonController StartInOperator()
-    {
-        Placements.Boot("Operator");
-        Host.Wait(6.5f);
-        Host.Key("Escape");
-        Assert.False(OperatorRadioBriefing.IsPlaying);
-        return Object.FindFirstObjectByType<FirstPersonController>();
-    }
-
-    // Turns the operator's view to a point with the mouse (0.1 degree per pixel at the default sensitivity).
-    static void Aim(FirstPersonController player, Vector3 point)
-    {
-        var d = point - Camera.main.transform.position;
-        float yaw = Quaternion.LookRotation(new Vector3(d.x, 0f, d.z)).eulerAngles.y;
-        float pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
-        Host.MouseLook(Mathf.DeltaAngle(player.transform.eulerAngles.y, yaw) / 0.1f, (player.Pitch - pitch) / 0.1f);
-        Host.Frame(2);
-    }
-
-    static void Hold(string key, float seconds)
-    {
-        Host.Press(key);
-        Host.Wait(seconds);
-        Host.Release(key);
-        Host.Frame();
-    }
-
-    // Opens the developer console (F3+F4), runs the commands and closes it (Esc).
-    static void Console(params string[] commands)
-    {
-        Host.Key("F3+F4");
-        foreach (var command in commands)
-        {
-            Host.Type(command);
-            Host.Key("Enter");
-        }
-        Host.Key("Escape");
-    }
-
-    // Runs one console command and returns the screen with its answer, then closes the console.
-    static string ConsoleAnswer(string command)
-    {
-        Host.Key("F3+F4");
-        Host.Type(command);
-        Host.Key("Enter");
-        string screen = Host.ScreenText();
-        Host.Key("Escape");
-        return screen;
-    }
-
     // The line that the screen shows right under a heading ("CURRENT WEATHER" -> "SUNNY").
     static string Under(string heading)
     {
@@ -78,7 +27,7 @@ public class WeatherZombieTests
     // The console puts the pistol in the toolbox; TAB held, the mouse moved to its holder and TAB let go takes it.
     static PlayerPistol DrawPistol()
     {
-        Assert.Contains("Pistol available in toolbox. Hold TAB to select", ConsoleAnswer("pistol"));
+        Assert.Contains("Pistol available in toolbox. Hold TAB to select", Play.Console("pistol"));
         Host.Press("Tab");
         Host.Frame(2);
         Host.MouseLook(300f, 0f);
@@ -91,38 +40,16 @@ public class WeatherZombieTests
         return pistol;
     }
 
-    // Sits down at the PC, logs in with the note's password and connects the rover's feed from the scavenger icon.
-    static ScavengerLink ConnectRover()
-    {
-        StartInOperator();
-        var terminal = Object.FindAnyObjectByType<PcMonitorTerminal>();
-        for (int i = 0; i < 120 && !terminal.TryGetPanelPosition(Camera.main, new Vector2(960f, 540f), out _); i++)
-        {
-            Host.MouseLook(0f, -4f);
-            Host.Frame();
-        }
-        Host.Key("E");
-        Host.Wait(terminal.focusDuration + 0.2f);
-        Host.Type("Apple\n");
-        Host.Type("12345\n");
-        Host.Wait(2.5f);
-        var link = terminal.GetComponent<ScavengerLink>();
-        Assert.True(Host.Click("scavenger"));
-        Host.Wait(link.handshakeDuration + 0.2f);
-        Assert.Equal(LinkPhase.Live, link.Phase);
-        return link;
-    }
-
     // ---- job 30: the weather ------------------------------------------------------------------------------------
 
     [Fact]
     public void WeatherMonitorShowsTheCurrentAndNextConditionsAndFollowsTheCycle()
     {
-        var player = StartInOperator();
+        var player = Play.StartInOperator();
         var monitor = Object.FindFirstObjectByType<WeatherMonitorDisplay>();
         var view = Camera.main.transform;
         Vector3 standing = view.position;
-        Aim(player, monitor.screenRenderer.transform.position);
+        Play.Aim(monitor.screenRenderer.transform.position);
         Assert.Contains("[E] View weather", Host.ScreenText());
         Host.Key("E");
         Host.Wait(monitor.focusDuration + 0.2f);
@@ -156,11 +83,11 @@ public class WeatherZombieTests
     [Fact]
     public void RadiationDrainsTheRoverFasterAndTheColdFrontCostsItGrip()
     {
-        var link = ConnectRover();
+        var link = Play.ConnectRover();
         float charge = link.state.Charge;
         Host.Wait(2f);
         float sunnyDrain = charge - link.state.Charge;
-        Console("weather radiation");
+        Play.Console("weather radiation");
         charge = link.state.Charge;
         Host.Wait(2f);
         Assert.Equal(4f * sunnyDrain, charge - link.state.Charge, 1);
@@ -172,7 +99,7 @@ public class WeatherZombieTests
         float grippy = -link.Drive.ForwardSpeed;
         Host.Release("S");
         Host.Wait(3f);
-        Console("weather cryogenic");
+        Play.Console("weather cryogenic");
         Host.Press("S");
         Host.Wait(0.5f);
         float frozen = -link.Drive.ForwardSpeed;
@@ -183,9 +110,9 @@ public class WeatherZombieTests
     [Fact]
     public void MeteorRainMarksTheImpactThenStrikesTheRoverAndJoltsItsCamera()
     {
-        var link = ConnectRover();
+        var link = Play.ConnectRover();
         var weather = MoonWeatherSystem.Active;
-        Console("weather meteors");
+        Play.Console("weather meteors");
         Host.Wait(3f);
         Assert.True(weather.PendingStrikes > 0);
         Assert.Contains(Host.Objects, o => o.name == "Meteorite / warning ring");
@@ -208,9 +135,9 @@ public class WeatherZombieTests
     [Fact]
     public void TheHordeRisesChasesTheRoverDrainsItOnContactAndIsRunOver()
     {
-        var link = ConnectRover();
+        var link = Play.ConnectRover();
         var horde = MoonWeatherSystem.Active.GetComponent<HordeWeatherEvent>();
-        Console("weather horde", "speed 3");
+        Play.Console("weather horde", "speed 3");
         // The horde rises 16-30 m away at random; this one is put 8 m behind the rover to keep the chase short.
         var zombie = horde.SpawnAt(link.robot.position - link.Drive.Forward * 8f);
         Assert.NotNull(zombie);
@@ -226,7 +153,7 @@ public class WeatherZombieTests
         Assert.True(charge - link.state.Charge > 8f, "contact drained only " + (charge - link.state.Charge));
 
         // Full reverse (three times the rover's speed from the console): it hits the zombie at ramming speed.
-        Hold("S", 1f);
+        Play.Hold("S", 1f);
         Assert.True(zombie.Actor.IsDead);
     }
 
@@ -235,7 +162,7 @@ public class WeatherZombieTests
     [Fact]
     public void PistolFiresReloadsAimsAndLeans()
     {
-        StartInOperator();
+        Play.StartInOperator();
         Host.MouseLook(900f, 0f); // towards the open bay
         Host.Frame(2);
         var pistol = DrawPistol();
@@ -264,11 +191,11 @@ public class WeatherZombieTests
     [Fact]
     public void ConsoleSpawnsAZombieThatChasesAndStrikesAndTwoHeadShotsKillIt()
     {
-        var player = StartInOperator();
+        var player = Play.StartInOperator();
         Host.MouseLook(900f, 0f); // out of the operator's room, into the bay
-        Hold("W", 2f);
+        Play.Hold("W", 2f);
         var pistol = DrawPistol();
-        Assert.Contains("Zombie spawned.", ConsoleAnswer("spawn zombie"));
+        Assert.Contains("Zombie spawned.", Play.Console("spawn zombie"));
         var zombie = Object.FindFirstObjectByType<ZombieActor>();
         float distance = Vector3.Distance(zombie.transform.position, player.transform.position);
         Assert.InRange(distance, 2f, 6.5f);
@@ -279,12 +206,12 @@ public class WeatherZombieTests
         Assert.True(Vector3.Distance(zombie.transform.position, player.transform.position) < 1f);
         Assert.True(player.Pitch < pitch - 2f, "the blow did not jolt the operator's view");
 
-        Hold("S", 1.5f);
-        Aim(player, zombie.transform.position + Vector3.up * 1.6f);
+        Play.Hold("S", 1.5f);
+        Play.Aim(zombie.transform.position + Vector3.up * 1.6f);
         Host.MouseClick();
         Assert.Equal("Head", pistol.LastHit.collider.name);
         Assert.False(zombie.IsDead);
-        Aim(player, zombie.transform.position + Vector3.up * 1.6f);
+        Play.Aim(zombie.transform.position + Vector3.up * 1.6f);
         Host.Wait(0.2f);
         Host.MouseClick();
         Assert.True(zombie.IsDead);
@@ -301,7 +228,7 @@ public class WeatherZombieTests
     [Fact]
     public void F6SwitchesTheVisualStyleButNotUnderTheSettingsMenu()
     {
-        StartInOperator();
+        Play.StartInOperator();
         Assert.Equal(0f, Shader.GetGlobalFloat("_MoonVisualStyle"));
         Host.Key("F6");
         Assert.Equal(1f, Shader.GetGlobalFloat("_MoonVisualStyle"));
@@ -406,7 +333,7 @@ public class WeatherZombieTests
     [Fact]
     public void ThePistolFiresOncePerIntervalClicksWhenEmptyAndReloadsOnlyWhenShort()
     {
-        StartInOperator();
+        Play.StartInOperator();
         Host.MouseLook(900f, 0f);
         Host.Frame(2);
         var pistol = DrawPistol();

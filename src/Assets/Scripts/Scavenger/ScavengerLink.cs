@@ -388,14 +388,10 @@ namespace MoonThemedGame.Scavenger
             hud.Notify(Loc.F("SIGNAL HIJACKED BY {0}  DATA STOLEN -{1} CR", Network.rivalName, Network.hijackCreditLoss));
         }
 
-        // The headlights come back with the power; an evacuated robot is set down at home.
+        // An evacuated robot is set down at home.
         private void OnStatusChanged(RobotStatus status)
         {
-            if (status == RobotStatus.Online)
-            {
-                beam.enabled = true;
-                if (lastStatus == RobotStatus.Evacuating) { Drive.PlaceAt(homePosition, homeRotation); }
-            }
+            if (status == RobotStatus.Online && lastStatus == RobotStatus.Evacuating) { Drive.PlaceAt(homePosition, homeRotation); }
             lastStatus = status;
         }
     }

@@ -129,7 +129,7 @@ namespace MoonThemedGame.Scavenger
         {
             if (beam)
             {
-                beam.intensity = nominal;
+                beam.intensity = nominal; beam.enabled = true;
             }
             foreach (var face in faces)
             {
