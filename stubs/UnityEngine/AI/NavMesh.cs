@@ -7,7 +7,6 @@ namespace UnityEngine.AI
     public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1, PathInvalid = 2 }
     public enum NavMeshCollectGeometry { RenderMeshes = 0, PhysicsColliders = 1 }
     public enum NavMeshBuildSourceShape { Mesh = 0, Terrain = 1, Box = 2, Sphere = 3, Capsule = 4, ModifierBox = 5 }
-    public enum NavMeshBuildDebugFlags { None = 0 }
 
     public static class NavMesh
     {
@@ -17,9 +16,6 @@ namespace UnityEngine.AI
         static int nextInstance = 1;
         internal static readonly HashSet<int> instances = new HashSet<int>();
         internal static readonly HashSet<int> agentTypes = new HashSet<int>();
-
-        public static float avoidancePredictionTime { get; set; } = 2f;
-        public static int pathfindingIterationsPerFrame { get; set; } = 100;
 
         internal static void Reset()
         {
@@ -35,13 +31,6 @@ namespace UnityEngine.AI
         }
 
         public static void RemoveSettings(int agentTypeID) { agentTypes.Remove(agentTypeID); }
-
-        public static NavMeshBuildSettings GetSettingsByID(int agentTypeID)
-        {
-            var s = GetSettingsByIndex(0); s.agentTypeID = agentTypeID; return s;
-        }
-
-        public static int GetSettingsCount() { return 1 + agentTypes.Count; }
 
         public static NavMeshBuildSettings GetSettingsByIndex(int index)
         {
@@ -65,10 +54,6 @@ namespace UnityEngine.AI
             instances.Add(id);
             return new NavMeshDataInstance { id = id };
         }
-
-        public static void RemoveNavMeshData(NavMeshDataInstance handle) { instances.Remove(handle.id); }
-
-        public static void RemoveAllNavMeshData() { instances.Clear(); }
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
@@ -105,21 +90,6 @@ namespace UnityEngine.AI
         {
             return Raycast(sourcePosition, targetPosition, out hit, filter.areaMask);
         }
-
-        public static bool FindClosestEdge(Vector3 sourcePosition, out NavMeshHit hit, int areaMask)
-        {
-            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, hit = false };
-            return false;
-        }
-
-        public static int GetAreaFromName(string areaName)
-        {
-            switch (areaName) { case "Walkable": return 0; case "Not Walkable": return 1; case "Jump": return 2; }
-            return -1;
-        }
-
-        public static float GetAreaCost(int areaIndex) { return 1f; }
-        public static void SetAreaCost(int areaIndex, float cost) { }
     }
 
     public sealed class NavMeshPath
@@ -131,13 +101,6 @@ namespace UnityEngine.AI
         // A fresh array at each call, as in Unity.
         public Vector3[] corners { get { return (Vector3[])corners_.Clone(); } }
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-
-        public int GetCornersNonAlloc(Vector3[] results)
-        {
-            int n = System.Math.Min(results.Length, corners_.Length);
-            System.Array.Copy(corners_, results, n);
-            return n;
-        }
 
         public void ClearCorners() { corners_ = new Vector3[0]; status = NavMeshPathStatus.PathInvalid; }
     }
@@ -155,8 +118,6 @@ namespace UnityEngine.AI
     {
         public int agentTypeID { get; set; }
         public int areaMask { get; set; }
-        public float GetAreaCost(int areaIndex) { return 1f; }
-        public void SetAreaCost(int areaIndex, float cost) { }
     }
 
     public sealed class NavMeshData : Object
@@ -185,17 +146,10 @@ namespace UnityEngine.AI
         public float agentHeight { get; set; }
         public float agentSlope { get; set; }
         public float agentClimb { get; set; }
-        public float ledgeDropHeight { get; set; }
-        public float maxJumpAcrossDistance { get; set; }
         public float minRegionArea { get; set; }
         public bool overrideVoxelSize { get; set; }
         public float voxelSize { get; set; }
-        public bool overrideTileSize { get; set; }
         public int tileSize { get; set; }
-        public uint maxJobWorkers { get; set; }
-        public bool preserveTilesOutsideBounds { get; set; }
-        public bool buildHeightMesh { get; set; }
-        public string[] ValidationReport(Bounds buildBounds) { return new string[0]; }
     }
 
     public struct NavMeshBuildSource
@@ -204,20 +158,14 @@ namespace UnityEngine.AI
         public Vector3 size { get; set; }
         public NavMeshBuildSourceShape shape { get; set; }
         public int area { get; set; }
-        public bool generateLinks { get; set; }
         public Object sourceObject { get; set; }
         public Component component { get; set; }
     }
 
     public struct NavMeshBuildMarkup
     {
-        public bool overrideArea { get; set; }
         public int area { get; set; }
-        public bool overrideIgnore { get; set; }
         public bool ignoreFromBuild { get; set; }
-        public bool overrideGenerateLinks { get; set; }
-        public bool generateLinks { get; set; }
-        public bool applyToChildren { get; set; }
         public Transform root { get; set; }
     }
 
@@ -257,13 +205,6 @@ namespace UnityEngine.AI
             CollectSources(new Bounds(Vector3.zero, Vector3.one * 1e9f), includedLayerMask, geometry, defaultArea, markups, all);
             results.Clear();
             foreach (var s in all) if (root == null || (s.component && s.component.transform.IsChildOf(root))) results.Add(s);
-        }
-
-        public static NavMeshData BuildNavMeshData(NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds, Vector3 position, Quaternion rotation)
-        {
-            var data = new NavMeshData(buildSettings.agentTypeID) { position = position, rotation = rotation };
-            UpdateNavMeshData(data, buildSettings, sources, localBounds);
-            return data;
         }
 
         public static bool UpdateNavMeshData(NavMeshData data, NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds)

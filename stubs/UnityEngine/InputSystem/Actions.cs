@@ -55,7 +55,6 @@ namespace UnityEngine.InputSystem
         public string name => m_Name;
         public InputActionType type => m_Type;
         public string expectedControlType { get => m_ExpectedControlType; set => m_ExpectedControlType = value; }
-        public InputActionMap actionMap => m_Map;
         public bool enabled => m_Enabled || (m_Map != null && m_Map.enabled);
         public void Enable() { m_Enabled = true; }
         public void Disable() { m_Enabled = false; }
@@ -89,18 +88,6 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        public BindingSyntax AddBinding(string path, string interactions = null, string processors = null, string groups = null)
-        {
-            Append(path);
-            return new BindingSyntax(this, m_Bindings.Length - 1);
-        }
-
-        public CompositeSyntax AddCompositeBinding(string composite, string interactions = null, string processors = null)
-        {
-            Append(composite.Trim() + "()");
-            return new CompositeSyntax(this, m_Bindings.Length - 1);
-        }
-
         void Append(string binding)
         {
             var list = new List<string>(m_Bindings ?? new string[0]) { binding };
@@ -124,18 +111,6 @@ namespace UnityEngine.InputSystem
         }
 
         public object ReadValueAsObject() { Evaluate(out var v, out var c, out _); return c == null ? null : c is Vector2Control ? (object)v : v.x; }
-
-        public bool IsPressed() { Evaluate(out _, out _, out float m); return m >= 0.5f; }
-        public bool WasPressedThisFrame() => enabled && AnyButton(b => b.wasPressedThisFrame);
-        public bool WasReleasedThisFrame() => enabled && AnyButton(b => b.wasReleasedThisFrame);
-        public bool WasPerformedThisFrame() => WasPressedThisFrame();
-        public bool triggered => WasPerformedThisFrame();
-
-        bool AnyButton(Func<ButtonControl, bool> test)
-        {
-            foreach (var c in controls) if (c is ButtonControl b && test(b)) return true;
-            return false;
-        }
 
         // ---- evaluation ----
         struct Part { public string part, path; }
@@ -244,18 +219,6 @@ namespace UnityEngine.InputSystem
 
         public override string ToString() => (m_Map != null ? m_Map.name + "/" : "") + m_Name;
 
-        public struct BindingSyntax
-        {
-            readonly InputAction m_Action; readonly int m_Index;
-            internal BindingSyntax(InputAction action, int index) { m_Action = action; m_Index = index; }
-            public bool valid => m_Action != null;
-            public BindingSyntax WithPath(string path) { m_Action.m_Bindings[m_Index] = path; return this; }
-            public BindingSyntax WithGroup(string group) => this;
-            public BindingSyntax WithGroups(string groups) => this;
-            public BindingSyntax WithProcessor(string processor) => this;
-            public BindingSyntax WithInteraction(string interaction) => this;
-        }
-
         public struct CompositeSyntax
         {
             readonly InputAction m_Action; readonly int m_Index;
@@ -288,15 +251,6 @@ namespace UnityEngine.InputSystem
         public void Enable() { m_Enabled = true; }
         public void Disable() { m_Enabled = false; foreach (var a in actions) a.Disable(); }
 
-        public InputAction AddAction(string name, InputActionType type = default, string binding = null, string interactions = null,
-            string processors = null, string groups = null, string expectedControlType = null)
-        {
-            var action = new InputAction(name, type, binding, interactions, processors, expectedControlType) { m_Map = this };
-            var list = new List<InputAction>(m_Actions ?? new InputAction[0]) { action };
-            m_Actions = list.ToArray();
-            return action;
-        }
-
         public InputAction FindAction(string nameOrId, bool throwIfNotFound = false)
         {
             foreach (var a in actions) if (string.Equals(a.name, nameOrId, StringComparison.OrdinalIgnoreCase)) return a;
@@ -323,14 +277,6 @@ namespace UnityEngine.InputSystem
             foreach (var m in actionMaps) if (string.Equals(m.name, nameOrId, StringComparison.OrdinalIgnoreCase)) return m;
             if (throwIfNotFound) throw new ArgumentException("No action map '" + nameOrId + "'");
             return null;
-        }
-
-        public InputActionMap AddActionMap(string name)
-        {
-            var map = new InputActionMap(name);
-            var list = new List<InputActionMap>(m_ActionMaps ?? new InputActionMap[0]) { map };
-            m_ActionMaps = list.ToArray();
-            return map;
         }
 
         // "Map/Action" or a bare action name (the first map that has it).
@@ -383,7 +329,6 @@ namespace UnityEngine.InputSystem
             return reference;
         }
 
-        public InputAction ToInputAction() => action;
         public static implicit operator InputAction(InputActionReference reference) => reference?.action;
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine.InputSystem
 
         public string name => m_Name;
         public string displayName { get; internal set; }
-        public string shortDisplayName => displayName;
         public InputDevice device => m_Device;
         public InputControl parent => m_Parent;
         public string path => m_Device == null || m_Device == this ? "/" + m_Name
@@ -24,7 +23,6 @@ namespace UnityEngine.InputSystem
 
         // How far the control is actuated (0 when at rest); used by actions to pick the driving control.
         public virtual float EvaluateMagnitude() => 0f;
-        public bool IsActuated(float threshold = 0f) { float m = EvaluateMagnitude(); return threshold <= 0f ? m > 0f : m >= threshold; }
 
         // Start-of-frame and end-of-frame steps (the host calls them for every control of every device).
         internal virtual void EndFrame() { }
@@ -75,7 +73,6 @@ namespace UnityEngine.InputSystem.Controls
     public class KeyControl : ButtonControl
     {
         public Key keyCode { get; internal set; }
-        public int scanCode => 0;
     }
 
     public class AnyKeyControl : ButtonControl { }

@@ -37,8 +37,5 @@ namespace UnityEngine.InputSystem
 
         // Unity's default: scroll deltas as the platform gives them (120 per wheel notch on Windows).
         public ScrollDeltaBehavior scrollDeltaBehavior { get; set; } = ScrollDeltaBehavior.SourceValues;
-        public float defaultDeadzoneMin { get; set; } = 0.125f;
-        public float defaultDeadzoneMax { get; set; } = 0.925f;
-        public float defaultButtonPressPoint { get; set; } = 0.5f;
     }
 }

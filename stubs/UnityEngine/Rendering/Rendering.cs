@@ -6,12 +6,10 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
     public enum CullMode { Off = 0, Front = 1, Back = 2 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
     public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
     public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
     public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
     public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
 
     public struct SubMeshDescriptor
     {
@@ -32,7 +30,6 @@ namespace UnityEngine.Rendering
         public string name { get; set; } = "";
         readonly List<Action<RenderTarget>> commands = new List<Action<RenderTarget>>();
         internal sealed class RenderTarget { public RenderTexture texture; }
-        public int sizeInBytes => commands.Count * 16;
         public CommandBuffer() { }
         public void Clear() => commands.Clear();
         public void Release() => commands.Clear();
@@ -50,7 +47,6 @@ namespace UnityEngine.Rendering
         public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor, float depth)
             => Add(t => { if (clearColor) RenderTexture.Fill(t.texture, backgroundColor); });
         public void SetViewport(Rect pixelRect) => Nop();
-        public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) => Nop();
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material) => Nop();
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex) => Nop();
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass) => Nop();
@@ -71,16 +67,5 @@ namespace UnityEngine.Rendering
     {
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
         public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
-        public static event Action<ScriptableRenderContext, List<Camera>> beginContextRendering;
-        public static event Action<ScriptableRenderContext, List<Camera>> endContextRendering;
-        // Host side: nothing renders, but a part that wants to can raise these for a camera.
-        internal static void RaiseCamera(Camera camera)
-        {
-            var context = new ScriptableRenderContext();
-            beginCameraRendering?.Invoke(context, camera);
-            endCameraRendering?.Invoke(context, camera);
-        }
     }
-
-    public enum GraphicsDeviceType { Null = 4, Direct3D11 = 2, OpenGLCore = 17, Vulkan = 21, Metal = 16 }
 }

@@ -41,10 +41,7 @@ namespace UnityEngine.SceneManagement
         public string path => Data == null ? null : "Assets/Scenes/" + Data.name + ".unity";
         public int buildIndex => Data?.buildIndex ?? -1;
         public bool isLoaded => Data?.loaded ?? false;
-        public bool isDirty => false;
-        public bool isSubScene { get => false; set { } }
         public bool IsValid() => Data != null;
-        public int rootCount => GetRootGameObjects().Length;
 
         public GameObject[] GetRootGameObjects()
         {
@@ -117,25 +114,9 @@ namespace UnityEngine.SceneManagement
             return d;
         }
 
-        public static int sceneCount => s_Loaded.Count;
-        public static int loadedSceneCount => s_Loaded.Count;
         public static int sceneCountInBuildSettings => s_Build.Count;
 
         public static Scene GetActiveScene() => new Scene(ActiveSceneData.handle);
-        public static bool SetActiveScene(Scene scene)
-        {
-            var d = scene.Data;
-            if (d == null || !d.loaded || d == s_DontDestroy) return false;
-            var old = ActiveSceneData;
-            s_Active = d;
-            if (old != d) Notify(() => activeSceneChanged?.Invoke(new Scene(old.handle), scene));
-            return true;
-        }
-        public static Scene GetSceneAt(int index)
-        {
-            if (index < 0 || index >= s_Loaded.Count) throw new ArgumentException("Invalid scene index " + index);
-            return new Scene(s_Loaded[index].handle);
-        }
         public static Scene GetSceneByName(string name)
         {
             foreach (var d in s_Loaded) if (string.Equals(d.name, name, StringComparison.OrdinalIgnoreCase)) return new Scene(d.handle);
@@ -157,11 +138,6 @@ namespace UnityEngine.SceneManagement
             return -1;
         }
 
-        public static void LoadScene(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadSceneAsync(sceneName, mode);
-        public static void LoadScene(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => LoadSceneAsync(sceneBuildIndex, mode);
-        public static Scene LoadScene(string sceneName, LoadSceneParameters parameters) { LoadSceneAsync(sceneName, parameters.loadSceneMode); return default; }
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters) => LoadSceneAsync(sceneName, parameters.loadSceneMode);
         public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);

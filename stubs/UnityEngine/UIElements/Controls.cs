@@ -16,13 +16,7 @@ namespace UnityEngine.UIElements
         public TextElement() { AddToClassList("unity-text-element"); }
         public virtual string text { get => m_Text; set { value ??= string.Empty; if (m_Text == value) return; m_Text = value; LayoutChanged(); } }
         public bool enableRichText { get; set; } = true;
-        public bool displayTooltipWhenElided { get; set; } = true;
-        public bool isElided => false;
-        public Vector2 MeasureTextSize(string textToMeasure, float width, MeasureMode widthMode, float height, MeasureMode heightMode)
-            => Layout.TextSize(this, textToMeasure, widthMode == MeasureMode.Undefined ? float.NaN : width);
     }
-
-    public enum MeasureMode { Undefined, Exactly, AtMost }
 
     public class Label : TextElement
     {
@@ -97,7 +91,6 @@ namespace UnityEngine.UIElements
         public Image() { AddToClassList("unity-image"); }
         public Texture image { get => m_Image; set { m_Image = value; if (value != null) m_VectorImage = null; MarkDirtyRepaint(); } }
         public VectorImage vectorImage { get => m_VectorImage; set { m_VectorImage = value; if (value != null) m_Image = null; MarkDirtyRepaint(); } }
-        public Rect sourceRect { get; set; }
         public Rect uv { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public ScaleMode scaleMode { get; set; } = ScaleMode.ScaleToFit;
         public Color tintColor { get; set; } = Color.white;
@@ -119,7 +112,6 @@ namespace UnityEngine.UIElements
                 m_Label.text = value;
             }
         }
-        public Label labelElement => m_Label;
 
         public virtual TValueType value
         {
@@ -212,17 +204,13 @@ namespace UnityEngine.UIElements
         public bool isPasswordField { get; set; }
         public char maskChar { get; set; } = '*';
         public bool isReadOnly { get; set; }
-        public bool isDelayed { get; set; }
         public bool multiline { get; set; }
-        public bool selectAllOnFocus { get; set; } = true;
-        public bool selectAllOnMouseUp { get; set; } = true;
         public int cursorIndex { get; set; }
         public int selectIndex { get; set; }
         public virtual string text { get => ValueToString(m_Value); set => this.value = StringToValue(value); }
         internal abstract string ValueToString(TValueType v);
         internal abstract TValueType StringToValue(string s);
         public void SelectAll() { selectIndex = 0; cursorIndex = text.Length; }
-        public void SelectNone() { selectIndex = cursorIndex; }
         public void SelectRange(int cursorIndex, int selectionIndex) { int n = text.Length; this.cursorIndex = Math.Max(0, Math.Min(n, cursorIndex)); selectIndex = Math.Max(0, Math.Min(n, selectionIndex)); }
         internal string DisplayText => isPasswordField ? new string(maskChar, text.Length) : text;
 
@@ -317,8 +305,6 @@ namespace UnityEngine.UIElements
             }
         }
         internal void SetRange(float low, float high) { m_Low = low; m_High = high; }
-        public void ScrollPageUp() { value -= 20f; }
-        public void ScrollPageDown() { value += 20f; }
     }
 
     // The viewport fills the scroll view; the content container is laid out at its natural size and shifted by -scrollOffset.
@@ -347,11 +333,6 @@ namespace UnityEngine.UIElements
         public Scroller verticalScroller { get; }
         public ScrollerVisibility horizontalScrollerVisibility { get; set; }
         public ScrollerVisibility verticalScrollerVisibility { get; set; }
-        public float mouseWheelScrollSize { get; set; } = 18f;
-        public float scrollDecelerationRate { get; set; } = 0.135f;
-        public float elasticity { get; set; } = 0.1f;
-        public bool showHorizontal { get => horizontalScrollerVisibility == ScrollerVisibility.AlwaysVisible; set => horizontalScrollerVisibility = value ? ScrollerVisibility.AlwaysVisible : ScrollerVisibility.Auto; }
-        public bool showVertical { get => verticalScrollerVisibility == ScrollerVisibility.AlwaysVisible; set => verticalScrollerVisibility = value ? ScrollerVisibility.AlwaysVisible : ScrollerVisibility.Auto; }
 
         public Vector2 scrollOffset
         {

@@ -12,7 +12,6 @@ namespace UnityEngine.UIElements
         public IEventHandler target { get; set; }
         public IEventHandler currentTarget { get; internal set; }
         public PropagationPhase propagationPhase { get; internal set; }
-        public long timestamp { get; internal set; } = ScheduledItem.NowMs;
         public bool bubbles { get; protected set; } = true;
         public bool tricklesDown { get; protected set; } = true;
         public bool isPropagationStopped { get; private set; }
@@ -20,7 +19,6 @@ namespace UnityEngine.UIElements
         public bool isDefaultPrevented { get; private set; }
         public bool dispatch { get; internal set; }
         public virtual long eventTypeId => 0;
-        public void StopPropagation() { isPropagationStopped = true; }
         public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
         public void PreventDefault() { isDefaultPrevented = true; }
         public void Dispose() { }
@@ -29,7 +27,6 @@ namespace UnityEngine.UIElements
     public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
     {
         static readonly long s_TypeId = typeof(T).GetHashCode();
-        public static long TypeId() => s_TypeId;
         public override long eventTypeId => s_TypeId;
         public static T GetPooled() => new T();
     }
@@ -43,7 +40,6 @@ namespace UnityEngine.UIElements
         public bool ctrlKey { get; protected internal set; }
         public bool altKey { get; protected internal set; }
         public bool commandKey { get; protected internal set; }
-        public bool actionKey => ctrlKey || commandKey;
         public EventModifiers modifiers => (shiftKey ? EventModifiers.Shift : 0) | (ctrlKey ? EventModifiers.Control : 0) | (altKey ? EventModifiers.Alt : 0) | (commandKey ? EventModifiers.Command : 0);
         public static T GetPooled(char c, KeyCode keyCode, bool shift = false, bool ctrl = false, bool alt = false)
             => new T { character = c, keyCode = keyCode, shiftKey = shift, ctrlKey = ctrl, altKey = alt };
@@ -61,14 +57,9 @@ namespace UnityEngine.UIElements
 
     public abstract class PointerEventBase<T> : EventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()
     {
-        public int pointerId { get; protected internal set; }
-        public string pointerType { get; protected internal set; } = "mouse";
-        public bool isPrimary { get; protected internal set; } = true;
         public int button { get; protected internal set; }
-        public int pressedButtons { get; protected internal set; }
         public Vector3 position { get; protected internal set; }
         public Vector3 localPosition { get; protected internal set; }
-        public Vector3 deltaPosition { get; protected internal set; }
         public int clickCount { get; protected internal set; }
         public bool shiftKey { get; protected internal set; }
         public bool ctrlKey { get; protected internal set; }
@@ -130,8 +121,6 @@ namespace UnityEngine.UIElements
     }
     public sealed class GeometryChangedEvent : EventBase<GeometryChangedEvent>
     {
-        public Rect oldRect { get; internal set; }
-        public Rect newRect { get; internal set; }
         public GeometryChangedEvent() { bubbles = false; tricklesDown = false; }
     }
     public sealed class AttachToPanelEvent : EventBase<AttachToPanelEvent> { public IPanel originPanel { get; internal set; } public IPanel destinationPanel { get; internal set; } }
@@ -150,11 +139,6 @@ namespace UnityEngine.UIElements
         public static bool RegisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
         {
             if (control is CallbackEventHandler handler) { handler.RegisterCallback(callback); return true; }
-            return false;
-        }
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (control is CallbackEventHandler handler) { handler.UnregisterCallback(callback); return true; }
             return false;
         }
     }

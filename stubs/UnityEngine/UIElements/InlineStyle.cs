@@ -7,7 +7,6 @@ namespace UnityEngine.UIElements
         StyleEnum<Align> alignItems { get; set; }
         StyleEnum<Align> alignSelf { get; set; }
         StyleColor backgroundColor { get; set; }
-        StyleBackground backgroundImage { get; set; }
         StyleColor borderBottomColor { get; set; }
         StyleLength borderBottomLeftRadius { get; set; }
         StyleLength borderBottomRightRadius { get; set; }
@@ -52,14 +51,10 @@ namespace UnityEngine.UIElements
         StyleRotate rotate { get; set; }
         StyleScale scale { get; set; }
         StyleEnum<TextOverflow> textOverflow { get; set; }
-        StyleTextShadow textShadow { get; set; }
         StyleLength top { get; set; }
-        StyleTransformOrigin transformOrigin { get; set; }
         StyleTranslate translate { get; set; }
         StyleColor unityBackgroundImageTintColor { get; set; }
-        StyleFont unityFont { get; set; }
         StyleFontDefinition unityFontDefinition { get; set; }
-        StyleEnum<OverflowClipBox> unityOverflowClipBox { get; set; }
         StyleLength unityParagraphSpacing { get; set; }
         StyleEnum<TextAnchor> unityTextAlign { get; set; }
         StyleColor unityTextOutlineColor { get; set; }

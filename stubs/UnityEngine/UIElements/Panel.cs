@@ -6,15 +6,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
-    public enum ContextType { Player, Editor }
-
     public interface IPanel : IDisposable
     {
         VisualElement visualTree { get; }
         FocusController focusController { get; }
-        ContextType contextType { get; }
         VisualElement Pick(Vector2 point);
-        VisualElement PickAll(Vector2 point, List<VisualElement> picked);
     }
 
     public class FocusController
@@ -71,7 +67,6 @@ namespace UnityEngine.UIElements
 
         public VisualElement visualTree => m_Root;
         public FocusController focusController { get; }
-        public ContextType contextType => ContextType.Player;
         public void Dispose() { }
 
         internal float sortingOrder
@@ -134,7 +129,6 @@ namespace UnityEngine.UIElements
         }
 
         public VisualElement Pick(Vector2 point) { EnsureLayout(); return PickIn(m_Root, point, null); }
-        public VisualElement PickAll(Vector2 point, List<VisualElement> picked) { EnsureLayout(); return PickIn(m_Root, point, picked); }
 
         static VisualElement PickIn(VisualElement e, Vector2 p, List<VisualElement> all)
         {
@@ -165,14 +159,10 @@ namespace UnityEngine.UIElements
         public RenderTexture targetTexture { get; set; }
         public PanelScaleMode scaleMode { get; set; } = PanelScaleMode.ConstantPhysicalSize;
         public float scale { get; set; } = 1f;
-        public float referenceDpi { get; set; } = 96f;
-        public float fallbackDpi { get; set; } = 96f;
         public Vector2Int referenceResolution { get; set; } = new Vector2Int(1200, 800);
         public PanelScreenMatchMode screenMatchMode { get; set; } = PanelScreenMatchMode.MatchWidthOrHeight;
         public float match { get; set; }
         public float sortingOrder { get; set; }
-        public int targetDisplay { get; set; }
-        public bool clearDepthStencil { get; set; } = true;
         public bool clearColor { get; set; }
         public Color colorClearValue { get; set; } = Color.clear;
 
@@ -223,8 +213,6 @@ namespace UnityEngine.UIElements
             set { m_SortingOrder = value; if (m_AttachedTo != null && m_Root != null) m_AttachedTo.Attach(this, m_Root); }
         }
 
-        public UIDocument parentUI { get; set; }
-
         // The root of this document: a copy of visualTreeAsset, made on first use, on the panel while the document is enabled.
         public VisualElement rootVisualElement
         {
@@ -271,8 +259,6 @@ namespace UnityEngine.UIElements
 
     public class StyleSheet : ScriptableObject
     {
-        public bool isDefaultStyleSheet { get; set; }
-        public int contentHash { get; set; }
     }
 
     public class ThemeStyleSheet : StyleSheet { }
@@ -298,9 +284,6 @@ namespace UnityEngine.UIElements
         public float lineWidth { get; set; } = 1f;
         public Color strokeColor { get; set; } = Color.black;
         public Color fillColor { get; set; } = Color.black;
-        public LineJoin lineJoin { get; set; }
-        public LineCap lineCap { get; set; }
-        public float miterLimit { get; set; } = 10f;
         public void BeginPath() => commands.Add("BeginPath");
         public void ClosePath() => commands.Add("ClosePath");
         public void MoveTo(Vector2 pos) => commands.Add("MoveTo " + pos);

@@ -46,8 +46,6 @@ namespace UnityEngine.UIElements
         public List<T> ToList() { var list = new List<T>(); if (m_Root != null) Collect(m_Root, list, false); return list; }
         public void ToList(List<T> results) => results.AddRange(ToList());
         public T First() { var list = new List<T>(); if (m_Root != null) Collect(m_Root, list, true); return list.Count > 0 ? list[0] : null; }
-        public T Last() { var list = ToList(); return list.Count > 0 ? list[list.Count - 1] : null; }
-        public T AtIndex(int index) { var list = ToList(); return index >= 0 && index < list.Count ? list[index] : null; }
         public void ForEach(Action<T> funcCall) { foreach (var e in ToList()) funcCall(e); }
         public List<T2> ForEach<T2>(Func<T, T2> funcCall) { var r = new List<T2>(); foreach (var e in ToList()) r.Add(funcCall(e)); return r; }
     }
@@ -63,14 +61,9 @@ namespace UnityEngine.UIElements
     public interface IVisualElementScheduledItem
     {
         VisualElement element { get; }
-        bool isActive { get; }
         void Resume();
         void Pause();
-        void ExecuteLater(long delayMs);
-        IVisualElementScheduledItem StartingIn(long delayMs);
         IVisualElementScheduledItem Every(long intervalMs);
-        IVisualElementScheduledItem Until(Func<bool> stopCondition);
-        IVisualElementScheduledItem ForDuration(long durationMs);
     }
 
     public interface IVisualElementScheduler
@@ -97,7 +90,6 @@ namespace UnityEngine.UIElements
         Func<bool> m_Until;
         bool m_Active;
         public VisualElement element { get; }
-        public bool isActive => m_Active;
 
         ScheduledItem(VisualElement element, Action<TimerState> action) { this.element = element; m_Action = action; m_Start = NowMs; }
 
@@ -110,11 +102,7 @@ namespace UnityEngine.UIElements
 
         public void Resume() { if (m_Active) return; m_Active = true; if (!s_Items.Contains(this)) s_Items.Add(this); }
         public void Pause() { m_Active = false; s_Items.Remove(this); }
-        public void ExecuteLater(long delayMs) { m_Start = NowMs; m_Delay = delayMs; m_LastRun = -1; Resume(); }
-        public IVisualElementScheduledItem StartingIn(long delayMs) { m_Delay = delayMs; return this; }
         public IVisualElementScheduledItem Every(long intervalMs) { m_Interval = Math.Max(0, intervalMs); if (m_Interval == 0) m_Interval = 1; return this; }
-        public IVisualElementScheduledItem Until(Func<bool> stopCondition) { m_Until = stopCondition; return this; }
-        public IVisualElementScheduledItem ForDuration(long durationMs) { m_Duration = durationMs; return this; }
 
         // Runs the items whose element is on a panel and whose time has come (once, or every interval until stopped).
         internal static void RunAll()

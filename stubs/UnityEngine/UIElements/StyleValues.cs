@@ -29,8 +29,6 @@ namespace UnityEngine.UIElements
     public enum PanelScreenMatchMode { MatchWidthOrHeight, Shrink, Expand }
     public enum ArcDirection { Clockwise, CounterClockwise }
     public enum FillRule { NonZero, OddEven }
-    public enum LineJoin { Miter, Bevel, Round }
-    public enum LineCap { Butt, Round }
 
     public struct Length : IEquatable<Length>
     {
@@ -56,15 +54,6 @@ namespace UnityEngine.UIElements
         public float value { get => m_Value; set => m_Value = value; }
         public AngleUnit unit { get => m_Unit; set => m_Unit = value; }
         public static Angle Degrees(float value) => new Angle(value, AngleUnit.Degree);
-        public static Angle Radians(float value) => new Angle(value, AngleUnit.Radian);
-        public float ToDegrees() => m_Unit switch
-        {
-            AngleUnit.Radian => m_Value * 180f / (float)Math.PI,
-            AngleUnit.Gradian => m_Value * 360f / 400f,
-            AngleUnit.Turn => m_Value * 360f,
-            _ => m_Value
-        };
-        public float ToRadians() => ToDegrees() * (float)Math.PI / 180f;
         public static implicit operator Angle(float value) => new Angle(value);
         public bool Equals(Angle other) => m_Value == other.m_Value && m_Unit == other.m_Unit;
         public override bool Equals(object obj) => obj is Angle a && Equals(a);
@@ -114,17 +103,14 @@ namespace UnityEngine.UIElements
     public struct TextShadow
     {
         public Vector2 offset;
-        public float blurRadius;
         public Color color;
     }
 
     public struct Background
     {
         public Texture2D texture { get; set; }
-        public RenderTexture renderTexture { get; set; }
         public VectorImage vectorImage { get; set; }
         public static Background FromTexture2D(Texture2D t) => new Background { texture = t };
-        public static Background FromRenderTexture(RenderTexture rt) => new Background { renderTexture = rt };
         public static Background FromVectorImage(VectorImage vi) => new Background { vectorImage = vi };
     }
 

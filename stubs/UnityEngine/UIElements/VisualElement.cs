@@ -7,10 +7,6 @@ namespace UnityEngine.UIElements
 {
     public interface IEventHandler
     {
-        void SendEvent(EventBase e);
-        void HandleEvent(EventBase evt);
-        bool HasTrickleDownHandlers();
-        bool HasBubbleUpHandlers();
     }
 
     public delegate void EventCallback<in TEventType>(TEventType evt);
@@ -27,17 +23,6 @@ namespace UnityEngine.UIElements
             foreach (var e in m_Callbacks) if (e.callback.Equals(callback) && e.phase == useTrickleDown && e.type == typeof(TEventType)) return;
             m_Callbacks.Add(new Entry { type = typeof(TEventType), callback = callback, phase = useTrickleDown, invoke = evt => callback((TEventType)evt) });
         }
-
-        public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase<TEventType>, new()
-        {
-            if (m_Callbacks == null || callback == null) return;
-            m_Callbacks.RemoveAll(e => e.type == typeof(TEventType) && e.phase == useTrickleDown && e.callback.Equals(callback));
-        }
-
-        public virtual void SendEvent(EventBase e) { if (this is VisualElement ve) EventDispatch.Dispatch(e, ve); }
-        public virtual void HandleEvent(EventBase evt) { }
-        public bool HasTrickleDownHandlers() => m_Callbacks != null && m_Callbacks.Exists(e => e.phase == TrickleDown.TrickleDown);
-        public bool HasBubbleUpHandlers() => m_Callbacks != null && m_Callbacks.Exists(e => e.phase == TrickleDown.NoTrickleDown);
 
         // Runs the callbacks of one phase for the event's type; honours StopImmediatePropagation.
         internal void InvokeCallbacks(EventBase evt, TrickleDown phase)
@@ -62,13 +47,10 @@ namespace UnityEngine.UIElements
         public virtual FocusController focusController => (this as VisualElement)?.panel?.focusController;
         public bool focusable { get; set; }
         public int tabIndex { get; set; }
-        public bool delegatesFocus { get; set; }
         public virtual bool canGrabFocus => focusable && this is VisualElement ve && ve.panel != null && ve.enabledInHierarchy && ve.IsDisplayedInHierarchy();
         public virtual void Focus() { if (canGrabFocus) focusController?.SwitchFocus(this); }
         public virtual void Blur() { var fc = focusController; if (fc != null && fc.focusedElement == this) fc.SwitchFocus(null); }
     }
-
-    public enum MeshGenerationHint { None }
 
     public class VisualElement : Focusable
     {
@@ -94,7 +76,6 @@ namespace UnityEngine.UIElements
         public string viewDataKey { get; set; }
         public string tooltip { get; set; }
         public PickingMode pickingMode { get; set; }
-        public UsageHints usageHints { get; set; }
         public IStyle style => m_Style ??= new InlineStyle(this);
         internal InlineStyle inlineStyle => m_Style ??= new InlineStyle(this);
         public IResolvedStyle resolvedStyle => new ResolvedStyle(this);
@@ -114,7 +95,6 @@ namespace UnityEngine.UIElements
         public void RemoveAt(int index) { var c = contentContainer; if (c == this) hierarchy.RemoveAt(index); else c?.RemoveAt(index); }
         public void Clear() { var c = contentContainer; if (c == this) hierarchy.Clear(); else c?.Clear(); }
         public int IndexOf(VisualElement element) { var c = contentContainer; return c == this ? hierarchy.IndexOf(element) : c?.IndexOf(element) ?? -1; }
-        public VisualElement ElementAt(int index) => this[index];
         public VisualElement this[int key] { get { var c = contentContainer; return c == this ? m_Children[key] : c[key]; } }
         public int childCount { get { var c = contentContainer; return c == this ? m_Children.Count : c?.childCount ?? 0; } }
         public IEnumerable<VisualElement> Children() { var c = contentContainer; return c == this ? m_Children.ToArray() : c?.Children() ?? Array.Empty<VisualElement>(); }
@@ -123,9 +103,6 @@ namespace UnityEngine.UIElements
 
         public void RemoveFromHierarchy() { m_Parent?.hierarchy.Remove(this); }
         public void BringToFront() { if (m_Parent == null) return; var list = m_Parent.m_Children; list.Remove(this); list.Add(this); LayoutChanged(); }
-        public void SendToBack() { if (m_Parent == null) return; var list = m_Parent.m_Children; list.Remove(this); list.Insert(0, this); LayoutChanged(); }
-        public void PlaceBehind(VisualElement sibling) { if (m_Parent == null || sibling?.m_Parent != m_Parent) return; var list = m_Parent.m_Children; list.Remove(this); list.Insert(list.IndexOf(sibling), this); LayoutChanged(); }
-        public void PlaceInFront(VisualElement sibling) { if (m_Parent == null || sibling?.m_Parent != m_Parent) return; var list = m_Parent.m_Children; list.Remove(this); list.Insert(list.IndexOf(sibling) + 1, this); LayoutChanged(); }
 
         internal List<VisualElement> childList => m_Children;
 
@@ -136,7 +113,6 @@ namespace UnityEngine.UIElements
             public VisualElement parent => m_Owner.m_Parent;
             public int childCount => m_Owner.m_Children.Count;
             public VisualElement this[int key] => m_Owner.m_Children[key];
-            public VisualElement ElementAt(int index) => m_Owner.m_Children[index];
             public IEnumerable<VisualElement> Children() => m_Owner.m_Children.ToArray();
             public int IndexOf(VisualElement element) => m_Owner.m_Children.IndexOf(element);
             public void Add(VisualElement child) => Insert(m_Owner.m_Children.Count, child);
@@ -165,11 +141,8 @@ namespace UnityEngine.UIElements
         // ---- Classes ----
         public void AddToClassList(string className) { if (!string.IsNullOrEmpty(className) && !m_Classes.Contains(className)) m_Classes.Add(className); }
         public void RemoveFromClassList(string className) { m_Classes.Remove(className); }
-        public void ToggleInClassList(string className) { if (ClassListContains(className)) RemoveFromClassList(className); else AddToClassList(className); }
         public void EnableInClassList(string className, bool enable) { if (enable) AddToClassList(className); else RemoveFromClassList(className); }
         public bool ClassListContains(string cls) => m_Classes.Contains(cls);
-        public IEnumerable<string> GetClasses() => m_Classes.ToArray();
-        public void ClearClassList() => m_Classes.Clear();
 
         // ---- Enabled state, visibility ----
         public bool enabledSelf => m_EnabledSelf;
@@ -208,12 +181,6 @@ namespace UnityEngine.UIElements
             for (var e = this; e != null; e = e.m_Parent) { var v = e.inlineStyle.color; if (v.keyword == StyleKeyword.Undefined) return v.value; }
             return Color.black;
         }
-        internal float ComputedOpacity()
-        {
-            float o = 1f;
-            for (var e = this; e != null; e = e.m_Parent) { var v = e.inlineStyle.opacity; if (v.keyword == StyleKeyword.Undefined) o *= v.value; }
-            return o;
-        }
 
         // ---- Geometry ----
         public Rect layout { get { ownerPanel?.EnsureLayout(); return m_Layout; } }
@@ -225,15 +192,6 @@ namespace UnityEngine.UIElements
                 float left = Layout.Px(s.paddingLeft) + Layout.Num(s.borderLeftWidth), top = Layout.Px(s.paddingTop) + Layout.Num(s.borderTopWidth);
                 float right = Layout.Px(s.paddingRight) + Layout.Num(s.borderRightWidth), bottom = Layout.Px(s.paddingBottom) + Layout.Num(s.borderBottomWidth);
                 return new Rect(left, top, Math.Max(0f, l.width - left - right), Math.Max(0f, l.height - top - bottom));
-            }
-        }
-        public Rect paddingRect
-        {
-            get
-            {
-                var l = layout; var s = inlineStyle;
-                float left = Layout.Num(s.borderLeftWidth), top = Layout.Num(s.borderTopWidth);
-                return new Rect(left, top, Math.Max(0f, l.width - left - Layout.Num(s.borderRightWidth)), Math.Max(0f, l.height - top - Layout.Num(s.borderBottomWidth)));
             }
         }
         internal Vector2 TranslateOffset()
@@ -265,7 +223,6 @@ namespace UnityEngine.UIElements
                 return new Rect(o.x, o.y, l.width, l.height);
             }
         }
-        public Rect localBound { get { var l = layout; var t = TranslateOffset(); return new Rect(l.x + t.x, l.y + t.y, l.width, l.height); } }
 
         // ---- Scheduling, drawing ----
         public IVisualElementScheduler schedule => new ElementScheduler(this);
@@ -278,19 +235,12 @@ namespace UnityEngine.UIElements
         public override string ToString() => GetType().Name + (string.IsNullOrEmpty(name) ? "" : " " + name);
     }
 
-    [Flags] public enum UsageHints { None = 0, DynamicTransform = 1, GroupTransform = 2, MaskContainer = 4, DynamicColor = 8 }
-
     public static class VisualElementExtensions
     {
         public static Vector2 WorldToLocal(this VisualElement ele, Vector2 p) { var o = ele.worldBound; return new Vector2(p.x - o.x, p.y - o.y); }
         public static Vector2 LocalToWorld(this VisualElement ele, Vector2 p) { var o = ele.worldBound; return new Vector2(p.x + o.x, p.y + o.y); }
         public static Rect WorldToLocal(this VisualElement ele, Rect r) { var p = ele.WorldToLocal(r.position); return new Rect(p.x, p.y, r.width, r.height); }
         public static Rect LocalToWorld(this VisualElement ele, Rect r) { var p = ele.LocalToWorld(r.position); return new Rect(p.x, p.y, r.width, r.height); }
-        public static Vector2 ChangeCoordinatesTo(this VisualElement src, VisualElement dest, Vector2 point) => dest.WorldToLocal(src.LocalToWorld(point));
-        public static void StretchToParentSize(this VisualElement elem)
-        {
-            elem.style.position = Position.Absolute; elem.style.left = 0f; elem.style.top = 0f; elem.style.right = 0f; elem.style.bottom = 0f;
-        }
         public static void AddManipulator(this VisualElement ele, IManipulator manipulator)
         {
             if (manipulator == null) return;

@@ -15,33 +15,15 @@ namespace UnityEngine
         [SerializeField] bool m_Loop;
         public AnimationClip() { name = ""; }
         public float length => m_Length;
-        public float frameRate { get; set; } = 60f;
         public WrapMode wrapMode { get; set; }
-        public bool legacy { get; set; }
         public bool isLooping => m_Loop;
         public bool empty => false;
         public Bounds localBounds { get; set; }
-        public AnimationEvent[] events { get; set; } = new AnimationEvent[0];
-        internal void SetLength(float seconds) => m_Length = seconds;
         // No pose is sampled: the clip's curves are art.
         public void SampleAnimation(GameObject go, float time) { }
-        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve) { }
-        public void ClearCurves() { }
-        public void AddEvent(AnimationEvent evt) { var l = new List<AnimationEvent>(events) { evt }; events = l.ToArray(); }
-        public void EnsureQuaternionContinuity() { }
     }
 
     public class Motion : Object { internal Motion() { } }
-
-    public sealed class AnimationEvent
-    {
-        public float time { get; set; }
-        public string functionName { get; set; } = "";
-        public string stringParameter { get; set; } = "";
-        public float floatParameter { get; set; }
-        public int intParameter { get; set; }
-        public Object objectReferenceParameter { get; set; }
-    }
 
     public class RuntimeAnimatorController : Object
     {
@@ -62,25 +44,11 @@ namespace UnityEngine
     {
         internal int full, shortHash, tag; internal float time, len, spd, spdMul; internal bool looping;
         public int fullPathHash => full;
-        public int nameHash => full;
-        public int shortNameHash => shortHash;
         public float normalizedTime => time;
         public float length => len;
         public float speed => spd;
-        public float speedMultiplier => spdMul;
-        public int tagHash => tag;
         public bool loop => looping;
-        public bool IsName(string name) { int h = Animator.StringToHash(name); return h == full || h == shortHash; }
-        public bool IsTag(string tag) => Animator.StringToHash(tag) == this.tag;
     }
-
-    public struct AnimatorClipInfo
-    {
-        public AnimationClip clip { get; internal set; }
-        public float weight { get; internal set; }
-    }
-
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
 
     public class Animator : Behaviour
     {
@@ -103,17 +71,6 @@ namespace UnityEngine
         public float speed { get; set; } = 1f;
         public AnimatorCullingMode cullingMode { get; set; }
         public AnimatorUpdateMode updateMode { get; set; }
-        public bool applyRootMotion { get; set; }
-        public bool keepAnimatorStateOnDisable { get; set; }
-        public bool writeDefaultValuesOnDisable { get; set; }
-        public bool fireEvents { get; set; } = true;
-        public bool logWarnings { get; set; } = true;
-        public bool isInitialized => controller;
-        public bool hasBoundPlayables => controller;
-        public bool isHuman => false;
-        public int layerCount => layers.Count;
-        public float playbackTime { get; set; }
-        public Vector3 deltaPosition => Vector3.zero;
         public Quaternion deltaRotation => Quaternion.identity;
 
         // Unity's hash: CRC-32 of the UTF-8 string.
@@ -183,10 +140,6 @@ namespace UnityEngine
             var probe = new LayerState { shortName = shortName };
             Play(stateNameHash, layer, float.IsNegativeInfinity(fixedTime) ? fixedTime : fixedTime / LengthOf(probe));
         }
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) => Play(stateName, layer, normalizedTimeOffset);
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) => Play(stateHashName, layer, normalizedTimeOffset);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) => PlayInFixedTime(stateName, layer, fixedTimeOffset);
-        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) => PlayInFixedTime(stateHashName, layer, fixedTimeOffset);
 
         // Plain: every state that the code names exists once a controller is set.
         public bool HasState(int layerIndex, int stateID) => controller;
@@ -196,7 +149,6 @@ namespace UnityEngine
             layers.Clear(); layers.Add(new LayerState());
             floats.Clear(); ints.Clear(); bools.Clear(); triggers.Clear();
         }
-        public void WriteDefaultValues() { }
 
         public void Update(float deltaTime)
         {
@@ -232,44 +184,18 @@ namespace UnityEngine
                 spd = 1f, spdMul = 1f, looping = LoopOf(s)
             };
         }
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
-        public bool IsInTransition(int layerIndex) => false;
-        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex)
-        {
-            var s = Layer(layerIndex);
-            if (controller && s.shortName != null)
-                foreach (var clip in controller.animationClips)
-                    if (clip && clip.name == s.shortName) return new[] { new AnimatorClipInfo { clip = clip, weight = 1f } };
-            return new AnimatorClipInfo[0];
-        }
-        public int GetCurrentAnimatorClipInfoCount(int layerIndex) => GetCurrentAnimatorClipInfo(layerIndex).Length;
-        public float GetLayerWeight(int layerIndex) => layerIndex == 0 ? 1f : Layer(layerIndex).weight;
-        public void SetLayerWeight(int layerIndex, float weight) => Layer(layerIndex).weight = weight;
-        public string GetLayerName(int layerIndex) => LayerName(layerIndex);
-        public int GetLayerIndex(string layerName) => layerName == "Base Layer" ? 0 : -1;
 
         public void SetFloat(string name, float value) => floats[StringToHash(name)] = value;
         public void SetFloat(int id, float value) => floats[id] = value;
         public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(name, value);
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
-        public void SetInteger(string name, int value) => ints[StringToHash(name)] = value;
-        public void SetInteger(int id, int value) => ints[id] = value;
         public int GetInteger(string name) => GetInteger(StringToHash(name));
         public int GetInteger(int id) => ints.TryGetValue(id, out var v) ? v : 0;
-        public void SetBool(string name, bool value) => bools[StringToHash(name)] = value;
-        public void SetBool(int id, bool value) => bools[id] = value;
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => bools.TryGetValue(id, out var v) && v;
-        public void SetTrigger(string name) => triggers.Add(StringToHash(name));
-        public void SetTrigger(int id) => triggers.Add(id);
-        public void ResetTrigger(string name) => triggers.Remove(StringToHash(name));
-        public void ResetTrigger(int id) => triggers.Remove(id);
-        public bool IsParameterControlledByCurve(string name) => false;
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
     }
 
-    public enum HumanBodyBones { Hips = 0, Spine = 7, Chest = 8, Neck = 9, Head = 10, LeftHand = 17, RightHand = 18, LastBone = 55 }
     public sealed class Avatar : Object { internal Avatar() { } public bool isValid => true; public bool isHuman => false; }
 
     // The legacy Animation component: holds its clips and whether it plays.
@@ -278,10 +204,7 @@ namespace UnityEngine
         readonly List<AnimationClip> clips = new List<AnimationClip>();
         string playing; float started;
         public AnimationClip clip { get; set; }
-        public bool playAutomatically { get; set; } = true;
         public WrapMode wrapMode { get; set; }
-        public bool animatePhysics { get; set; }
-        public AnimationCullingType cullingType { get; set; }
         public Bounds localBounds { get; set; }
         AnimationClip Find(string name) { foreach (var c in clips) if (c && c.name == name) return c; return clip && clip.name == name ? clip : null; }
         public bool isPlaying
@@ -299,17 +222,9 @@ namespace UnityEngine
         public bool Play(PlayMode mode) => Play();
         public bool Play(string animation) { if (!Find(animation)) return false; playing = animation; started = Time.time; return true; }
         public bool Play(string animation, PlayMode mode) => Play(animation);
-        public void CrossFade(string animation, float fadeLength = .3f) => Play(animation);
         public void Stop() => playing = null;
         public void Stop(string name) { if (playing == name) playing = null; }
-        public void Rewind() => started = Time.time;
         public void Sample() { }
-        public void AddClip(AnimationClip clip, string newName) { if (clip) { clips.Add(clip); } }
-        public void RemoveClip(AnimationClip clip) => clips.Remove(clip);
-        public int GetClipCount() => clips.Count;
-        public AnimationClip GetClip(string name) => Find(name);
         public System.Collections.IEnumerator GetEnumerator() => clips.GetEnumerator();
     }
-
-    public enum AnimationCullingType { AlwaysAnimate = 0, BasedOnRenderers = 1 }
 }

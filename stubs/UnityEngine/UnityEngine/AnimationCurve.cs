@@ -46,14 +46,6 @@ namespace UnityEngine
             m_Keys = Sorted(list.ToArray());
             return Array.FindIndex(m_Keys, k => k.time == key.time);
         }
-        public int MoveKey(int index, Keyframe key) { RemoveKey(index); return AddKey(key); }
-        public void RemoveKey(int index)
-        {
-            var list = new System.Collections.Generic.List<Keyframe>(m_Keys);
-            list.RemoveAt(index);
-            m_Keys = list.ToArray();
-        }
-        public void ClearKeys() { m_Keys = new Keyframe[0]; }
 
         public float Evaluate(float time)
         {
@@ -94,11 +86,6 @@ namespace UnityEngine
             if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
             float tangent = (valueEnd - valueStart) / (timeEnd - timeStart);
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, tangent), new Keyframe(timeEnd, valueEnd, tangent, 0f));
-        }
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
         }
 
         public bool Equals(AnimationCurve other)

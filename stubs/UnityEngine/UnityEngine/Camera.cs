@@ -8,12 +8,6 @@ namespace UnityEngine
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
 
-    [System.Flags]
-    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-
-    public enum OpaqueSortMode { Default = 0, FrontToBack = 1, NoDistanceSort = 2 }
-    public enum TransparencySortMode { Default = 0, Perspective = 1, Orthographic = 2, CustomAxis = 3 }
-
     public class Camera : Behaviour
     {
         float m_Aspect = -1f;
@@ -29,22 +23,10 @@ namespace UnityEngine
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
         public RenderTexture targetTexture { get; set; }
-        public int targetDisplay { get; set; }
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
-        public bool allowDynamicResolution { get; set; }
-        public bool forceIntoRenderTexture { get; set; }
-        public bool useOcclusionCulling { get; set; } = true;
-        public bool usePhysicalProperties { get; set; }
         public CameraType cameraType { get; set; } = CameraType.Game;
-        public DepthTextureMode depthTextureMode { get; set; }
-        public OpaqueSortMode opaqueSortMode { get; set; }
-        public TransparencySortMode transparencySortMode { get; set; }
-        public float[] layerCullDistances { get; set; } = new float[32];
-        public bool layerCullSpherical { get; set; }
-        public float stereoSeparation { get; set; } = 0.022f;
 
         // ---- statics
         public static Camera current { get { return null; } } // only set while rendering, and nothing renders here
@@ -59,14 +41,6 @@ namespace UnityEngine
         }
 
         public static Camera[] allCameras { get { return Live().ToArray(); } }
-        public static int allCamerasCount { get { return Live().Count; } }
-
-        public static int GetAllCameras(Camera[] cameras)
-        {
-            var live = Live(); int n = Mathf.Min(cameras.Length, live.Count);
-            for (int i = 0; i < n; i++) cameras[i] = live[i];
-            return n;
-        }
 
         static List<Camera> Live()
         {
@@ -97,8 +71,6 @@ namespace UnityEngine
 
         public int pixelWidth { get { return Mathf.RoundToInt(pixelRect.width); } }
         public int pixelHeight { get { return Mathf.RoundToInt(pixelRect.height); } }
-        public int scaledPixelWidth { get { return pixelWidth; } }
-        public int scaledPixelHeight { get { return pixelHeight; } }
 
         public float aspect
         {
@@ -110,8 +82,6 @@ namespace UnityEngine
             }
             set { m_Aspect = value; }
         }
-
-        public void ResetAspect() { m_Aspect = -1f; }
 
         // ---- matrices (OpenGL conventions, as Unity's)
         public Matrix4x4 worldToCameraMatrix
@@ -132,21 +102,6 @@ namespace UnityEngine
                 return m;
             }
             set { m_WorldToCamera = value; }
-        }
-
-        public Matrix4x4 cameraToWorldMatrix
-        {
-            get
-            {
-                var t = transform; Quaternion r = t.rotation;
-                Vector3 x = r * Vector3.right, y = r * Vector3.up, z = r * Vector3.back, p = t.position;
-                var m = new Matrix4x4();
-                m.m00 = x.x; m.m01 = y.x; m.m02 = z.x; m.m03 = p.x;
-                m.m10 = x.y; m.m11 = y.y; m.m12 = z.y; m.m13 = p.y;
-                m.m20 = x.z; m.m21 = y.z; m.m22 = z.z; m.m23 = p.z;
-                m.m33 = 1f;
-                return m;
-            }
         }
 
         public Matrix4x4 projectionMatrix
@@ -172,11 +127,6 @@ namespace UnityEngine
             }
             set { m_Projection = value; }
         }
-
-        public Matrix4x4 nonJitteredProjectionMatrix { get { return projectionMatrix; } set { projectionMatrix = value; } }
-
-        public void ResetProjectionMatrix() { m_Projection = null; }
-        public void ResetWorldToCameraMatrix() { m_WorldToCamera = null; }
 
         public Vector3 velocity { get { return Vector3.zero; } }
 
@@ -222,14 +172,6 @@ namespace UnityEngine
             return new Vector3(p.width > 0f ? (position.x - p.x) / p.width : 0f, p.height > 0f ? (position.y - p.y) / p.height : 0f, position.z);
         }
 
-        public Vector3 ViewportToScreenPoint(Vector3 position)
-        {
-            Rect p = pixelRect;
-            return new Vector3(p.x + position.x * p.width, p.y + position.y * p.height, position.z);
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position) { return ViewportToWorldPoint(ScreenToViewportPoint(position)); }
-
         // The ray from the near plane through the viewport point (perspective: from the camera's position).
         public Ray ViewportPointToRay(Vector3 pos)
         {
@@ -244,9 +186,6 @@ namespace UnityEngine
 
         // ---- rendering (nothing is drawn)
         public void Render() { }
-        public void RenderWithShader(Shader shader, string replacementTag) { }
-        public void SetReplacementShader(Shader shader, string replacementTag) { }
-        public void ResetReplacementShader() { }
         public void CopyFrom(Camera other)
         {
             if (!other) return;

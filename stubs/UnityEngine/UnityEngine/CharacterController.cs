@@ -15,25 +15,13 @@ namespace UnityEngine
         public float stepOffset { get; set; } = 0.3f;
         public float skinWidth { get; set; } = 0.08f;
         public float minMoveDistance { get; set; } = 0.001f;
-        public bool detectCollisions { get; set; } = true;
         public bool enableOverlapRecovery { get; set; } = true;
 
         public bool isGrounded { get; private set; }
         public Vector3 velocity { get; private set; }
         public CollisionFlags collisionFlags { get; private set; }
 
-        float simpleFall;
-
         internal override Shape GetShape() { return PhysicsGeometry.CapsuleFromLocal(transform, center, radius, height, 1); }
-
-        public bool SimpleMove(Vector3 speed)
-        {
-            float dt = Time.deltaTime;
-            if (isGrounded) simpleFall = 0f;
-            simpleFall += Physics.gravity.y * dt;
-            Move(new Vector3(speed.x * dt, simpleFall * dt, speed.z * dt));
-            return isGrounded;
-        }
 
         struct Target { public Collider collider; public Shape shape; }
 

@@ -11,12 +11,6 @@ namespace UnityEngine
 
         public bool enabled { get { return m_Enabled; } set { m_Enabled = value; } }
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
-        public bool providesContacts { get; set; }
-        public LayerMask includeLayers { get; set; }
-        public LayerMask excludeLayers { get; set; }
-        public int layerOverridePriority { get; set; }
-        public bool hasModifiableContacts { get; set; }
 
         public Rigidbody attachedRigidbody { get { return this ? GetComponentInParent<Rigidbody>() : null; } }
 
@@ -120,7 +114,6 @@ namespace UnityEngine
 
         public Mesh sharedMesh { get { return m_Mesh; } set { m_Mesh = value; cache = null; } }
         public bool convex { get; set; }
-        public MeshColliderCookingOptions cookingOptions { get; set; } = MeshColliderCookingOptions.CookForFasterSimulation | MeshColliderCookingOptions.EnableMeshCleaning | MeshColliderCookingOptions.WeldColocatedVertices | MeshColliderCookingOptions.UseFastMidphase;
 
         internal override Shape GetShape()
         {
@@ -142,12 +135,6 @@ namespace UnityEngine
         internal void ClearCache() { cache = null; }
     }
 
-    [System.Flags]
-    public enum MeshColliderCookingOptions
-    {
-        None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16
-    }
-
     // No terrain data in the stand-in: a terrain collider has no shape.
     public class TerrainCollider : Collider
     {
@@ -161,7 +148,6 @@ namespace UnityEngine
         public PhysicsMaterial(string name) { this.name = name; }
         public float dynamicFriction { get; set; } = 0.6f;
         public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
         public PhysicsMaterialCombine frictionCombine { get; set; } = PhysicsMaterialCombine.Average;
         public PhysicsMaterialCombine bounceCombine { get; set; } = PhysicsMaterialCombine.Average;
     }
@@ -184,9 +170,7 @@ namespace UnityEngine
         public Vector3 point { get { return m_Point; } set { m_Point = value; } }
         public Vector3 normal { get { return m_Normal; } set { m_Normal = value; } }
         public float distance { get { return m_Distance; } set { m_Distance = value; } }
-        public Vector3 barycentricCoordinate { get { return m_Bary; } set { m_Bary = value; } }
         public Collider collider { get { return m_Collider; } }
-        public int colliderInstanceID { get { return m_Collider ? m_Collider.GetInstanceID() : 0; } }
         public Rigidbody rigidbody { get { return m_Collider ? m_Collider.attachedRigidbody : null; } }
         public Transform transform
         {
@@ -200,22 +184,14 @@ namespace UnityEngine
         // Only mesh colliders give a triangle and texture coordinates; elsewhere -1 and zero.
         public int triangleIndex { get { return m_Collider is MeshCollider ? m_Triangle : -1; } }
         public Vector2 textureCoord { get { return m_UV; } }
-        public Vector2 textureCoord2 { get { return m_UV; } }
-        public Vector2 lightmapCoord { get { return m_UV; } }
     }
 
     public struct ContactPoint
     {
         internal Vector3 m_Point, m_Normal, m_Impulse;
-        internal Collider m_This, m_Other;
-        internal float m_Separation;
 
         public Vector3 point { get { return m_Point; } }
         public Vector3 normal { get { return m_Normal; } }
-        public Vector3 impulse { get { return m_Impulse; } }
-        public Collider thisCollider { get { return m_This; } }
-        public Collider otherCollider { get { return m_Other; } }
-        public float separation { get { return m_Separation; } }
     }
 
     public class Collision
@@ -233,20 +209,9 @@ namespace UnityEngine
         public Transform transform { get { return m_Body ? m_Body.transform : m_Collider ? m_Collider.transform : null; } }
         public GameObject gameObject { get { return m_Body ? m_Body.gameObject : m_Collider ? m_Collider.gameObject : null; } }
         public Vector3 relativeVelocity { get { return m_RelativeVelocity; } }
-        public Vector3 impulse { get { return m_Impulse; } }
         public int contactCount { get { return m_Contacts.Length; } }
         public ContactPoint[] contacts { get { return (ContactPoint[])m_Contacts.Clone(); } }
         public ContactPoint GetContact(int index) { return m_Contacts[index]; }
-        public int GetContacts(ContactPoint[] contacts)
-        {
-            int n = Mathf.Min(contacts.Length, m_Contacts.Length);
-            for (int i = 0; i < n; i++) contacts[i] = m_Contacts[i];
-            return n;
-        }
-        public int GetContacts(List<ContactPoint> contacts)
-        {
-            contacts.Clear(); contacts.AddRange(m_Contacts); return m_Contacts.Length;
-        }
     }
 
     public class ControllerColliderHit
@@ -264,6 +229,5 @@ namespace UnityEngine
         public Vector3 point { get { return m_Point; } }
         public Vector3 normal { get { return m_Normal; } }
         public Vector3 moveDirection { get { return m_MoveDirection; } }
-        public float moveLength { get { return m_MoveLength; } }
     }
 }

@@ -30,29 +30,12 @@ namespace UnityEngine
         public static Color grey => new Color(0.5f, 0.5f, 0.5f, 1f);
         public static Color clear => new Color(0f, 0f, 0f, 0f);
 
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
         public float maxColorComponent => Math.Max(Math.Max(r, g), b);
         public Color linear => new Color(Mathf.GammaToLinearSpace(r), Mathf.GammaToLinearSpace(g), Mathf.GammaToLinearSpace(b), a);
-        public Color gamma => new Color(Mathf.LinearToGammaSpace(r), Mathf.LinearToGammaSpace(g), Mathf.LinearToGammaSpace(b), a);
 
         public static Color Lerp(Color a, Color b, float t) { t = Mathf.Clamp01(t); return LerpUnclamped(a, b, t); }
         public static Color LerpUnclamped(Color a, Color b, float t) => new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
 
-        public static void RGBToHSV(Color rgbColor, out float H, out float S, out float V)
-        {
-            float max = Math.Max(rgbColor.r, Math.Max(rgbColor.g, rgbColor.b)), min = Math.Min(rgbColor.r, Math.Min(rgbColor.g, rgbColor.b));
-            float delta = max - min;
-            V = max;
-            S = max > 0f ? delta / max : 0f;
-            if (delta <= 0f) { H = 0f; return; }
-            float h;
-            if (max == rgbColor.r) h = (rgbColor.g - rgbColor.b) / delta;
-            else if (max == rgbColor.g) h = 2f + (rgbColor.b - rgbColor.r) / delta;
-            else h = 4f + (rgbColor.r - rgbColor.g) / delta;
-            h /= 6f;
-            if (h < 0f) h += 1f;
-            H = h;
-        }
         public static Color HSVToRGB(float H, float S, float V) => HSVToRGB(H, S, V, true);
         public static Color HSVToRGB(float H, float S, float V, bool hdr)
         {
@@ -133,64 +116,10 @@ namespace UnityEngine
 
     public static class ColorUtility
     {
-        public static string ToHtmlStringRGB(Color color)
-        {
-            Color32 c = color;
-            return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2");
-        }
         public static string ToHtmlStringRGBA(Color color)
         {
             Color32 c = color;
             return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2") + c.a.ToString("X2");
-        }
-
-        // "#RGB", "#RRGGBB", "#RGBA", "#RRGGBBAA" and Unity's colour names.
-        public static bool TryParseHtmlString(string htmlString, out Color color)
-        {
-            color = new Color(0f, 0f, 0f, 1f);
-            if (string.IsNullOrEmpty(htmlString)) return false;
-            string s = htmlString.Trim();
-            if (s[0] != '#')
-            {
-                switch (s.ToLowerInvariant())
-                {
-                    case "red": color = Color.red; return true;
-                    case "cyan": color = Color.cyan; return true;
-                    case "blue": color = Color.blue; return true;
-                    case "darkblue": color = new Color32(0, 0, 160, 255); return true;
-                    case "lightblue": color = new Color32(173, 216, 230, 255); return true;
-                    case "purple": color = new Color32(128, 0, 128, 255); return true;
-                    case "yellow": color = new Color32(255, 255, 0, 255); return true;
-                    case "lime": color = new Color32(0, 255, 0, 255); return true;
-                    case "fuchsia": case "magenta": color = Color.magenta; return true;
-                    case "white": color = Color.white; return true;
-                    case "silver": color = new Color32(192, 192, 192, 255); return true;
-                    case "grey": case "gray": color = new Color32(128, 128, 128, 255); return true;
-                    case "black": color = Color.black; return true;
-                    case "orange": color = new Color32(255, 165, 0, 255); return true;
-                    case "brown": color = new Color32(165, 42, 42, 255); return true;
-                    case "maroon": color = new Color32(128, 0, 0, 255); return true;
-                    case "green": color = new Color32(0, 128, 0, 255); return true;
-                    case "olive": color = new Color32(128, 128, 0, 255); return true;
-                    case "navy": color = new Color32(0, 0, 128, 255); return true;
-                    case "teal": color = new Color32(0, 128, 128, 255); return true;
-                    case "aqua": color = Color.cyan; return true;
-                    default: return false;
-                }
-            }
-            string hex = s.Substring(1);
-            foreach (char ch in hex) if (!Uri.IsHexDigit(ch)) return false;
-            if (hex.Length == 3 || hex.Length == 4)
-            {
-                var expanded = new System.Text.StringBuilder();
-                foreach (char ch in hex) expanded.Append(ch).Append(ch);
-                hex = expanded.ToString();
-            }
-            if (hex.Length != 6 && hex.Length != 8) return false;
-            byte rr = Convert.ToByte(hex.Substring(0, 2), 16), gg = Convert.ToByte(hex.Substring(2, 2), 16), bb = Convert.ToByte(hex.Substring(4, 2), 16);
-            byte aa = hex.Length == 8 ? Convert.ToByte(hex.Substring(6, 2), 16) : (byte)255;
-            color = new Color32(rr, gg, bb, aa);
-            return true;
         }
     }
 }

@@ -9,7 +9,6 @@ namespace UnityEngine
         internal GameObject m_GameObject;
         // lifecycle state kept by the player loop
         internal bool m_Awoken, m_EnableCalled, m_Started, m_Registered;
-        internal int m_Sequence;
 
         public Component() { }
 

@@ -55,18 +55,6 @@ namespace UnityEngine
         }
         public override void Reset() { m_WaitUntilTime = -1f; }
     }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
 
     /// <summary>An operation that ends later (a scene load); a new AsyncOperation() is already done.</summary>
     public class AsyncOperation : YieldInstruction
@@ -81,7 +69,6 @@ namespace UnityEngine
         public bool isDone => m_Done;
         public float progress => m_Progress;
         public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed
         {
             add { if (m_Done) Invoke(value); else m_Completed += value; }

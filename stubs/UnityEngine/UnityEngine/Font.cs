@@ -23,7 +23,6 @@ namespace UnityEngine
     public sealed class Font : Object
     {
         [SerializeField] int m_FontSize = 16;
-        [SerializeField] string[] m_FontNames = new string[0];
         Material atlas;
 
         public Font() { name = ""; }
@@ -32,10 +31,7 @@ namespace UnityEngine
         public static event Action<Font> textureRebuilt;
         public int fontSize => m_FontSize;
         public bool dynamic => true;
-        public int ascent => (int)Math.Round(m_FontSize * .8);
         public int lineHeight => (int)Math.Round(m_FontSize * 1.15);
-        public string[] fontNames { get => (string[])m_FontNames.Clone(); set => m_FontNames = value ?? new string[0]; }
-        public CharacterInfo[] characterInfo { get; set; } = new CharacterInfo[0];
         public Material material
         {
             get
@@ -50,7 +46,6 @@ namespace UnityEngine
             set => atlas = value;
         }
 
-        public bool HasCharacter(char c) => true;
         // Every character is in the atlas already: nothing is rebuilt, so textureRebuilt is not raised.
         public void RequestCharactersInTexture(string characters) { }
         public void RequestCharactersInTexture(string characters, int size) { }
@@ -64,14 +59,6 @@ namespace UnityEngine
             info = new CharacterInfo { index = ch, size = s, style = style, advance = w, glyphWidth = w, glyphHeight = s, minX = 0, maxX = w, minY = 0, maxY = (int)Math.Round(s * .8) };
             return true;
         }
-        internal static void RaiseTextureRebuilt(Font font) => textureRebuilt?.Invoke(font);
-
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size)
-            => new Font(fontname) { m_FontSize = size, m_FontNames = new[] { fontname } };
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size)
-            => new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "") { m_FontSize = size, m_FontNames = fontnames ?? new string[0] };
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial", "Liberation Sans", "DejaVu Sans" };
-        public static string[] GetPathsToOSFonts() => new string[0];
     }
 
     [RequireComponent(typeof(MeshRenderer))]
@@ -81,12 +68,10 @@ namespace UnityEngine
         public Font font { get; set; }
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
-        public float offsetZ { get; set; }
         public TextAlignment alignment { get; set; }
         public TextAnchor anchor { get; set; }
         public float characterSize { get; set; } = 1f;
         public float lineSpacing { get; set; } = 1f;
-        public float tabSize { get; set; } = 4f;
         public bool richText { get; set; } = true;
         public Color color { get; set; } = Color.white;
 

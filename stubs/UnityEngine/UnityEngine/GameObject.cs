@@ -71,7 +71,6 @@ namespace UnityEngine
         }
 
         public Scene scene { get { var s = RootObject.m_Scene; return s == null ? default : new Scene(s.handle); } }
-        public ulong sceneCullingMask => ulong.MaxValue;
 
         public void SetActive(bool value)
         {
@@ -228,18 +227,6 @@ namespace UnityEngine
                 if (ok) return go;
             }
             return null;
-        }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (var go in PlayerLoop.LiveObjects()) if (go.activeInHierarchy && go.m_Tag == tag) return go;
-            return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var l = new List<GameObject>();
-            foreach (var go in PlayerLoop.LiveObjects()) if (go.activeInHierarchy && go.m_Tag == tag) l.Add(go);
-            return l.ToArray();
         }
     }
 }

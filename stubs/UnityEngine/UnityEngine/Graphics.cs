@@ -5,8 +5,6 @@ namespace UnityEngine
 {
     public static class Graphics
     {
-        public static RenderTexture activeColorBuffer => RenderTexture.active;
-
         public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, null, -1);
         public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest, mat, -1);
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass)
@@ -22,11 +20,6 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) => Blit(source, dest, null, -1);
 
         public static void ExecuteCommandBuffer(CommandBuffer buffer) => buffer?.Execute();
-        public static void CopyTexture(Texture src, Texture dst)
-        {
-            if (src is Texture2D a && dst is Texture2D b) b.CopyPixelsFrom(a);
-            else if (src is RenderTexture ra && dst is RenderTexture rb) rb.contents = ra.contents;
-        }
         public static void SetRenderTarget(RenderTexture rt) => RenderTexture.active = rt;
 
         public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
@@ -34,9 +27,6 @@ namespace UnityEngine
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties) { }
-        public static void DrawMeshNow(Mesh mesh, Vector3 position, Quaternion rotation) { }
-        public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix) { }
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices) { }
         public static void DrawTexture(Rect screenRect, Texture texture) { }
         public static void DrawTexture(Rect screenRect, Texture texture, Material mat) { }
     }
@@ -44,10 +34,7 @@ namespace UnityEngine
     public static class GL
     {
         public const int TRIANGLES = 4, TRIANGLE_STRIP = 5, QUADS = 7, LINES = 1, LINE_STRIP = 2;
-        public static bool sRGBWrite { get; set; }
-        public static bool invertCulling { get; set; }
         public static bool wireframe { get; set; }
-        public static Matrix4x4 modelview { get; set; } = Matrix4x4.identity;
 
         // Clears the active render texture (the screen when none: nothing to keep).
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) => Clear(clearDepth, clearColor, backgroundColor, 1f);
@@ -56,23 +43,9 @@ namespace UnityEngine
             if (clearColor) RenderTexture.Fill(RenderTexture.active, backgroundColor);
         }
         public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture) => proj;
-        public static void PushMatrix() { }
-        public static void PopMatrix() { }
-        public static void LoadOrtho() { }
-        public static void LoadIdentity() { }
-        public static void LoadPixelMatrix() { }
-        public static void LoadPixelMatrix(float left, float right, float bottom, float top) { }
-        public static void LoadProjectionMatrix(Matrix4x4 mat) { }
-        public static void MultMatrix(Matrix4x4 m) { }
-        public static void Viewport(Rect pixelRect) { }
         public static void Begin(int mode) { }
         public static void End() { }
-        public static void Vertex(Vector3 v) { }
-        public static void Vertex3(float x, float y, float z) { }
-        public static void TexCoord(Vector3 v) { }
-        public static void TexCoord2(float x, float y) { }
         public static void Color(Color c) { }
         public static void Flush() { }
-        public static void IssuePluginEvent(int eventID) { }
     }
 }

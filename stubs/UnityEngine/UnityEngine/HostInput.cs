@@ -151,28 +151,6 @@ namespace UnityEngine
             return true;
         }
 
-        /// Connects a gamepad (Gamepad.current) or disconnects it.
-        public static Gamepad ConnectGamepad(bool connected = true)
-        {
-            if (!connected) { Gamepad.current = null; return null; }
-            if (Gamepad.current == null) Gamepad.current = new Gamepad();
-            return Gamepad.current;
-        }
-
-        /// Sets a gamepad stick ("leftStick", "rightStick", "dpad") or trigger ("leftTrigger", "rightTrigger": x only)
-        /// at once; it stays until changed.
-        public static void SetGamepad(string control, float x, float y = 0f)
-        {
-            var pad = Gamepad.current ?? throw new InvalidOperationException("No gamepad connected (Host.ConnectGamepad)");
-            var c = pad.TryGetChildControl(control);
-            if (c is Vector2Control v) v.Set(new Vector2(x, y));
-            else if (c is ButtonControl b) b.SetValue(x);
-            else throw new ArgumentException("Unknown gamepad control '" + control + "'");
-        }
-
-        // Mouse.WarpCursorPosition: the pointer is there at once, and stays there at the next frame.
-        internal static void SetPendingMousePosition(Vector2 position) { s_PendingMousePosition = position; }
-
         // ---- names ----
 
         static List<string> SplitCombo(string combo)

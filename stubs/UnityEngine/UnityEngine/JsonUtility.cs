@@ -38,18 +38,6 @@ namespace UnityEngine
             return obj;
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            if (string.IsNullOrWhiteSpace(json)) return;
-            using (var doc = Json.Parse(json))
-            {
-                if (doc.RootElement.ValueKind != JsonValueKind.Object) throw new ArgumentException("JSON must represent an object type.");
-                Json.Populate(objectToOverwrite, doc.RootElement, null);
-            }
-            Serialized.FillEmpty(objectToOverwrite);
-        }
-
         public static string ToJson(object obj) => ToJson(obj, false);
 
         public static string ToJson(object obj, bool prettyPrint)

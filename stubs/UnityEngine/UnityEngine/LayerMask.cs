@@ -26,12 +26,6 @@ namespace UnityEngine
             return -1;
         }
 
-        public static string LayerToName(int layer)
-        {
-            if (layer < 0 || layer >= 32) return "";
-            return names[layer] ?? "";
-        }
-
         public static int GetMask(params string[] layerNames)
         {
             if (layerNames == null) return 0;

@@ -39,12 +39,9 @@ namespace UnityEngine
 
         public Shader shader { get => _shader; set => _shader = value; }
         public int renderQueue { get => _renderQueue >= 0 ? _renderQueue : (_shader ? _shader.renderQueue : 2000); set => _renderQueue = value; }
-        public int rawRenderQueue => _renderQueue;
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
         public bool enableInstancing { get; set; }
         public bool doubleSidedGI { get; set; }
-        public int passCount => 1;
-        public string[] shaderKeywords { get { var a = new string[keywords.Count]; keywords.CopyTo(a); return a; } set { keywords.Clear(); if (value != null) foreach (var k in value) keywords.Add(k); } }
 
         static bool IsMainColor(int id) { var n = Shader.IDToName(id); return n == "_BaseColor" || n == "_Color"; }
         static bool IsMainTexture(int id) { var n = Shader.IDToName(id); return n == "_BaseMap" || n == "_MainTex"; }
@@ -59,8 +56,6 @@ namespace UnityEngine
             get => props.textures.ContainsKey(Shader.PropertyToID("_BaseMap")) ? GetTexture("_BaseMap") : GetTexture("_MainTex");
             set { SetTexture("_BaseMap", value); }
         }
-        public Vector2 mainTextureScale { get => GetTextureScale("_BaseMap"); set { SetTextureScale("_BaseMap", value); SetTextureScale("_MainTex", value); } }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_BaseMap"); set { SetTextureOffset("_BaseMap", value); SetTextureOffset("_MainTex", value); } }
 
         bool HasSet(string name) => props.Has(Shader.PropertyToID(name));
 
@@ -73,14 +68,8 @@ namespace UnityEngine
         }
         public bool HasColor(string name) => HasColor(Shader.PropertyToID(name));
         public bool HasColor(int id) => props.colors.ContainsKey(id) || System.Array.IndexOf(declaredColors, Shader.IDToName(id)) >= 0;
-        public bool HasFloat(string name) => props.floats.ContainsKey(Shader.PropertyToID(name));
-        public bool HasFloat(int id) => props.floats.ContainsKey(id);
-        public bool HasInt(string name) => HasFloat(name);
-        public bool HasInteger(string name) => HasFloat(name);
-        public bool HasVector(string name) => props.vectors.ContainsKey(Shader.PropertyToID(name)) || HasColor(name);
         public bool HasTexture(string name) => HasTexture(Shader.PropertyToID(name));
         public bool HasTexture(int id) => props.textures.ContainsKey(id) || System.Array.IndexOf(declaredTextures, Shader.IDToName(id)) >= 0;
-        public bool HasMatrix(string name) => props.matrices.ContainsKey(Shader.PropertyToID(name));
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value)
@@ -106,8 +95,6 @@ namespace UnityEngine
         public void SetInt(int nameID, int value) => props.SetFloat(nameID, value);
         public int GetInt(string name) => (int)props.GetFloat(Shader.PropertyToID(name));
         public int GetInt(int nameID) => (int)props.GetFloat(nameID);
-        public void SetInteger(string name, int value) => SetInt(name, value);
-        public void SetInteger(int nameID, int value) => SetInt(nameID, value);
         public int GetInteger(string name) => GetInt(name);
         public int GetInteger(int nameID) => GetInt(nameID);
         public void SetVector(string name, Vector4 value) => props.SetVector(Shader.PropertyToID(name), value);
@@ -134,28 +121,13 @@ namespace UnityEngine
         public void SetFloatArray(string name, float[] values) => props.SetFloatArray(Shader.PropertyToID(name), values);
         public void SetFloatArray(string name, List<float> values) => props.SetFloatArray(Shader.PropertyToID(name), values?.ToArray());
         public float[] GetFloatArray(string name) => props.GetFloatArray(Shader.PropertyToID(name));
-        public void SetTextureScale(string name, Vector2 value) => props.scales[Shader.PropertyToID(name)] = value;
-        public Vector2 GetTextureScale(string name) => props.scales.TryGetValue(Shader.PropertyToID(name), out var v) ? v : Vector2.one;
-        public void SetTextureOffset(string name, Vector2 value) => props.offsets[Shader.PropertyToID(name)] = value;
-        public Vector2 GetTextureOffset(string name) => props.offsets.TryGetValue(Shader.PropertyToID(name), out var v) ? v : Vector2.zero;
-        public int[] GetTexturePropertyNameIDs() { var a = new int[props.textures.Count]; props.textures.Keys.CopyTo(a, 0); return a; }
-        public string[] GetTexturePropertyNames() { var a = new List<string>(); foreach (var id in props.textures.Keys) a.Add(Shader.IDToName(id)); return a.ToArray(); }
 
         public void EnableKeyword(string keyword) { if (keyword != null) keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) { if (keyword != null) keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) => keyword != null && keywords.Contains(keyword);
-        public void SetKeyword(string keyword, bool value) { if (value) EnableKeyword(keyword); else DisableKeyword(keyword); }
 
         public void SetOverrideTag(string tag, string val) { if (string.IsNullOrEmpty(val)) tags.Remove(tag); else tags[tag] = val; }
         public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
         public string GetTag(string tag, bool searchFallbacks, string defaultValue) => tags.TryGetValue(tag, out var v) ? v : defaultValue;
-        public void SetShaderPassEnabled(string passName, bool enabled) => passes[passName] = enabled;
-        public bool GetShaderPassEnabled(string passName) => !passes.TryGetValue(passName, out var e) || e;
-        public bool SetPass(int pass) => true;
-        public int FindPass(string passName) => -1;
 
-        public void CopyPropertiesFromMaterial(Material mat) { if (mat != null) CopyAll(mat); }
-        public void CopyMatchingPropertiesFromMaterial(Material mat) { if (mat != null) CopyAll(mat); }
         public void Lerp(Material start, Material end, float t)
         {
             foreach (var kv in start.props.floats) if (end.props.floats.TryGetValue(kv.Key, out var e)) props.SetFloat(kv.Key, Mathf.Lerp(kv.Value, e, t));
@@ -170,7 +142,6 @@ namespace UnityEngine
     {
         internal readonly MaterialProperties props = new MaterialProperties();
         public MaterialPropertyBlock() { }
-        public bool isEmpty => props.IsEmpty;
         public void Clear() => props.Clear();
         internal void CopyFrom(MaterialPropertyBlock other) { if (other != null) props.CopyFrom(other.props); else props.Clear(); }
 
@@ -182,8 +153,6 @@ namespace UnityEngine
         public void SetInt(int nameID, int value) => props.SetFloat(nameID, value);
         public int GetInt(string name) => (int)props.GetFloat(Shader.PropertyToID(name));
         public int GetInt(int nameID) => (int)props.GetFloat(nameID);
-        public void SetInteger(string name, int value) => SetInt(name, value);
-        public void SetInteger(int nameID, int value) => SetInt(nameID, value);
         public void SetColor(string name, Color value) => props.SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => props.SetColor(nameID, value);
         public Color GetColor(string name) => props.GetColor(Shader.PropertyToID(name));
@@ -203,15 +172,9 @@ namespace UnityEngine
         public void SetFloatArray(string name, float[] values) => props.SetFloatArray(Shader.PropertyToID(name), values);
         public bool HasProperty(string name) => props.Has(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => props.Has(nameID);
-        public bool HasFloat(string name) => props.floats.ContainsKey(Shader.PropertyToID(name));
-        public bool HasFloat(int nameID) => props.floats.ContainsKey(nameID);
         public bool HasColor(string name) => props.colors.ContainsKey(Shader.PropertyToID(name));
         public bool HasColor(int nameID) => props.colors.ContainsKey(nameID);
-        public bool HasVector(string name) => props.vectors.ContainsKey(Shader.PropertyToID(name));
-        public bool HasVector(int nameID) => props.vectors.ContainsKey(nameID);
         public bool HasTexture(string name) => props.textures.ContainsKey(Shader.PropertyToID(name));
         public bool HasTexture(int nameID) => props.textures.ContainsKey(nameID);
-        public bool HasMatrix(string name) => props.matrices.ContainsKey(Shader.PropertyToID(name));
-        public bool HasInt(string name) => HasFloat(name);
     }
 }

@@ -84,26 +84,11 @@ namespace UnityEngine
             if (Math.Abs(target - current) <= maxDelta) return target;
             return current + Sign(target - current) * maxDelta;
         }
-        public static float MoveTowardsAngle(float current, float target, float maxDelta)
-        {
-            float deltaAngle = DeltaAngle(current, target);
-            if (-maxDelta < deltaAngle && deltaAngle < maxDelta) return target;
-            target = current + deltaAngle;
-            return MoveTowards(current, target, maxDelta);
-        }
         public static float SmoothStep(float from, float to, float t)
         {
             t = Clamp01(t);
             t = -2f * t * t * t + 3f * t * t;
             return to * t + from * (1f - t);
-        }
-        public static float Gamma(float value, float absmax, float gamma)
-        {
-            bool negative = value < 0f;
-            float absval = Abs(value);
-            if (absval > absmax) return negative ? -absval : absval;
-            float result = Pow(absval / absmax, gamma) * absmax;
-            return negative ? -result : result;
         }
         public static bool Approximately(float a, float b)
             => Math.Abs(b - a) < Math.Max(0.000001f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
@@ -154,26 +139,6 @@ namespace UnityEngine
             return delta;
         }
 
-        public static bool IsPowerOfTwo(int value) => value > 0 && (value & (value - 1)) == 0;
-        public static int NextPowerOfTwo(int value)
-        {
-            if (value <= 0) return 0;
-            value--; value |= value >> 1; value |= value >> 2; value |= value >> 4; value |= value >> 8; value |= value >> 16;
-            return value + 1;
-        }
-        public static int ClosestPowerOfTwo(int value)
-        {
-            int next = NextPowerOfTwo(value), prev = next >> 1;
-            return value - prev < next - value ? prev : next;
-        }
-
-        public static float LinearToGammaSpace(float value)
-        {
-            if (value <= 0f) return 0f;
-            if (value <= 0.0031308f) return 12.92f * value;
-            if (value < 1f) return 1.055f * Pow(value, 0.4166667f) - 0.055f;
-            return Pow(value, 0.45454545f);
-        }
         public static float GammaToLinearSpace(float value)
         {
             if (value <= 0.04045f) return value / 12.92f;
@@ -194,7 +159,6 @@ namespace UnityEngine
             double n = LerpD(x1, x2, v); // about -1..1
             return (float)((n + 1.0) * 0.5);
         }
-        public static float PerlinNoise1D(float x) => PerlinNoise(x, 0f);
 
         static double Fade(double t) => t * t * t * (t * (t * 6 - 15) + 10);
         static double LerpD(double a, double b, double t) => a + t * (b - a);

@@ -53,10 +53,6 @@ namespace UnityEngine
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
         public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-        public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-        public void SetColumn(int index, Vector4 column) { this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w; }
-        public void SetRow(int index, Vector4 row) { this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w; }
-        public Vector3 GetPosition() => new Vector3(m03, m13, m23);
 
         public static Matrix4x4 operator *(Matrix4x4 lhs, Matrix4x4 rhs)
         {
@@ -77,34 +73,10 @@ namespace UnityEngine
             lhs.GetColumn(0) == rhs.GetColumn(0) && lhs.GetColumn(1) == rhs.GetColumn(1) && lhs.GetColumn(2) == rhs.GetColumn(2) && lhs.GetColumn(3) == rhs.GetColumn(3);
         public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) => !(lhs == rhs);
 
-        public Vector3 MultiplyPoint(Vector3 point)
-        {
-            float x = m00 * point.x + m01 * point.y + m02 * point.z + m03;
-            float y = m10 * point.x + m11 * point.y + m12 * point.z + m13;
-            float z = m20 * point.x + m21 * point.y + m22 * point.z + m23;
-            float w = m30 * point.x + m31 * point.y + m32 * point.z + m33;
-            w = 1f / w;
-            return new Vector3(x * w, y * w, z * w);
-        }
         public Vector3 MultiplyPoint3x4(Vector3 point) => new Vector3(
             m00 * point.x + m01 * point.y + m02 * point.z + m03,
             m10 * point.x + m11 * point.y + m12 * point.z + m13,
             m20 * point.x + m21 * point.y + m22 * point.z + m23);
-        public Vector3 MultiplyVector(Vector3 vector) => new Vector3(
-            m00 * vector.x + m01 * vector.y + m02 * vector.z,
-            m10 * vector.x + m11 * vector.y + m12 * vector.z,
-            m20 * vector.x + m21 * vector.y + m22 * vector.z);
-
-        public Plane TransformPlane(Plane plane)
-        {
-            Matrix4x4 ittrans = inverse;
-            float x = plane.normal.x, y = plane.normal.y, z = plane.normal.z, w = plane.distance;
-            float xx = ittrans.m00 * x + ittrans.m10 * y + ittrans.m20 * z + ittrans.m30 * w;
-            float yy = ittrans.m01 * x + ittrans.m11 * y + ittrans.m21 * z + ittrans.m31 * w;
-            float zz = ittrans.m02 * x + ittrans.m12 * y + ittrans.m22 * z + ittrans.m32 * w;
-            float ww = ittrans.m03 * x + ittrans.m13 * y + ittrans.m23 * z + ittrans.m33 * w;
-            return new Plane(new Vector3(xx, yy, zz), ww);
-        }
 
         public static Matrix4x4 Translate(Vector3 v) => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f, m03 = v.x, m13 = v.y, m23 = v.z };
         public static Matrix4x4 Scale(Vector3 v) => new Matrix4x4 { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1f };
@@ -130,9 +102,6 @@ namespace UnityEngine
             m.m03 = pos.x; m.m13 = pos.y; m.m23 = pos.z;
             return m;
         }
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
-
-        public bool ValidTRS() => m30 == 0f && m31 == 0f && m32 == 0f && m33 != 0f && Math.Abs(determinant) > 1e-12f;
 
         public Quaternion rotation
         {
@@ -159,8 +128,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isIdentity => this == identity;
-
         public float determinant
         {
             get
@@ -173,18 +140,6 @@ namespace UnityEngine
                     + c * (e * jp_ln - f * ip_lm + h * in_jm) - d * (e * jo_kn - f * io_km + g * in_jm));
             }
         }
-        public static float Determinant(Matrix4x4 m) => m.determinant;
-
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                Matrix4x4 r = new Matrix4x4();
-                for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i];
-                return r;
-            }
-        }
-        public static Matrix4x4 Transpose(Matrix4x4 m) => m.transpose;
 
         // General inverse (zero matrix when singular, as Unity).
         public Matrix4x4 inverse
@@ -219,45 +174,6 @@ namespace UnityEngine
             }
         }
         public static Matrix4x4 Inverse(Matrix4x4 m) => m.inverse;
-        public static bool Inverse3DAffine(Matrix4x4 input, ref Matrix4x4 result)
-        {
-            if (Math.Abs(input.determinant) < 1e-20f) { result = zero; return false; }
-            result = input.inverse; return true;
-        }
-
-        // OpenGL-style projection, as Unity's Camera.projectionMatrix (camera looks down -z in view space).
-        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
-        {
-            float cotangent = 1f / (float)Math.Tan(fov * Mathf.Deg2Rad * 0.5f);
-            float deltaZ = zNear - zFar;
-            Matrix4x4 m = new Matrix4x4();
-            m.m00 = cotangent / aspect;
-            m.m11 = cotangent;
-            m.m22 = (zFar + zNear) / deltaZ;
-            m.m23 = 2f * zNear * zFar / deltaZ;
-            m.m32 = -1f;
-            return m;
-        }
-
-        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
-        {
-            Matrix4x4 m = identity;
-            float dx = right - left, dy = top - bottom, dz = zFar - zNear;
-            m.m00 = 2f / dx; m.m03 = -(right + left) / dx;
-            m.m11 = 2f / dy; m.m13 = -(top + bottom) / dy;
-            m.m22 = -2f / dz; m.m23 = -(zFar + zNear) / dz;
-            return m;
-        }
-
-        public static Matrix4x4 Frustum(float left, float right, float bottom, float top, float zNear, float zFar)
-        {
-            Matrix4x4 m = new Matrix4x4();
-            m.m00 = 2f * zNear / (right - left); m.m02 = (right + left) / (right - left);
-            m.m11 = 2f * zNear / (top - bottom); m.m12 = (top + bottom) / (top - bottom);
-            m.m22 = -(zFar + zNear) / (zFar - zNear); m.m23 = -2f * zFar * zNear / (zFar - zNear);
-            m.m32 = -1f;
-            return m;
-        }
 
         // A transform at 'from' whose +z looks at 'to' (not a view matrix), as Unity's Matrix4x4.LookAt.
         public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up)

@@ -22,23 +22,14 @@ namespace UnityEngine
         public Mesh() { name = ""; }
 
         public bool isReadable => true;
-        public IndexFormat indexFormat { get; set; }
         public int vertexCount => _vertices.Length;
         public Bounds bounds { get => _bounds; set => _bounds = value; }
 
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
         public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
-        public Vector4[] tangents { get => (Vector4[])_tangents.Clone(); set => _tangents = value != null ? (Vector4[])value.Clone() : new Vector4[0]; }
         public Color[] colors { get => (Color[])_colors.Clone(); set => _colors = value != null ? (Color[])value.Clone() : new Color[0]; }
-        public Color32[] colors32
-        {
-            get { var r = new Color32[_colors.Length]; for (int i = 0; i < r.Length; i++) r[i] = _colors[i]; return r; }
-            set { _colors = new Color[value?.Length ?? 0]; for (int i = 0; i < _colors.Length; i++) _colors[i] = value[i]; }
-        }
         public Vector2[] uv { get => GetUV(0); set => SetUV(0, value); }
         public Vector2[] uv2 { get => GetUV(1); set => SetUV(1, value); }
-        public Vector2[] uv3 { get => GetUV(2); set => SetUV(2, value); }
-        public Vector2[] uv4 { get => GetUV(3); set => SetUV(3, value); }
         Vector2[] GetUV(int ch) => _uvs[ch] != null ? (Vector2[])_uvs[ch].Clone() : new Vector2[0];
         void SetUV(int ch, Vector2[] v) => _uvs[ch] = v != null && v.Length > 0 ? (Vector2[])v.Clone() : null;
 
@@ -62,20 +53,6 @@ namespace UnityEngine
 
         public void SetVertices(List<Vector3> inVertices) => _vertices = inVertices != null ? inVertices.ToArray() : new Vector3[0];
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void GetVertices(List<Vector3> result) { result.Clear(); result.AddRange(_vertices); }
-        public void SetNormals(List<Vector3> inNormals) => _normals = inNormals != null ? inNormals.ToArray() : new Vector3[0];
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void GetNormals(List<Vector3> result) { result.Clear(); result.AddRange(_normals); }
-        public void SetTangents(List<Vector4> inTangents) => _tangents = inTangents != null ? inTangents.ToArray() : new Vector4[0];
-        public void SetColors(List<Color> inColors) => _colors = inColors != null ? inColors.ToArray() : new Color[0];
-        public void SetColors(Color[] inColors) => colors = inColors;
-        public void SetColors(List<Color32> inColors) => colors32 = inColors?.ToArray();
-        public void SetColors(Color32[] inColors) => colors32 = inColors;
-        public void SetUVs(int channel, List<Vector2> uvs) => SetUV(channel, uvs?.ToArray());
-        public void SetUVs(int channel, Vector2[] uvs) => SetUV(channel, uvs);
-        public void SetUVs(int channel, List<Vector3> uvs) { var a = new Vector2[uvs?.Count ?? 0]; for (int i = 0; i < a.Length; i++) a[i] = new Vector2(uvs[i].x, uvs[i].y); SetUV(channel, a); }
-        public void SetUVs(int channel, List<Vector4> uvs) { var a = new Vector2[uvs?.Count ?? 0]; for (int i = 0; i < a.Length; i++) a[i] = new Vector2(uvs[i].x, uvs[i].y); SetUV(channel, a); }
-        public void GetUVs(int channel, List<Vector2> result) { result.Clear(); result.AddRange(GetUV(channel)); }
 
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetTriangles(triangles, submesh, calculateBounds, 0);
@@ -97,10 +74,8 @@ namespace UnityEngine
         }
         public int[] GetTriangles(int submesh) => _topology[submesh] == MeshTopology.Triangles ? (int[])_indices[submesh].Clone() : new int[0];
         public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
-        public int[] GetIndices(int submesh) => (int[])_indices[submesh].Clone();
         public uint GetIndexCount(int submesh) => (uint)_indices[submesh].Length;
         public uint GetIndexStart(int submesh) { uint s = 0; for (int i = 0; i < submesh; i++) s += (uint)_indices[i].Length; return s; }
-        public MeshTopology GetTopology(int submesh) => _topology[submesh];
 
         public SubMeshDescriptor GetSubMesh(int index)
         {
@@ -114,15 +89,6 @@ namespace UnityEngine
                 d.bounds = BoundsOf(idx);
             }
             return d;
-        }
-
-        public void SetSubMesh(int index, SubMeshDescriptor desc, int flags = 0)
-        {
-            var all = new List<int>(); for (int i = 0; i < _indices.Count; i++) all.AddRange(_indices[i]);
-            var copy = new int[desc.indexCount];
-            for (int i = 0; i < copy.Length && desc.indexStart + i < all.Count; i++) copy[i] = all[desc.indexStart + i] + desc.baseVertex;
-            if (index >= _indices.Count) subMeshCount = index + 1;
-            _indices[index] = copy; _topology[index] = desc.topology;
         }
 
         Bounds BoundsOf(IEnumerable<int> indices)
@@ -177,13 +143,6 @@ namespace UnityEngine
             _indices.Clear(); _topology.Clear(); _indices.Add(new int[0]); _topology.Add(MeshTopology.Triangles);
             _bounds = default;
         }
-        public void MarkDynamic() { }
-        public void MarkModified() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
-        public void OptimizeIndexBuffers() { }
-        public void OptimizeReorderVertexBuffer() { }
-        public int blendShapeCount => 0;
 
         internal void CopyFrom(Mesh other)
         {

@@ -9,8 +9,6 @@ namespace UnityEngine
     {
         public MonoBehaviour() { }
 
-        public bool useGUILayout { get; set; } = true;
-        public bool runInEditMode { get; set; }
         public static void print(object message) => Debug.Log(message);
 
         // ---- coroutines -----------------------------------------------------------------------------------------
@@ -38,15 +36,9 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine) { if (routine != null) Coroutines.Stop(this, c => c == routine); }
         public void StopCoroutine(IEnumerator routine) { if (routine != null) Coroutines.Stop(this, c => c.routine == routine); }
         public void StopCoroutine(string methodName) => Coroutines.Stop(this, c => c.methodName == methodName);
-        public void StopAllCoroutines() => Coroutines.Stop(this, c => true);
 
         // ---- Invoke ---------------------------------------------------------------------------------------------
         public void Invoke(string methodName, float time) => Coroutines.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            if (repeatRate <= 0.00001f && repeatRate != 0f) throw new UnityException("Invoke repeat rate has to be larger than 0.00001F)");
-            Coroutines.AddInvoke(this, methodName, time, repeatRate);
-        }
         public void CancelInvoke() => Coroutines.CancelInvoke(this, null);
         public void CancelInvoke(string methodName) => Coroutines.CancelInvoke(this, methodName);
         public bool IsInvoking() => Coroutines.IsInvoking(this, null);
@@ -63,20 +55,9 @@ namespace UnityEngine
         }
     }
 
-    public class UnityException : Exception
-    {
-        public UnityException() { }
-        public UnityException(string message) : base(message) { }
-        public UnityException(string message, Exception innerException) : base(message, innerException) { }
-    }
     public class MissingReferenceException : Exception
     {
         public MissingReferenceException() { }
         public MissingReferenceException(string message) : base(message) { }
-    }
-    public class MissingComponentException : Exception
-    {
-        public MissingComponentException() { }
-        public MissingComponentException(string message) : base(message) { }
     }
 }

@@ -92,8 +92,6 @@ namespace UnityEngine
         {
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
-            public Vector3 animatedVelocity => Vector3.zero;
-            public Vector3 totalVelocity => velocity;
             public float remainingLifetime { get; set; }
             public float startLifetime { get; set; }
             public float startSize { get => startSize3D.x; set => startSize3D = new Vector3(value, value, value); }
@@ -103,11 +101,7 @@ namespace UnityEngine
             public Vector3 rotation3D { get; set; }
             public float angularVelocity { get => angularVelocity3D.z; set => angularVelocity3D = new Vector3(0, 0, value); }
             public Vector3 angularVelocity3D { get; set; }
-            public Vector3 axisOfRotation { get; set; }
             public uint randomSeed { get; set; }
-            public float GetCurrentSize(ParticleSystem system) => startSize;
-            public Vector3 GetCurrentSize3D(ParticleSystem system) => startSize3D;
-            public Color32 GetCurrentColor(ParticleSystem system) => startColor;
         }
 
         public struct EmitParams
@@ -115,7 +109,6 @@ namespace UnityEngine
             internal bool hasPosition, hasVelocity, hasSize, hasLifetime, hasColor, hasRotation;
             Vector3 _position, _velocity, _size3D, _rotation3D, _angular3D; float _lifetime; Color32 _color;
             public Vector3 position { get => _position; set { _position = value; hasPosition = true; } }
-            public bool applyShapeToPosition { get; set; }
             public Vector3 velocity { get => _velocity; set { _velocity = value; hasVelocity = true; } }
             public float startLifetime { get => _lifetime; set { _lifetime = value; hasLifetime = true; } }
             public float startSize { get => _size3D.x; set { _size3D = new Vector3(value, value, value); hasSize = true; } }
@@ -125,14 +118,7 @@ namespace UnityEngine
             public Vector3 rotation3D { get => _rotation3D; set { _rotation3D = value; hasRotation = true; } }
             public float angularVelocity { get => _angular3D.z; set => _angular3D = new Vector3(0, 0, value); }
             public Vector3 angularVelocity3D { get => _angular3D; set => _angular3D = value; }
-            public Vector3 axisOfRotation { get; set; }
             public uint randomSeed { get; set; }
-            public void ResetPosition() => hasPosition = false;
-            public void ResetVelocity() => hasVelocity = false;
-            public void ResetStartSize() => hasSize = false;
-            public void ResetStartLifetime() => hasLifetime = false;
-            public void ResetStartColor() => hasColor = false;
-            public void ResetRotation() => hasRotation = false;
         }
 
         // ---------------- module data ----------------
@@ -212,8 +198,6 @@ namespace UnityEngine
         internal OverLifetimeData sol { get { Sync(); return _sol; } }
         internal OverLifetimeData rol { get { Sync(); return _rol; } }
         internal OverLifetimeData vol { get { Sync(); return _vol; } }
-        internal OverLifetimeData fol { get { Sync(); return _fol; } }
-        internal OverLifetimeData lvol { get { Sync(); return _lvol; } }
         internal CollisionData co { get { Sync(); return _co; } }
         internal NoiseData no { get { Sync(); return _no; } }
         internal TrailData tr { get { Sync(); return _tr; } }
@@ -230,11 +214,8 @@ namespace UnityEngine
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
         public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(this);
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
-        public ForceOverLifetimeModule forceOverLifetime => new ForceOverLifetimeModule(this);
-        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
         public CollisionModule collision => new CollisionModule(this);
         public NoiseModule noise => new NoiseModule(this);
-        public TrailModule trails => new TrailModule(this);
 
         public struct MainModule
         {
@@ -243,14 +224,10 @@ namespace UnityEngine
             public bool loop { get => s.m.loop; set => s.m.loop = value; }
             public bool prewarm { get => s.m.prewarm; set => s.m.prewarm = value; }
             public bool playOnAwake { get => s.m.playOnAwake; set => s.m.playOnAwake = value; }
-            public MinMaxCurve startDelay { get => s.m.startDelayCurve; set => s.m.startDelayCurve = value; }
             public MinMaxCurve startLifetime { get => s.m.startLifetime; set => s.m.startLifetime = value; }
-            public float startLifetimeMultiplier { get => s.m.startLifetime.constantMax; set => s.m.startLifetime = value; }
             public MinMaxCurve startSpeed { get => s.m.startSpeed; set => s.m.startSpeed = value; }
-            public float startSpeedMultiplier { get => s.m.startSpeed.constantMax; set => s.m.startSpeed = value; }
             public bool startSize3D { get => s.m.startSize3D; set => s.m.startSize3D = value; }
             public MinMaxCurve startSize { get => s.m.startSize; set => s.m.startSize = value; }
-            public float startSizeMultiplier { get => s.m.startSize.constantMax; set => s.m.startSize = value; }
             public MinMaxCurve startSizeX { get => s.m.startSizeX; set => s.m.startSizeX = value; }
             public MinMaxCurve startSizeY { get => s.m.startSizeY; set => s.m.startSizeY = value; }
             public MinMaxCurve startSizeZ { get => s.m.startSizeZ; set => s.m.startSizeZ = value; }
@@ -262,7 +239,6 @@ namespace UnityEngine
             public float flipRotation { get => s.m.flipRotation; set => s.m.flipRotation = value; }
             public MinMaxGradient startColor { get => s.m.startColor; set => s.m.startColor = value; }
             public MinMaxCurve gravityModifier { get => s.m.gravityModifier; set => s.m.gravityModifier = value; }
-            public float gravityModifierMultiplier { get => s.m.gravityModifier.constantMax; set => s.m.gravityModifier = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => s.m.simulationSpace; set => s.m.simulationSpace = value; }
             public Transform customSimulationSpace { get => s.m.customSimulationSpace; set => s.m.customSimulationSpace = value; }
             public float simulationSpeed { get => s.m.simulationSpeed; set => s.m.simulationSpeed = value; }
@@ -278,7 +254,6 @@ namespace UnityEngine
             readonly ParticleSystem s; internal EmissionModule(ParticleSystem s) { this.s = s; }
             public bool enabled { get => s.em.enabled; set => s.em.enabled = value; }
             public MinMaxCurve rateOverTime { get => s.em.rateOverTime; set => s.em.rateOverTime = value; }
-            public float rateOverTimeMultiplier { get => s.em.rateOverTime.constantMax; set => s.em.rateOverTime = value; }
             public MinMaxCurve rateOverDistance { get => s.em.rateOverDistance; set => s.em.rateOverDistance = value; }
             public int burstCount { get => s.em.burstCount; set => s.em.burstCount = value; }
         }
@@ -315,7 +290,6 @@ namespace UnityEngine
             public bool enabled { get => s.sol.enabled; set => s.sol.enabled = value; }
             public bool separateAxes { get => s.sol.separateAxes; set => s.sol.separateAxes = value; }
             public MinMaxCurve size { get => s.sol.size; set => s.sol.size = value; }
-            public float sizeMultiplier { get => s.sol.multiplier; set => s.sol.multiplier = value; }
             public MinMaxCurve x { get => s.sol.x; set => s.sol.x = value; }
             public MinMaxCurve y { get => s.sol.y; set => s.sol.y = value; }
             public MinMaxCurve z { get => s.sol.z; set => s.sol.z = value; }
@@ -328,7 +302,6 @@ namespace UnityEngine
             public MinMaxCurve x { get => s.rol.x; set => s.rol.x = value; }
             public MinMaxCurve y { get => s.rol.y; set => s.rol.y = value; }
             public MinMaxCurve z { get => s.rol.z; set => s.rol.z = value; }
-            public float zMultiplier { get => s.rol.multiplier; set => s.rol.multiplier = value; }
         }
         public struct VelocityOverLifetimeModule
         {
@@ -344,22 +317,6 @@ namespace UnityEngine
             public MinMaxCurve radial { get => s.vol.radial; set => s.vol.radial = value; }
             public MinMaxCurve speedModifier { get => s.vol.speedModifier; set => s.vol.speedModifier = value; }
         }
-        public struct ForceOverLifetimeModule
-        {
-            readonly ParticleSystem s; internal ForceOverLifetimeModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.fol.enabled; set => s.fol.enabled = value; }
-            public ParticleSystemSimulationSpace space { get => s.fol.space; set => s.fol.space = value; }
-            public MinMaxCurve x { get => s.fol.x; set => s.fol.x = value; }
-            public MinMaxCurve y { get => s.fol.y; set => s.fol.y = value; }
-            public MinMaxCurve z { get => s.fol.z; set => s.fol.z = value; }
-        }
-        public struct LimitVelocityOverLifetimeModule
-        {
-            readonly ParticleSystem s; internal LimitVelocityOverLifetimeModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.lvol.enabled; set => s.lvol.enabled = value; }
-            public MinMaxCurve limit { get => s.lvol.size; set => s.lvol.size = value; }
-            public float dampen { get => s.lvol.multiplier; set => s.lvol.multiplier = value; }
-        }
         public struct CollisionModule
         {
             readonly ParticleSystem s; internal CollisionModule(ParticleSystem s) { this.s = s; }
@@ -368,9 +325,7 @@ namespace UnityEngine
             public ParticleSystemCollisionMode mode { get => s.co.mode; set => s.co.mode = value; }
             public ParticleSystemCollisionQuality quality { get => s.co.quality; set => s.co.quality = value; }
             public MinMaxCurve dampen { get => s.co.dampen; set => s.co.dampen = value; }
-            public float dampenMultiplier { get => s.co.dampen.constantMax; set => s.co.dampen = value; }
             public MinMaxCurve bounce { get => s.co.bounce; set => s.co.bounce = value; }
-            public float bounceMultiplier { get => s.co.bounce.constantMax; set => s.co.bounce = value; }
             public MinMaxCurve lifetimeLoss { get => s.co.lifetimeLoss; set => s.co.lifetimeLoss = value; }
             public float radiusScale { get => s.co.radiusScale; set => s.co.radiusScale = value; }
             public float minKillSpeed { get => s.co.minKillSpeed; set => s.co.minKillSpeed = value; }
@@ -391,21 +346,6 @@ namespace UnityEngine
             public int octaveCount { get => s.no.octaveCount; set => s.no.octaveCount = value; }
             public ParticleSystemNoiseQuality quality { get => s.no.quality; set => s.no.quality = value; }
         }
-        public struct TrailModule
-        {
-            readonly ParticleSystem s; internal TrailModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.tr.enabled; set => s.tr.enabled = value; }
-            public float ratio { get => s.tr.ratio; set => s.tr.ratio = value; }
-            public MinMaxCurve lifetime { get => s.tr.lifetime; set => s.tr.lifetime = value; }
-            public float minVertexDistance { get => s.tr.minVertexDistance; set => s.tr.minVertexDistance = value; }
-            public bool worldSpace { get => s.tr.worldSpace; set => s.tr.worldSpace = value; }
-            public bool dieWithParticles { get => s.tr.dieWithParticles; set => s.tr.dieWithParticles = value; }
-            public bool inheritParticleColor { get => s.tr.inheritParticleColor; set => s.tr.inheritParticleColor = value; }
-            public bool sizeAffectsWidth { get => s.tr.sizeAffectsWidth; set => s.tr.sizeAffectsWidth = value; }
-            public MinMaxCurve widthOverTrail { get => s.tr.widthOverTrail; set => s.tr.widthOverTrail = value; }
-            public MinMaxGradient colorOverLifetime { get => s.tr.colorOverLifetime; set => s.tr.colorOverLifetime = value; }
-            public MinMaxGradient colorOverTrail { get => s.tr.colorOverTrail; set => s.tr.colorOverTrail = value; }
-        }
 
         // ---------------- state and simulation ----------------
         readonly List<Particle> live = new List<Particle>();
@@ -413,15 +353,8 @@ namespace UnityEngine
         float playTime, emitDebt, lastStep = float.NaN;
 
         public bool isPlaying { get { Step(); return playing && !paused; } }
-        public bool isEmitting { get { Step(); return playing && !paused && emitting; } }
-        public bool isStopped { get { Step(); return !playing && !paused; } }
-        public bool isPaused => paused;
-        public int particleCount { get { Step(); return live.Count; } }
         public float time { get { Step(); return playTime; } set => playTime = value; }
-        public float totalTime => playTime;
         public uint randomSeed { get; set; }
-        public bool useAutoRandomSeed { get; set; } = true;
-        public bool proceduralSimulationSupported => true;
 
         float Now => m.useUnscaledTime ? Time.unscaledTime : Time.time;
 
@@ -597,20 +530,7 @@ namespace UnityEngine
         public ParticleSystemRenderSpace alignment { get; set; }
         public ParticleSystemSortMode sortMode { get; set; }
         public Mesh mesh { get => meshes.Length > 0 ? meshes[0] : null; set => meshes = value ? new[] { value } : new Mesh[0]; }
-        public int meshCount => meshes.Length;
-        public void SetMeshes(Mesh[] value) => meshes = value != null ? (Mesh[])value.Clone() : new Mesh[0];
-        public int GetMeshes(Mesh[] dest) { int n = Math.Min(dest.Length, meshes.Length); Array.Copy(meshes, dest, n); return n; }
-        public Material trailMaterial { get; set; }
-        public float lengthScale { get; set; } = 2f;
-        public float velocityScale { get; set; }
-        public float cameraVelocityScale { get; set; }
-        public float normalDirection { get; set; } = 1f;
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = .5f;
-        public float sortingFudge { get; set; }
         public Vector3 pivot { get; set; }
-        public bool allowRoll { get; set; } = true;
-        public bool enableGPUInstancing { get; set; } = true;
         internal override Bounds MeshLocalBounds(out bool has) { has = false; return default; }
     }
 }

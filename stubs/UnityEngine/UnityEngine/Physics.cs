@@ -6,21 +6,12 @@ namespace UnityEngine
 {
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
         public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; }
-        public static float defaultContactOffset { get; set; } = 0.01f;
-        public static float bounceThreshold { get; set; } = 2f;
-        public static float sleepThreshold { get; set; } = 0.005f;
-        public static int defaultSolverIterations { get; set; } = 6;
-        public static int defaultSolverVelocityIterations { get; set; } = 1;
-        public static float defaultMaxAngularSpeed { get; set; } = 50f;
-        public static SimulationMode simulationMode { get; set; } = SimulationMode.FixedUpdate;
 
         // ---- ignore rules (collisions only; queries are not affected, as in Unity)
         internal static readonly HashSet<long> ignoredPairs = new HashSet<long>();
@@ -43,13 +34,6 @@ namespace UnityEngine
         {
             if (!collider1 || !collider2) return false;
             return ignoredPairs.Contains(PairKey(collider1, collider2));
-        }
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            if (layer1 < 0 || layer1 > 31 || layer2 < 0 || layer2 > 31) return;
-            if (ignore) { layerIgnore[layer1] |= 1 << layer2; layerIgnore[layer2] |= 1 << layer1; }
-            else { layerIgnore[layer1] &= ~(1 << layer2); layerIgnore[layer2] &= ~(1 << layer1); }
         }
 
         public static bool GetIgnoreLayerCollision(int layer1, int layer2)
@@ -247,16 +231,6 @@ namespace UnityEngine
             return CapsuleCast(point1, point2, radius, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         }
 
-        public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return SweepHits(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
-        }
-
-        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Fill(SweepHits(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
-        }
-
         // ---- overlaps
         static List<Collider> Overlapping(Shape query, int layerMask, QueryTriggerInteraction q)
         {
@@ -269,11 +243,6 @@ namespace UnityEngine
         static Shape Box(Vector3 center, Vector3 halfExtents, Quaternion orientation)
         {
             return Shape.Box(center, orientation, PhysicsGeometry.AbsV(halfExtents));
-        }
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Overlapping(Shape.Capsule(position, position, radius), layerMask, queryTriggerInteraction).Count > 0;
         }
 
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -289,21 +258,6 @@ namespace UnityEngine
         public static bool CheckBox(Vector3 center, Vector3 halfExtents)
         {
             return CheckBox(center, halfExtents, Quaternion.identity);
-        }
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Overlapping(Shape.Capsule(position, position, radius), layerMask, queryTriggerInteraction).ToArray();
-        }
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Fill(Overlapping(Shape.Capsule(position, position, radius), layerMask, queryTriggerInteraction), results);
-        }
-
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Overlapping(Shape.Capsule(point0, point1, radius), layerMask, queryTriggerInteraction).ToArray();
         }
 
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -396,8 +350,6 @@ namespace UnityEngine
             queriesHitTriggers = true; queriesHitBackfaces = false;
         }
     }
-
-    public enum SimulationMode { FixedUpdate = 0, Update = 1, Script = 2 }
 
     // ---- the geometry behind the queries (not Unity's API): world-space shapes, closest points, ray intersections,
     // overlaps (separating axes) and sweeps (conservative advancement)

@@ -15,23 +15,13 @@ namespace UnityEngine
         bool? worldOverride; Bounds worldOverrideValue;
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public bool forceRenderingOff { get; set; }
-        public bool staticShadowCaster { get; set; }
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public uint renderingLayerMask { get; set; } = 1;
-        public int rendererPriority { get; set; }
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public Transform probeAnchor { get; set; }
-        public int lightmapIndex { get; set; } = -1;
-        public Vector4 lightmapScaleOffset { get; set; } = new Vector4(1, 1, 0, 0);
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
         public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
@@ -65,13 +55,8 @@ namespace UnityEngine
             get { for (int i = 0; i < shared.Length; i++) Instance(i); return (Material[])shared.Clone(); }
             set { sharedMaterials = value; if (value != null) foreach (var m in value) if (m != null) instances.Add(m); }
         }
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(shared); }
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
-        public void SetSharedMaterials(List<Material> m) => sharedMaterials = m?.ToArray();
-        public void SetMaterials(List<Material> m) => materials = m?.ToArray();
 
         // ---- property blocks: the whole renderer's, and one per material index ----
-        public bool HasPropertyBlock() => (block != null && !block.isEmpty) || blocks.Count > 0;
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
             if (properties == null) { block = null; return; }
@@ -95,7 +80,6 @@ namespace UnityEngine
             get { if (localOverride == true) return localOverrideValue; return MeshLocalBounds(out _); }
             set { localOverride = true; localOverrideValue = value; }
         }
-        public void ResetLocalBounds() => localOverride = null;
         public Bounds bounds
         {
             get
@@ -108,7 +92,6 @@ namespace UnityEngine
             }
             set { worldOverride = true; worldOverrideValue = value; }
         }
-        public void ResetBounds() => worldOverride = null;
 
         internal static Bounds TransformBounds(Matrix4x4 m, Bounds local)
         {
@@ -126,12 +109,8 @@ namespace UnityEngine
         }
     }
 
-    public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }
-
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
-        public int subMeshStartIndex => 0;
         internal override Bounds MeshLocalBounds(out bool has)
         {
             var filter = GetComponent<MeshFilter>();
@@ -152,9 +131,7 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = new Transform[0];
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
-        public bool skinnedMotionVectors { get; set; } = true;
         public SkinQuality quality { get; set; }
-        public bool forceMatrixRecalculationPerRender { get; set; }
         internal override Transform BoundsTransform => rootBone ? rootBone : transform;
         internal override Bounds MeshLocalBounds(out bool has)
         {
@@ -166,7 +143,6 @@ namespace UnityEngine
             if (mesh == null) throw new System.ArgumentNullException(nameof(mesh));
             if (this.mesh) mesh.CopyFrom(this.mesh); else mesh.Clear();
         }
-        public float GetBlendShapeWeight(int index) => blendWeights.TryGetValue(index, out var w) ? w : 0f;
         public void SetBlendShapeWeight(int index, float value) => blendWeights[index] = value;
     }
 
@@ -191,52 +167,15 @@ namespace UnityEngine
     }
 
     public enum LineAlignment { View = 0, TransformZ = 1 }
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
 
     public sealed class TrailRenderer : Renderer
     {
         readonly List<Vector3> points = new List<Vector3>();
         public float time { get; set; } = 5f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
-        public AnimationCurve widthCurve { get; set; }
         public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get; set; }
-        public float minVertexDistance { get; set; } = .1f;
         public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
-        public int numCornerVertices { get; set; }
-        public int numCapVertices { get; set; }
         public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
-        public int positionCount => points.Count;
         public void Clear() => points.Clear();
-        public void AddPosition(Vector3 position) => points.Add(position);
-        public Vector3 GetPosition(int index) => points[index];
-    }
-
-    public sealed class LineRenderer : Renderer
-    {
-        Vector3[] positions = new Vector3[2];
-        public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
-        public AnimationCurve widthCurve { get; set; }
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get; set; }
-        public int numCornerVertices { get; set; }
-        public int numCapVertices { get; set; }
-        public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
-        public int positionCount { get => positions.Length; set => System.Array.Resize(ref positions, System.Math.Max(0, value)); }
-        public void SetPosition(int index, Vector3 position) => positions[index] = position;
-        public Vector3 GetPosition(int index) => positions[index];
-        public void SetPositions(Vector3[] values) { positions = (Vector3[])values.Clone(); }
-        public int GetPositions(Vector3[] dest) { int n = System.Math.Min(dest.Length, positions.Length); System.Array.Copy(positions, dest, n); return n; }
     }
 }

@@ -25,24 +25,16 @@ namespace UnityEngine
         public Vector3 angularVelocity { get { return m_AngularVelocity; } set { m_AngularVelocity = value; m_Sleeping = false; } }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
         public float drag { get { return linearDamping; } set { linearDamping = value; } }
-        public float angularDrag { get { return angularDamping; } set { angularDamping = value; } }
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public RigidbodyConstraints constraints { get; set; }
         public int solverIterations { get; set; } = 6;
-        public int solverVelocityIterations { get; set; } = 1;
         public float maxAngularVelocity { get; set; } = 50f;
-        public float maxLinearVelocity { get; set; } = 1e16f;
-        public float maxDepenetrationVelocity { get; set; } = 1e32f;
-        public float sleepThreshold { get; set; } = 0.005f;
         public bool automaticCenterOfMass { get; set; } = true;
         public bool automaticInertiaTensor { get; set; } = true;
-        public LayerMask includeLayers { get; set; }
-        public LayerMask excludeLayers { get; set; }
         public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
 
         public Vector3 inertiaTensor
@@ -58,21 +50,15 @@ namespace UnityEngine
             set { m_CenterOfMass = value; m_CenterOfMassSet = true; automaticCenterOfMass = false; }
         }
 
-        public void ResetCenterOfMass() { m_CenterOfMassSet = false; automaticCenterOfMass = true; }
-        public void ResetInertiaTensor() { m_InertiaSet = false; automaticInertiaTensor = true; }
-
         public Vector3 worldCenterOfMass { get { return transform.position + transform.rotation * centerOfMass; } }
 
         public Vector3 position { get { return transform.position; } set { transform.position = value; } }
         public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
 
-        public void MovePosition(Vector3 position) { transform.position = position; }
-        public void MoveRotation(Quaternion rot) { transform.rotation = rot; }
         public void Move(Vector3 position, Quaternion rotation) { transform.SetPositionAndRotation(position, rotation); }
 
         public void Sleep() { m_Sleeping = true; m_Velocity = Vector3.zero; m_AngularVelocity = Vector3.zero; }
         public void WakeUp() { m_Sleeping = false; }
-        public bool IsSleeping() { return m_Sleeping; }
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
@@ -89,8 +75,6 @@ namespace UnityEngine
 
         public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) { AddForce(new Vector3(x, y, z), mode); }
 
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) { AddForce(transform.rotation * force, mode); }
-
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic) return;
@@ -106,29 +90,11 @@ namespace UnityEngine
 
         public void AddTorque(float x, float y, float z, ForceMode mode = ForceMode.Force) { AddTorque(new Vector3(x, y, z), mode); }
 
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { AddTorque(transform.rotation * torque, mode); }
-
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
         {
             AddForce(force, mode);
             AddTorque(PhysicsGeometry.Cross(position - worldCenterOfMass, force), mode);
         }
-
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-            Vector3 com = worldCenterOfMass, from = explosionPosition - Vector3.up * upwardsModifier;
-            Vector3 d = com - from; float l = PhysicsGeometry.Len(d);
-            if (explosionRadius > 0f && l > explosionRadius) return;
-            float k = explosionRadius > 0f ? 1f - l / explosionRadius : 1f;
-            AddForceAtPosition(PhysicsGeometry.Norm(d) * explosionForce * k, com, mode);
-        }
-
-        public Vector3 GetPointVelocity(Vector3 worldPoint)
-        {
-            return m_Velocity + PhysicsGeometry.Cross(m_AngularVelocity, worldPoint - worldCenterOfMass);
-        }
-
-        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) { return GetPointVelocity(transform.TransformPoint(relativePoint)); }
 
         public Vector3 ClosestPointOnBounds(Vector3 position)
         {

@@ -17,30 +17,18 @@ namespace UnityEngine
         public static double timeAsDouble => s_InFixedStep ? s_FixedTime : s_Time;
         public static float deltaTime => s_InFixedStep ? s_FixedDeltaTime : s_DeltaTime;
         public static float unscaledTime => (float)s_UnscaledTime;
-        public static double unscaledTimeAsDouble => s_UnscaledTime;
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
-        public static float smoothDeltaTime => s_DeltaTime;
         public static float fixedTime => (float)s_FixedTime;
-        public static double fixedTimeAsDouble => s_FixedTime;
-        public static float fixedUnscaledTime => (float)s_FixedTime;
-        public static float fixedUnscaledDeltaTime => s_FixedDeltaTime;
         public static float fixedDeltaTime { get => s_FixedDeltaTime; set => s_FixedDeltaTime = Mathf.Max(0.0001f, value); }
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static float maximumParticleDeltaTime { get; set; } = 0.03f;
         public static float timeScale
         {
             get => s_TimeScale;
             set { if (value < 0f) throw new ArgumentException("Time.timeScale is out of range. The value cannot be negative."); s_TimeScale = value; }
         }
         public static int frameCount => s_FrameCount;
-        public static int renderedFrameCount => s_FrameCount;
         public static float realtimeSinceStartup => (float)s_Realtime;
         public static double realtimeSinceStartupAsDouble => s_Realtime;
-        public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoadTime);
-        public static double timeSinceLevelLoadAsDouble => s_Time - s_LevelLoadTime;
-        public static bool inFixedTimeStep => s_InFixedStep;
-        public static int captureFramerate { get; set; }
-        public static float captureDeltaTime { get; set; }
 
         internal static void Reset()
         {
@@ -83,21 +71,8 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isBatchMode => false;
         public static bool isFocused { get; internal set; } = true;
-        public static bool isMobilePlatform => false;
-        public static bool isConsolePlatform => false;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static string version => "1.0";
-        public static string unityVersion => "6000.0.0f1";
-        public static string productName => "PALE HORSE";
-        public static string companyName => "MoonThemedGame";
-        public static string identifier => "com.moonthemedgame.palehorse";
-        public static string dataPath => AppContext.BaseDirectory;
-        public static string streamingAssetsPath => System.IO.Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
-        public static string persistentDataPath => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "MoonThemedGame");
-        public static string temporaryCachePath => System.IO.Path.GetTempPath();
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; } = true;
         public static event Action quitting;
@@ -133,10 +108,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool isDebugBuild => true;
-        public static bool developerConsoleVisible { get; set; }
-        public static ILogger unityLogger { get; } = new Logger();
-
         internal static void Write(LogType type, string text)
         {
             string line = type switch
@@ -152,16 +123,10 @@ namespace UnityEngine
 
         public static void Log(object message) => Write(LogType.Log, ToText(message));
         public static void Log(object message, Object context) => Write(LogType.Log, ToText(message));
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-        public static void LogFormat(Object context, string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, ToText(message));
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, ToText(message));
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
-        public static void LogWarningFormat(Object context, string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, ToText(message));
         public static void LogError(object message, Object context) => Write(LogType.Error, ToText(message));
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
-        public static void LogErrorFormat(Object context, string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context)
         {
@@ -179,7 +144,6 @@ namespace UnityEngine
         public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, ToText(message)); }
         public static void Assert(bool condition, object message, Object context) { if (!condition) Write(LogType.Assert, ToText(message)); }
         public static void Assert(bool condition, Object context) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
-        public static void AssertFormat(bool condition, string format, params object[] args) { if (!condition) Write(LogType.Assert, string.Format(format, args)); }
         public static void DrawLine(Vector3 start, Vector3 end) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
@@ -193,29 +157,7 @@ namespace UnityEngine
         static string ToText(object message) => message == null ? "Null" : message.ToString();
     }
 
-    public interface ILogger
-    {
-        bool logEnabled { get; set; }
-        void Log(object message);
-        void LogWarning(string tag, object message);
-        void LogError(string tag, object message);
-    }
-    public class Logger : ILogger
-    {
-        public bool logEnabled { get; set; } = true;
-        public void Log(object message) { if (logEnabled) Debug.Log(message); }
-        public void LogWarning(string tag, object message) { if (logEnabled) Debug.LogWarning(tag + ": " + message); }
-        public void LogError(string tag, object message) { if (logEnabled) Debug.LogError(tag + ": " + message); }
-    }
-
     public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
-    public struct Resolution
-    {
-        public int width { get; set; }
-        public int height { get; set; }
-        public int refreshRate { get; set; }
-        public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz";
-    }
 
     public static class Screen
     {
@@ -223,20 +165,12 @@ namespace UnityEngine
         static int s_Width = DefaultWidth, s_Height = DefaultHeight;
         public static int width => s_Width;
         public static int height => s_Height;
-        public static float dpi => 96f;
         public static bool fullScreen { get; set; } = true;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-        public static Resolution currentResolution => new Resolution { width = s_Width, height = s_Height, refreshRate = 60 };
-        public static Resolution[] resolutions => new[] { currentResolution };
-        public static Rect safeArea => new Rect(0, 0, s_Width, s_Height);
-        public static int sleepTimeout { get; set; }
-        public static void SetResolution(int width, int height, bool fullscreen) { s_Width = Math.Max(1, width); s_Height = Math.Max(1, height); fullScreen = fullscreen; }
-        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { s_Width = Math.Max(1, width); s_Height = Math.Max(1, height); fullScreenMode = fullscreenMode; }
         internal static void Reset() { s_Width = DefaultWidth; s_Height = DefaultHeight; fullScreen = true; fullScreenMode = FullScreenMode.FullScreenWindow; }
     }
 
     public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
-    public enum CursorMode { Auto = 0, ForceSoftware = 1 }
 
     public static class Cursor
     {

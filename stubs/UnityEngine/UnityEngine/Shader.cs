@@ -14,8 +14,6 @@ namespace UnityEngine
 
         public bool isSupported => true;
         public int renderQueue => 2000;
-        public int maximumLOD { get; set; } = -1;
-        public int passCount => 1;
 
         public static Shader Find(string name)
         {
@@ -41,31 +39,18 @@ namespace UnityEngine
         public static void SetGlobalFloat(int id, float value) => globals.SetFloat(id, value);
         public static void SetGlobalInt(string name, int value) => globals.SetFloat(PropertyToID(name), value);
         public static void SetGlobalInt(int id, int value) => globals.SetFloat(id, value);
-        public static void SetGlobalInteger(string name, int value) => globals.SetFloat(PropertyToID(name), value);
         public static void SetGlobalVector(string name, Vector4 value) => globals.SetVector(PropertyToID(name), value);
         public static void SetGlobalVector(int id, Vector4 value) => globals.SetVector(id, value);
         public static void SetGlobalColor(string name, Color value) => globals.SetColor(PropertyToID(name), value);
         public static void SetGlobalColor(int id, Color value) => globals.SetColor(id, value);
-        public static void SetGlobalTexture(string name, Texture value) => globals.SetTexture(PropertyToID(name), value);
-        public static void SetGlobalTexture(int id, Texture value) => globals.SetTexture(id, value);
         public static void SetGlobalMatrix(string name, Matrix4x4 value) => globals.SetMatrix(PropertyToID(name), value);
         public static void SetGlobalVectorArray(string name, Vector4[] values) => globals.SetVectorArray(PropertyToID(name), values);
         public static void SetGlobalVectorArray(string name, List<Vector4> values) => globals.SetVectorArray(PropertyToID(name), values?.ToArray());
         public static void SetGlobalVectorArray(int id, Vector4[] values) => globals.SetVectorArray(id, values);
-        public static void SetGlobalFloatArray(string name, float[] values) => globals.SetFloatArray(PropertyToID(name), values);
         public static float GetGlobalFloat(string name) => globals.GetFloat(PropertyToID(name));
         public static float GetGlobalFloat(int id) => globals.GetFloat(id);
-        public static int GetGlobalInt(string name) => (int)globals.GetFloat(PropertyToID(name));
-        public static Vector4 GetGlobalVector(string name) => globals.GetVector(PropertyToID(name));
-        public static Vector4 GetGlobalVector(int id) => globals.GetVector(id);
-        public static Color GetGlobalColor(string name) => globals.GetColor(PropertyToID(name));
-        public static Texture GetGlobalTexture(string name) => globals.GetTexture(PropertyToID(name));
-        public static Vector4[] GetGlobalVectorArray(string name) => globals.GetVectorArray(PropertyToID(name));
         public static void EnableKeyword(string keyword) => globalKeywords.Add(keyword);
-        public static void DisableKeyword(string keyword) => globalKeywords.Remove(keyword);
-        public static bool IsKeywordEnabled(string keyword) => globalKeywords.Contains(keyword);
         static readonly HashSet<string> globalKeywords = new HashSet<string>();
-        public static int globalMaximumLOD { get; set; } = int.MaxValue;
     }
 
     // The property values a material or a property block holds, by property id.
@@ -83,7 +68,6 @@ namespace UnityEngine
 
         public bool Has(int id) => floats.ContainsKey(id) || vectors.ContainsKey(id) || colors.ContainsKey(id) || textures.ContainsKey(id)
             || matrices.ContainsKey(id) || vectorArrays.ContainsKey(id) || floatArrays.ContainsKey(id);
-        public bool IsEmpty => floats.Count + vectors.Count + colors.Count + textures.Count + matrices.Count + vectorArrays.Count + floatArrays.Count == 0;
 
         public void SetFloat(int id, float v) => floats[id] = v;
         public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;

@@ -14,7 +14,6 @@ namespace UnityEngine
 
         public string text => m_Text;
         public byte[] bytes => m_Bytes ??= Encoding.UTF8.GetBytes(m_Text);
-        public long dataSize => bytes.Length;
         public override string ToString() => text;
     }
 }

@@ -22,13 +22,9 @@ namespace UnityEngine
         public TextureWrapMode wrapModeU { get; set; }
         public TextureWrapMode wrapModeV { get; set; }
         public TextureWrapMode wrapModeW { get; set; }
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public int mipmapCount { get; internal set; } = 1;
         public virtual TextureDimension dimension { get => TextureDimension.Tex2D; set { } }
         public virtual bool isReadable => true;
-        public Vector2 texelSize => new Vector2(w > 0 ? 1f / w : 0f, h > 0 ? 1f / h : 0f);
-        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
         public void IncrementUpdateCount() => updateCount++;
         public uint updateCount { get; private set; }
     }
@@ -64,15 +60,6 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
         public Color GetPixel(int x, int y) => Pixels[Wrap(y, h, wrapModeV) * w + Wrap(x, w, wrapModeU)];
         public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
-        public Color GetPixelBilinear(float u, float v)
-        {
-            float fx = u * w - .5f, fy = v * h - .5f;
-            int x0 = (int)Math.Floor(fx), y0 = (int)Math.Floor(fy);
-            float tx = fx - x0, ty = fy - y0;
-            var a = Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), tx);
-            var b = Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), tx);
-            return Color.Lerp(a, b, ty);
-        }
         public Color[] GetPixels() => (Color[])Pixels.Clone();
         public Color[] GetPixels(int miplevel) => GetPixels();
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
@@ -124,14 +111,6 @@ namespace UnityEngine
         }
         public static Texture2D whiteTexture => Solid(ref white, "UnityWhite", Color.white);
         public static Texture2D blackTexture => Solid(ref black, "UnityBlack", new Color(0, 0, 0, 0));
-        public static Texture2D grayTexture => Solid(ref gray, "UnityGrey", new Color(.5f, .5f, .5f, .5f));
-        public static Texture2D redTexture => Solid(ref red, "UnityRed", new Color(1, 0, 0, 1));
-        public static Texture2D normalTexture => Solid(ref normal, "UnityNormalMap", new Color(.5f, .5f, 1, .5f));
-
-        internal void CopyPixelsFrom(Texture2D other)
-        {
-            w = other.w; h = other.h; pixels = other.pixels != null ? (Color[])other.pixels.Clone() : null;
-        }
     }
 
     public struct RenderTextureDescriptor
@@ -185,18 +164,8 @@ namespace UnityEngine
         public bool autoGenerateMips { get; set; }
         public bool enableRandomWrite { get; set; }
         public int volumeDepth { get; set; } = 1;
-        public bool useDynamicScale { get; set; }
-        public RenderTextureDescriptor descriptor
-        {
-            get => new RenderTextureDescriptor(w, h, format, depth) { msaaSamples = antiAliasing, useMipMap = useMipMap, enableRandomWrite = enableRandomWrite, sRGB = sRGB };
-            set { w = value.width; h = value.height; format = value.colorFormat; depth = value.depthBufferBits; antiAliasing = Math.Max(1, value.msaaSamples); }
-        }
         public bool Create() { created = true; return true; }
         public void Release() { created = false; contents = Color.clear; }
-        public bool IsCreated() => created;
-        public void DiscardContents() { contents = Color.clear; }
-        public void DiscardContents(bool discardColor, bool discardDepth) { if (discardColor) contents = Color.clear; }
-        public void MarkRestoreExpected() { }
 
         internal static void Fill(RenderTexture target, Color color) { if (target) target.contents = color; }
 
@@ -218,12 +187,5 @@ namespace UnityEngine
         }
         public static RenderTexture GetTemporary(RenderTextureDescriptor desc) => GetTemporary(desc.width, desc.height, desc.depthBufferBits, desc.colorFormat, RenderTextureReadWrite.Default, desc.msaaSamples);
         public static void ReleaseTemporary(RenderTexture temp) { if (temp && !pool.Contains(temp)) pool.Add(temp); }
-    }
-
-    public sealed class Cubemap : Texture
-    {
-        internal Cubemap() { w = h = 4; }
-        public Cubemap(int width, TextureFormat format, bool mipChain) { w = h = width; }
-        public override TextureDimension dimension { get => TextureDimension.Cube; set { } }
     }
 }
