@@ -8,13 +8,11 @@ namespace MoonThemedGame.Rendering
     [DisallowMultipleComponent]
     public sealed class EnvironmentalMotes : MonoBehaviour
     {
-        private ParticleSystem motes;
-
         /// <summary>Starts the motes in a sphere sized for the operator's scale; no material: the shared dust.</summary>
         public void Configure(Material material, float scale)
         {
             scale = Mathf.Max(0.1f, scale);
-            motes = WeatherImpactFx.MakeParticles(transform, "Motes / floating dust", material ? material : RepairFeedbackFx.DustMaterial, 9f, 0.012f * scale, 160, true);
+            var motes = WeatherImpactFx.MakeParticles(transform, "Motes / floating dust", material ? material : RepairFeedbackFx.DustMaterial, 9f, 0.012f * scale, 160, true);
             var main = motes.main;
             main.startSpeed = new ParticleSystem.MinMaxCurve(0.01f * scale, 0.05f * scale);
             main.startColor = new Color(0.8f, 0.78f, 0.72f, 0.25f);

@@ -68,7 +68,7 @@ namespace MoonThemedGame.Scavenger
         /// <summary>0..1 interference on the feed: the failing battery, a weak carrier, a rival attack.</summary>
         public float Noise { get; private set; }
         /// <summary>0..1, how far the carrier has fallen.</summary>
-        public float Degradation { get; private set; }
+        public float Degradation => 1f - UplinkQuality;
         /// <summary>Expected packet loss, in percent.</summary>
         public float ExpectedLoss { get; private set; }
         public bool HasPicture => Phase == LinkPhase.Live && Powered && Uplink == UplinkStatus.Ok;
@@ -186,15 +186,14 @@ namespace MoonThemedGame.Scavenger
             Drive.controllable = live && Powered;
             // The rival only reaches the satellite downlink, never the base relay.
             if (live) { Network.TickRival(Powered && !ViaRelay); }
-            if (!DeveloperConsole.BlockGameplayInput && !GameSettingsMenu.BlockGameplayInput) { HandleKeys(); }
+            if (!GameSettingsMenu.BlockGameplayInput) { HandleKeys(); }
         }
 
         private void LateUpdate()
         {
             if (Phase == LinkPhase.Live || Phase == LinkPhase.Terminating)
             {
-                orbit.Tick(Phase == LinkPhase.Live && !patch.IsOpen
-                    && !DeveloperConsole.BlockGameplayInput && !GameSettingsMenu.BlockGameplayInput);
+                orbit.Tick(Phase == LinkPhase.Live && !patch.IsOpen && !GameSettingsMenu.BlockGameplayInput);
             }
         }
 
@@ -324,7 +323,6 @@ namespace MoonThemedGame.Scavenger
             }
 
             float rival = Network.Rival == RivalPhase.Incoming ? 0.2f + 0.5f * Network.RivalProgress : 0f;
-            Degradation = 1f - UplinkQuality;
             Noise = Mathf.Clamp01(Mathf.Max(state.Interference, Degradation * 0.8f, rival));
             ExpectedLoss = Mathf.Min(100f, Degradation * Degradation * 60f + Noise * 25f);
         }
