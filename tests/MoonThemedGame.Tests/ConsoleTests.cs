@@ -28,6 +28,15 @@ public class ConsoleTests
     }
 
     [Fact]
+    public void TypingInTheConsoleLeavesThePcLoginAlone()
+    {
+        Play.StartInOperator();
+        var terminal = Play.SitDown();
+        Play.Console("balance");
+        Play.EnterPassword(terminal); // "Apple" alone in the USER field, not "balanceApple"
+    }
+
+    [Fact]
     public void TabCompletesAndEscapeCloses()
     {
         Play.StartInOperator();

@@ -45,6 +45,8 @@ public class SettingsTests
         Assert.Equal(0.35f, PlayerPrefs.GetFloat("audio.master"), 3);
         Assert.Equal(0.35f, AudioListener.volume, 3);
         Assert.Contains("35%", Host.ScreenText());
+        Host.Click("language"); // the readout keeps the volume in the other language
+        Assert.Contains("35%", Host.ScreenText());
     }
 
     [Fact]

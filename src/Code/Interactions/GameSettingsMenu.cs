@@ -193,6 +193,7 @@ namespace MoonThemedGame.Interactions
             var slider = new Slider(0, 1) { name = "master-volume", value = AudioListener.volume };
             slider.AddToClassList("volume-slider");
             var volumeValue = Text(Mathf.RoundToInt(slider.value * 100) + "%", "volume-value");
+            volumeValue.userData = slider; // left out of Loc.Stamp, so that a language switch keeps the current reading
             slider.RegisterValueChangedCallback(evt =>
             {
                 AudioListener.volume = evt.newValue;

@@ -78,7 +78,7 @@ namespace MoonThemedGame.Computer
 
         void OnText(char c)
         {
-            if (!Accepting || char.IsControl(c)) return;
+            if (!Accepting || char.IsControl(c) || MoonThemedGame.Interactions.DeveloperConsole.BlockGameplayInput) return;
             GameAudio.Ui(Sound.Keyboard);
             if (editingPassword) { if (typed.Length < maxLength) typed += c; }
             else if (user.Length < maxLength) user += c;
