@@ -7,14 +7,14 @@ using UnityEngine;
 public static class Program
 {
     const string Help = "commands: key <K[+K]>, hold <K>, release <K>, type <text>, click <name or text>, mouse <x> <y>, " +
-        "frames <n>, wait <seconds>, screen, log, quit";
+        "scroll <n>, frames <n>, wait <seconds>, screen, view, sounds, log, quit";
 
     public static void Main()
     {
         Placements.Boot("MENU");
         Host.Frame(5);
         PrintScreen();
-        int logged = 0;
+        int logged = 0, heard = 0;
         string line;
         while ((line = Console.ReadLine()) != null)
         {
@@ -39,9 +39,15 @@ public static class Program
                         Host.MoveMouse(Number(xy[0]), Number(xy[1]));
                         Host.Frame(1);
                         break;
+                    case "scroll": Host.Scroll(Number(argument)); Host.Frame(1); break;
                     case "frames": Host.Frame((int)Number(argument)); break;
                     case "wait": Host.Wait(Number(argument)); break;
                     case "screen": break;
+                    case "view": Console.WriteLine(Host.View()); continue;
+                    case "sounds":
+                        if (heard == Host.Sounds.Count) Console.WriteLine("(nothing heard)");
+                        for (; heard < Host.Sounds.Count; heard++) Console.WriteLine(Host.Sounds[heard]);
+                        continue;
                     case "log":
                         for (; logged < Host.Log.Count; logged++) Console.WriteLine(Host.Log[logged]);
                         continue;

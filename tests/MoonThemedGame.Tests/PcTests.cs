@@ -18,15 +18,14 @@ namespace MoonThemedGame.Tests
         static T App<T>() where T : Component => Terminal.GetComponent<T>();
         static string Screen => Host.ScreenText();
 
-        // Buys an app with just enough credits: the first card (an upgrade, 10 CR) puts the pointer on the
-        // listing, whose wheel then scrolls down to the apps.
+        // Buys an app with just enough credits: the pointer rests on the listing, whose wheel scrolls down to the apps.
         static void Buy(PcMonitorTerminal terminal, string card, int price)
         {
-            terminal.SetCredits(10 + price);
+            terminal.SetCredits(price);
             Host.Wait(2f);
             if (!App<ShopApp>().IsOpen) Play.Click("shop");
             Assert.True(App<ShopApp>().IsOpen);
-            Play.Click("shop-" + nameof(Upgrade.Capacity));
+            PointAt(terminal, terminal.Root.Q("shop-listings").worldBound.center);
             Host.Scroll(-6f);
             Host.Frame(2);
             Play.Click(card);
@@ -105,8 +104,10 @@ namespace MoonThemedGame.Tests
             Assert.Contains("MANIPULATOR ARM ALREADY AT MAX", Screen);
             Assert.Equal(175, terminal.Credits);
 
+            Assert.DoesNotContain("MoneyGetApp", Screen);
             Host.Scroll(-6f);
             Host.Frame(2);
+            Assert.Contains("MoneyGetApp", Screen);
             foreach (var card in new[] { "shop-moneyget", "shop-moonfinder", "shop-lanrira" }) Play.Click(card);
             Assert.True(App<MoneyGetApp>().Purchased);
             Assert.True(App<MoonFinderApp>().Purchased);

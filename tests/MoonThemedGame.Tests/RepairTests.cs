@@ -325,6 +325,7 @@ public class RepairTests
         Assert.Equal(credits + parts * 2, terminal.Credits);
         for (int i = 0; i < 100 && robot; i++) Host.Wait(0.1f);
         Assert.True(robot == null, "the crane did not collect the repaired robot");
+        Host.Frame(); // the frame after the one that destroyed it
         Assert.Contains("[ACCEPT ORDER]", Screen);
         Assert.NotEqual(contract, First());
     }

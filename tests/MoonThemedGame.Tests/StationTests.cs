@@ -94,6 +94,7 @@ public class StationTests
         Host.Key("E");
         Host.Wait(1f);
         Assert.True(note.GetComponent<NoteInspectable>().Viewing);
+        Assert.Contains("Login: Apple\nPassword: 12345", Host.ScreenText());
         Host.Key("Escape");
         Host.Wait(1f);
         Assert.False(note.GetComponent<NoteInspectable>().Viewing);

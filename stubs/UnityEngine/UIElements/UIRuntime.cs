@@ -312,15 +312,14 @@ namespace UnityEngine.UIElements
             float s = panel.Scale; if (s <= 0f) s = 1f;
             if (!panel.onTexture)
             {
-                Host.MoveMouse(centre.x * s, Screen.height - centre.y * s);
-                Host.MouseClick();
+                Host.PointAndClick(centre.x * s, Screen.height - centre.y * s);
                 return true;
             }
             var tex = panel.settings.targetTexture;
             float u = centre.x * s / Math.Max(1, tex.width), v = 1f - centre.y * s / Math.Max(1, tex.height);
-            if (TryTextureToScreen(tex, u, v, out var screenPoint)) Host.MoveMouse(screenPoint.x, screenPoint.y);
-            else Host.MoveMouse(u * Screen.width, v * Screen.height);   // shown full screen (e.g. blitted), as a last resort
-            Host.MouseClick();
+            if (!TryTextureToScreen(tex, u, v, out var screenPoint))
+                screenPoint = new Vector2(u * Screen.width, v * Screen.height);   // shown full screen (e.g. blitted), as a last resort
+            Host.PointAndClick(screenPoint.x, screenPoint.y);
             return true;
         }
 

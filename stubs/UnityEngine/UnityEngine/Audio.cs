@@ -1,6 +1,7 @@
 // Stand-in for Unity (UnityEngine): AudioSource, AudioClip, AudioListener, AudioSettings and the audio filters.
 // Nothing is heard: a source keeps its settings and knows whether it plays (until Stop, or until a non-looping
-// clip of known length has run out at its pitch, or its scheduled end); clips keep real sample arrays.
+// clip of known length has run out at its pitch, or its scheduled end); clips keep real sample arrays. The host
+// records each sound started (Host.Sounds).
 using System;
 using System.Collections.Generic;
 using UnityEngine.Audio;
@@ -139,6 +140,7 @@ namespace UnityEngine
         void StartAt(double when)
         {
             if (!_clip) { playing = false; return; }
+            Host.AddSound(_clip, this);
             playing = true; paused = false;
             start = when; offset = offsetWhenStopped; offsetWhenStopped = 0f;
             scheduledEnd = double.PositiveInfinity;
@@ -150,6 +152,7 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (!clip) return;
+            Host.AddSound(clip, this);
             if (clip.length > 0f) oneShotEnds.Add(Now + clip.length / Math.Max(1e-3f, Rate));
         }
         public void Stop() { playing = false; paused = false; offsetWhenStopped = 0f; oneShotEnds.Clear(); scheduledEnd = double.PositiveInfinity; }

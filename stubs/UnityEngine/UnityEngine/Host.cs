@@ -1,5 +1,6 @@
 // Stand-in for Unity (not Unity's API): the host side, the part of the Unity player that the Player and the tests call.
-// It boots the game assembly, knows the scenes and their placements, steps frames and reads the screen and the log.
+// It boots the game assembly, knows the scenes and their placements, steps frames and reads the screen, the sounds,
+// the view and the log.
 // Each part of the stand-in hooks into the frame through the partial methods below, implemented in its own file.
 using System;
 using System.Collections.Generic;
@@ -18,6 +19,7 @@ namespace UnityEngine
         static partial void ResetGUI();     // IMGUI: recorded text
         static partial void ResetPhysics(); // Physics: ignored pairs, simulation state
         static partial void ResetAssets();  // Resources cache, PlayerPrefs
+        static partial void ResetAudio();   // Audio: the sounds started
 
         // The frame, in this order: InputBeginFrame, FixedUpdate + PhysicsStep (0..n times), UIFrame, Update,
         // coroutines, AnimationStep, LateUpdate, GUIBegin + OnGUI + GUIEnd, end-of-frame destroys, InputEndFrame.
@@ -29,9 +31,11 @@ namespace UnityEngine
         static partial void GUIEnd();
         static partial void InputEndFrame();
 
-        // The screen as text: visible UI Toolkit text of every panel, then the IMGUI text of the last frame.
+        // The screen as text: visible UI Toolkit text of every panel, then the IMGUI text of the last frame, then the
+        // text of the TextMeshes in the camera's view.
         static partial void CollectUIText(List<string> lines);
         static partial void CollectGUIText(List<string> lines);
+        static partial void CollectWorldText(List<string> lines);
 
         // ---- state -------------------------------------------------------------------------------------------------
         static readonly List<string> s_Log = new List<string>();
@@ -73,6 +77,7 @@ namespace UnityEngine
             ResetGUI();
             ResetPhysics();
             ResetAssets();
+            ResetAudio();
             s_Log.Clear();
             Game = game;
 
@@ -164,12 +169,14 @@ namespace UnityEngine
         }
 
         // ---- screen ---------------------------------------------------------------------------------------------------
-        /// <summary>The screen as text: visible UI Toolkit text of every panel, then the IMGUI text of the last frame.</summary>
+        /// <summary>The screen as text: visible UI Toolkit text of every panel, then the IMGUI text of the last frame, then
+        /// the text of the enabled TextMeshes in the screen camera's view.</summary>
         public static string ScreenText()
         {
             var lines = new List<string>();
             CollectUIText(lines);
             CollectGUIText(lines);
+            CollectWorldText(lines);
             return string.Join("\n", lines);
         }
 

@@ -140,14 +140,21 @@ namespace UnityEngine
             Frame(1);
         }
 
+        /// Moves the mouse to (x, y), rests there for a frame, then clicks, as a hand does on a real mouse.
+        internal static void PointAndClick(float x, float y)
+        {
+            MoveMouse(x, y);
+            Frame(1);
+            MouseClick();
+        }
+
         /// Clicks a UI Toolkit element (Host.ClickUIElement) or else an IMGUI button drawn in the last frame whose text
-        /// is nameOrText (case-insensitive; contains as a fallback): the mouse moves to its centre and clicks.
+        /// is nameOrText (case-insensitive; contains as a fallback): the mouse moves to its centre, rests and clicks.
         public static bool Click(string nameOrText)
         {
             if (ClickUIElement(nameOrText)) return true;
             if (!GUI.FindButton(nameOrText, out Rect rect)) return false;
-            MoveMouse(rect.center.x, Screen.height - rect.center.y);
-            MouseClick();
+            PointAndClick(rect.center.x, Screen.height - rect.center.y);
             return true;
         }
 

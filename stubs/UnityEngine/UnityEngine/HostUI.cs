@@ -13,7 +13,8 @@ namespace UnityEngine
         /// Clicks the first displayed, enabled UI Toolkit element (panels front to back) whose name or text is nameOrText
         /// (case-insensitive, trimmed; then "contains"), preferring clickable ones. A screen panel's element is clicked at its
         /// centre; for a panel drawn on a render texture, the mouse goes to the point of the 3D screen that shows it.
-        /// The click goes through the Input System (MoveMouse + MouseClick, two frames). False when nothing matched.
+        /// The click goes through the Input System (the mouse moves and rests a frame, then MouseClick: three frames).
+        /// False when nothing matched.
         public static bool ClickUIElement(string nameOrText) => UIElements.UIRuntime.Click(nameOrText);
     }
 }
