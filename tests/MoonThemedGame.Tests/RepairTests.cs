@@ -44,9 +44,8 @@ public class RepairTests
         return bounds.center;
     }
 
-    // The stand-in has no contact solving, so a part leaving the scrap tube falls through the floor:
-    // the operator waits at the outlet and aims at the part as it drops out, to take it at once (E).
-    static RepairPartProp AimAtPartFromTube()
+    // A part leaving the scrap tube lands on the bay floor and lies there; the operator aims at it.
+    static RepairPartProp PartLandedFromTube()
     {
         RepairPartProp part = null;
         for (int i = 0; i < 600 && !part; i++)
@@ -55,6 +54,11 @@ public class RepairTests
             part = Object.FindFirstObjectByType<RepairPartProp>();
         }
         Assert.NotNull(part);
+        Host.Wait(2f);
+        var lying = part.transform.position;
+        Host.Wait(2f);
+        Assert.Equal(lying, part.transform.position);
+        Assert.InRange(part.RendererBounds().min.y, -0.01f, 0.01f);
         Play.Aim(part.RendererBounds().center);
         return part;
     }
@@ -131,7 +135,7 @@ public class RepairTests
         var robot = Dropper.CurrentRobot;
         WalkTo(9.5f, 0.8f);
         Play.Console("deliver wheel");
-        var part = AimAtPartFromTube();
+        var part = PartLandedFromTube();
         Assert.Contains("[E] Take WHEEL", Screen);
         Host.Key("E");
         Assert.True(part.IsCarried);
@@ -263,7 +267,7 @@ public class RepairTests
         var robot = Dropper.CurrentRobot;
         WalkTo(9.5f, 0.8f);
         Play.Console("deliver wheel");
-        AimAtPartFromTube();
+        PartLandedFromTube();
         Host.Key("E");
         var slot = robot.transform.Find("Wheel.001").gameObject;
         WalkTo(9.1f, 3.4f);

@@ -201,15 +201,16 @@ namespace MoonThemedGame.Tests
         public void AnOverturnedRoverOffersRightTheRobotAndRSetsItUpright()
         {
             var link = Play.ConnectRover();
-            // Rolling the rover over is too long to script: it is set down on its roof. The stand-in's bodies have no
-            // contact solving, so the hull is held kinematic where it lies instead of resting on the ground.
-            link.Drive.PlaceAt(link.robot.position, Quaternion.Euler(0f, 0f, 180f));
-            link.Drive.Body.isKinematic = true;
+            // Rolling the rover over is too long to script: it is dropped onto its roof and rests on its back.
+            link.Drive.PlaceAt(link.robot.position + Vector3.up * 0.5f, Quaternion.Euler(0f, 0f, 180f));
             Host.Wait(0.3f);
             Assert.DoesNotContain("RIGHT THE ROBOT", Screen);
             Host.Wait(0.5f);
             Assert.True(link.Drive.IsOverturned);
             Assert.Contains("[R] RIGHT THE ROBOT", Screen);
+            var back = link.robot.position;
+            Host.Wait(0.5f);
+            Assert.Equal(back, link.robot.position);
             Host.Key("R");
             Host.Wait(0.5f);
             Assert.False(link.Drive.IsOverturned);

@@ -67,5 +67,12 @@ namespace UnityEngine.Rendering
     {
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
         public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
+
+        // The host's frame renders each enabled camera after LateUpdate: nothing is drawn between the two events.
+        internal static void RenderCamera(Camera camera)
+        {
+            try { beginCameraRendering?.Invoke(default, camera); endCameraRendering?.Invoke(default, camera); }
+            catch (Exception e) { Debug.LogException(e, camera); }
+        }
     }
 }

@@ -116,9 +116,11 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) { var c = GetComponentInChildren(typeof(T), includeInactive); return c == null ? default : (T)(object)c; }
         public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
+        // The object itself is searched whatever its active state; inactive children only with includeInactive.
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
-            if (!includeInactive && !ActiveChain) return null;
+            var c = m_Destroyed ? null : GetComponent(type);
+            if (c != null || (!includeInactive && !ActiveChain)) return c;
             return FindInChildren(this, type, includeInactive);
         }
         static Component FindInChildren(GameObject go, Type type, bool includeInactive)

@@ -20,11 +20,13 @@ namespace UnityEngine
         static partial void ResetAssets();  // Resources cache, PlayerPrefs
 
         // The frame, in this order: InputBeginFrame, FixedUpdate + PhysicsStep (0..n times), UIFrame, Update,
-        // coroutines, AnimationStep, LateUpdate, GUIBegin + OnGUI + GUIEnd, end-of-frame destroys, InputEndFrame.
+        // coroutines, AnimationStep, LateUpdate, CameraRendering, GUIBegin + OnGUI + GUIEnd, end-of-frame destroys,
+        // InputEndFrame.
         static partial void InputBeginFrame();
         static partial void PhysicsStep(float fixedDeltaTime);
         static partial void UIFrame();
         static partial void AnimationStep(float deltaTime);
+        static partial void CameraRendering();
         static partial void GUIBegin();
         static partial void GUIEnd();
         static partial void InputEndFrame();
@@ -155,6 +157,7 @@ namespace UnityEngine
             Coroutines.Run(Coroutines.Phase.Update);
             AnimationStep(Time.deltaTime);
             PlayerLoop.Run(PlayerLoop.Phase.LateUpdate);
+            CameraRendering();
             GUIBegin();
             PlayerLoop.Run(PlayerLoop.Phase.OnGUI);
             GUIEnd();

@@ -1,4 +1,5 @@
-// Stand-in for Unity (not Unity's API): the render part's hook in the host's frame. Animators advance their states.
+// Stand-in for Unity (not Unity's API): the render part's hooks in the host's frame. Animators advance their states;
+// after LateUpdate each enabled camera raises RenderPipelineManager's begin/endCameraRendering.
 namespace UnityEngine
 {
     public static partial class Host
@@ -18,6 +19,11 @@ namespace UnityEngine
                 try { animator.Step(dt); }
                 catch (System.Exception e) { Debug.LogException(e, animator); }
             }
+        }
+
+        static partial void CameraRendering()
+        {
+            foreach (var camera in Camera.allCameras) Rendering.RenderPipelineManager.RenderCamera(camera);
         }
     }
 }

@@ -81,7 +81,7 @@ namespace UnityEngine
             return true;
         }
 
-        static List<Candidate> Candidates(int layerMask, QueryTriggerInteraction q, Vector3 min, Vector3 max, bool useBounds)
+        internal static List<Candidate> Candidates(int layerMask, QueryTriggerInteraction q, Vector3 min, Vector3 max, bool useBounds)
         {
             var list = new List<Candidate>();
             foreach (var c in AllColliders())
@@ -677,13 +677,18 @@ namespace UnityEngine
             {
                 if (!mesh.TriangleValid(t)) continue;
                 tri[0] = mesh.verts[mesh.tris[t * 3]]; tri[1] = mesh.verts[mesh.tris[t * 3 + 1]]; tri[2] = mesh.verts[mesh.tris[t * 3 + 2]];
-                if (!AabbOverlap(box.min, box.max, Min(Min(tri[0], tri[1]), tri[2]), Max(Max(tri[0], tri[1]), tri[2]))) continue;
-                bool sep = Separated(Cross(tri[1] - tri[0], tri[2] - tri[0]), cb, tri);
-                for (int i = 0; i < 3 && !sep; i++) sep = Separated(ax[i], cb, tri);
-                for (int i = 0; i < 3 && !sep; i++) for (int e = 0; e < 3 && !sep; e++) sep = Separated(Cross(ax[i], tri[(e + 1) % 3] - tri[e]), cb, tri);
-                if (!sep) return true;
+                if (BoxTriangle(box, ax, cb, tri)) return true;
             }
             return false;
+        }
+
+        static bool BoxTriangle(Shape box, Vector3[] ax, Vector3[] cb, Vector3[] tri)
+        {
+            if (!AabbOverlap(box.min, box.max, Min(Min(tri[0], tri[1]), tri[2]), Max(Max(tri[0], tri[1]), tri[2]))) return false;
+            bool sep = Separated(Cross(tri[1] - tri[0], tri[2] - tri[0]), cb, tri);
+            for (int i = 0; i < 3 && !sep; i++) sep = Separated(ax[i], cb, tri);
+            for (int i = 0; i < 3 && !sep; i++) for (int e = 0; e < 3 && !sep; e++) sep = Separated(Cross(ax[i], tri[(e + 1) % 3] - tri[e]), cb, tri);
+            return !sep;
         }
 
         public static bool Overlap(Shape x, Shape y)
@@ -696,6 +701,73 @@ namespace UnityEngine
             if (x.kind == ShapeKind.Box) return BoxMesh(x, y);
             if (y.kind == ShapeKind.Box) return BoxMesh(y, x);
             return true; // mesh against mesh: their bounds overlap
+        }
+
+        // ---- contacts (the host's fixed step)
+        // How far a has to move along n (unit, from b towards a) to leave b, and a point of the contact. A mesh a and a
+        // convex mesh b count as their bounds; a concave mesh b pushes a out along the normal of the triangle that a
+        // sinks deepest into from its front.
+        public static bool Penetration(Shape a, Shape b, out Vector3 n, out float depth, out Vector3 point)
+        {
+            n = point = Vector3.zero; depth = 0f;
+            if (a == null || b == null || a.kind == ShapeKind.None || b.kind == ShapeKind.None || !AabbOverlap(a.min, a.max, b.min, b.max)) return false;
+            if (a.kind == ShapeKind.Mesh) a = Shape.Box((a.min + a.max) * 0.5f, Quaternion.identity, (a.max - a.min) * 0.5f);
+            if (b.kind == ShapeKind.Mesh && b.convex) b = Shape.Box((b.min + b.max) * 0.5f, Quaternion.identity, (b.max - b.min) * 0.5f);
+            if (a.kind == ShapeKind.Capsule)
+            {
+                float d = SegDist(b, a.a, a.b, out Vector3 q, out point, out n);
+                depth = a.radius - d;
+                if (d <= 1e-9f && b.kind == ShapeKind.Box) depth += Support(b.Corners(), n) - Dot(q, n); // the core is inside b
+                return depth > 0f;
+            }
+            Vector3[] ca = a.Corners(), ax = a.Axes();
+            if (b.kind == ShapeKind.Capsule)
+            {
+                float d = SegDist(a, b.a, b.b, out Vector3 q, out point, out Vector3 m);
+                n = -m; depth = b.radius - d;
+                if (d <= 1e-9f) depth += Support(ca, m) - Dot(q, m);
+                return depth > 0f;
+            }
+            if (b.kind == ShapeKind.Box)
+            {
+                Vector3[] cb = b.Corners(), bx = b.Axes();
+                depth = float.MaxValue;
+                for (int i = 0; i < 3; i++) { Deepen(ax[i], ca, cb, ref n, ref depth); Deepen(bx[i], ca, cb, ref n, ref depth); }
+                for (int i = 0; i < 3; i++) for (int j = 0; j < 3; j++) Deepen(Cross(ax[i], bx[j]), ca, cb, ref n, ref depth);
+            }
+            else
+            {
+                var tri = new Vector3[3];
+                for (int t = 0; t < b.TriangleCount; t++)
+                {
+                    if (!b.TriangleValid(t)) continue;
+                    tri[0] = b.verts[b.tris[t * 3]]; tri[1] = b.verts[b.tris[t * 3 + 1]]; tri[2] = b.verts[b.tris[t * 3 + 2]];
+                    Vector3 fn = Norm(Cross(tri[1] - tri[0], tri[2] - tri[0]));
+                    if (fn == Vector3.zero || Dot(a.center - tri[0], fn) < 0f || !BoxTriangle(a, ax, ca, tri)) continue;
+                    float dt = Dot(tri[0], fn) + Support(ca, -fn);
+                    if (dt > depth) { depth = dt; n = fn; }
+                }
+            }
+            if (depth <= 0f) return false;
+            point = ca[0];
+            foreach (var c in ca) if (Dot(c, n) < Dot(point, n)) point = c;
+            return true;
+        }
+
+        static float Support(Vector3[] points, Vector3 n)
+        {
+            float s = float.MinValue;
+            foreach (var p in points) s = Mathf.Max(s, Dot(p, n));
+            return s;
+        }
+
+        // The least push of the points A out of the points B along +-axis.
+        static void Deepen(Vector3 axis, Vector3[] A, Vector3[] B, ref Vector3 n, ref float depth)
+        {
+            axis = Norm(axis); if (axis == Vector3.zero) return;
+            float up = Support(B, axis) + Support(A, -axis), down = Support(A, axis) + Support(B, -axis);
+            if (up < depth) { depth = up; n = axis; }
+            if (down < depth) { depth = down; n = -axis; }
         }
 
         // ---- rays

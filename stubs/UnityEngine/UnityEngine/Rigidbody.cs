@@ -1,5 +1,9 @@
 // Stand-in for Unity (UnityEngine): Rigidbody. The host's physics step integrates forces, gravity, damping and
-// velocities of non-kinematic bodies at the fixed step; there is no contact solving.
+// velocities of non-kinematic bodies at the fixed step, then pushes each awake body's colliders out of the others that
+// they overlap, takes away the velocity into the surface and some of the sliding (friction; contacts do not turn the
+// body, they only slow its turning), puts a body at rest to sleep and sends OnCollisionEnter/Stay/Exit.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
@@ -18,6 +22,7 @@ namespace UnityEngine
         bool m_CenterOfMassSet, m_Sleeping, m_InertiaSet;
         Vector3 m_Inertia = Vector3.one;
         float m_Mass = 1f;
+        Dictionary<Collider, Collision> m_Touching = new Dictionary<Collider, Collision>();
 
         public float mass { get { return m_Mass; } set { m_Mass = Mathf.Max(1e-7f, value); } }
         public Vector3 linearVelocity { get { return m_Velocity; } set { m_Velocity = value; m_Sleeping = false; } }
@@ -130,6 +135,73 @@ namespace UnityEngine
             wl = PhysicsGeometry.Len(w);
             if (wl > 1e-9f) rot = Quaternion.AngleAxis(wl * dt * Mathf.Rad2Deg, w / wl) * rot;
             t.SetPositionAndRotation(com - rot * local, rot);
+        }
+
+        // ---- contacts (the host's fixed step, after every body has moved)
+        internal void Collide()
+        {
+            if (isKinematic || m_Sleeping) return;
+            var own = new List<Collider>();
+            Vector3 mn = Vector3.zero, mx = Vector3.zero;
+            foreach (var col in GetComponentsInChildren<Collider>())
+            {
+                if (!col.enabled || col.isTrigger || col.attachedRigidbody != this) continue;
+                var s = col.GetShape(); if (s == null || s.kind == ShapeKind.None) continue;
+                if (own.Count == 0) { mn = s.min; mx = s.max; } else { mn = PhysicsGeometry.Min(mn, s.min); mx = PhysicsGeometry.Max(mx, s.max); }
+                own.Add(col);
+            }
+            var touching = new Dictionary<Collider, Collision>();
+            if (own.Count > 0)
+                foreach (var other in Physics.Candidates(Physics.AllLayers, QueryTriggerInteraction.Ignore, mn, mx, true))
+                {
+                    var theirs = other.collider.attachedRigidbody;
+                    if (theirs == this) continue;
+                    foreach (var col in own)
+                    {
+                        if (!Physics.Collides(col, other.collider)
+                            || !PhysicsGeometry.Penetration(col.GetShape(), other.shape, out Vector3 n, out float depth, out Vector3 point)) continue;
+                        transform.position += n * depth;
+                        Vector3 them = theirs && !theirs.isKinematic ? theirs.m_Velocity : Vector3.zero, relative = m_Velocity - them;
+                        float into = PhysicsGeometry.Dot(relative, n);
+                        if (into < 0f)
+                        {
+                            Vector3 slide = relative - n * into;
+                            float speed = PhysicsGeometry.Len(slide), keep = speed > 0f ? Mathf.Max(0f, 1f - Friction(col, other.collider) * -into / speed) : 0f;
+                            m_Velocity = them + slide * keep;
+                            m_AngularVelocity *= keep;
+                        }
+                        touching[other.collider] = new Collision { m_Collider = other.collider, m_Body = theirs, m_RelativeVelocity = relative,
+                            m_Contacts = new[] { new ContactPoint { m_Point = point, m_Normal = n } } };
+                    }
+                }
+            if (touching.Count > 0 && m_Velocity.sqrMagnitude < 1e-4f && m_AngularVelocity.sqrMagnitude < 1e-4f) Sleep();
+            foreach (var hit in touching) Send(m_Touching.ContainsKey(hit.Key) ? "OnCollisionStay" : "OnCollisionEnter", hit.Value);
+            foreach (var hit in m_Touching)
+                if (!touching.ContainsKey(hit.Key)) Send("OnCollisionExit", new Collision { m_Collider = hit.Key, m_Body = hit.Value.m_Body });
+            m_Touching = touching;
+        }
+
+        // Unity's combine of the two materials' dynamic friction: Maximum over Multiply over Minimum over Average.
+        static float Friction(Collider a, Collider b)
+        {
+            PhysicsMaterial x = a.sharedMaterial, y = b.sharedMaterial;
+            float fx = x ? x.dynamicFriction : 0.6f, fy = y ? y.dynamicFriction : 0.6f;
+            int Rank(PhysicsMaterial m) => !m ? 0 : m.frictionCombine == PhysicsMaterialCombine.Maximum ? 3 : m.frictionCombine == PhysicsMaterialCombine.Multiply ? 2
+                : m.frictionCombine == PhysicsMaterialCombine.Minimum ? 1 : 0;
+            switch (Mathf.Max(Rank(x), Rank(y)))
+            {
+                case 3: return Mathf.Max(fx, fy);
+                case 2: return fx * fy;
+                case 1: return Mathf.Min(fx, fy);
+                default: return (fx + fy) * 0.5f;
+            }
+        }
+
+        // To the body's scripts (disabled ones too, as in Unity).
+        void Send(string message, Collision collision)
+        {
+            foreach (var script in GetComponents<MonoBehaviour>())
+                PlayerLoop.Call(script, PlayerLoop.FindMessage(script.GetType(), message, typeof(Collision)), new object[] { collision });
         }
 
         Vector3 ComputedCenterOfMass()

@@ -399,7 +399,7 @@ namespace MoonThemedGame.Computer
                 body.isKinematic = true;
                 body.useGravity = false;
             }
-            var renderer = instance.GetComponentInChildren<Renderer>(true);
+            var renderer = instance.GetComponentInChildren<Renderer>();
             if (!renderer) { Destroy(instance); return null; }
             var size = renderer.bounds.size;
             instance.transform.localScale *= diameter / Mathf.Max(0.001f, Mathf.Max(size.x, Mathf.Max(size.y, size.z)));
