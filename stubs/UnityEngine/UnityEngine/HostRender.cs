@@ -1,5 +1,6 @@
-// Stand-in for Unity (not Unity's API): the render part of the host: its hook in the frame (animators advance their
-// states), the TextMeshes that the screen camera sees for the screen's text, and the view that a rendered frame shows.
+// Stand-in for Unity (not Unity's API): the render part of the host: its hooks in the frame (animators advance their
+// states; after LateUpdate each enabled camera raises RenderPipelineManager's begin/endCameraRendering), the TextMeshes
+// that the screen camera sees for the screen's text, and the view that a rendered frame shows.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -22,6 +23,11 @@ namespace UnityEngine
                 try { animator.Step(dt); }
                 catch (System.Exception e) { Debug.LogException(e, animator); }
             }
+        }
+
+        static partial void CameraRendering()
+        {
+            foreach (var camera in Camera.allCameras) Rendering.RenderPipelineManager.RenderCamera(camera);
         }
 
         // The camera that draws the screen: the enabled one of the highest depth without a target texture.
