@@ -33,7 +33,8 @@ namespace UnityEngine
         // The camera that draws the screen: the enabled one of the highest depth without a target texture.
         static Camera ScreenCamera() => Camera.allCameras.LastOrDefault(c => !c.targetTexture);
 
-        // The text of the enabled TextMeshes (shown by an enabled renderer, if any) whose centre is inside the view.
+        // The text of the enabled TextMeshes (shown by an enabled renderer, if any) whose centre is inside the view and
+        // whose lines are large enough there to be read (6 pixels high at least).
         static partial void CollectWorldText(List<string> lines)
         {
             var camera = ScreenCamera();
@@ -43,7 +44,9 @@ namespace UnityEngine
                 var renderer = text.GetComponent<Renderer>();
                 if (renderer && !renderer.enabled || string.IsNullOrEmpty(text.text)) continue;
                 var v = camera.WorldToViewportPoint(renderer ? renderer.bounds.center : text.transform.position);
-                if (v.z > camera.nearClipPlane && v.z < camera.farClipPlane && v.x >= 0f && v.x <= 1f && v.y >= 0f && v.y <= 1f)
+                float pixels = text.transform.TransformVector(0f, text.LocalBounds().size.y / text.text.Split('\n').Length, 0f).magnitude
+                    / (2f * v.z * Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad)) * Screen.height;
+                if (pixels >= 6f && v.z > camera.nearClipPlane && v.z < camera.farClipPlane && v.x >= 0f && v.x <= 1f && v.y >= 0f && v.y <= 1f)
                     lines.Add(text.text);
             }
         }
