@@ -7,7 +7,8 @@ using UnityEngine;
 public static class Program
 {
     const string Help = "commands: key <K[+K]>, hold <K>, release <K>, type <text>, click <name or text>, mouse <x> <y>, " +
-        "frames <n>, wait <seconds>, screen, log, quit";
+        "frames <n>, wait <seconds>, screen, log, quit" +
+        "; in Operator: trailer (the trailer's boot sequence on the PC's screen)";
 
     public static void Main()
     {
@@ -41,6 +42,12 @@ public static class Program
                         break;
                     case "frames": Host.Frame((int)Number(argument)); break;
                     case "wait": Host.Wait(Number(argument)); break;
+                    case "trailer":
+                        var trailer = UnityEngine.Object.FindAnyObjectByType<MoonThemedGame.Computer.TrailerBootSequence>();
+                        if (!trailer) { Console.WriteLine("(no trailer monitor in this scene)"); continue; }
+                        trailer.enabled = true;
+                        Host.Frame(1);
+                        break;
                     case "screen": break;
                     case "log":
                         for (; logged < Host.Log.Count; logged++) Console.WriteLine(Host.Log[logged]);

@@ -36,13 +36,15 @@ public class RepairTests
         Host.Wait(0.3f);
     }
 
-    static Vector3 Centre(GameObject item)
+    static Bounds BoundsOf(GameObject item)
     {
         var renderers = item.GetComponentsInChildren<MeshRenderer>(true);
         var bounds = renderers[0].bounds;
         foreach (var renderer in renderers) bounds.Encapsulate(renderer.bounds);
-        return bounds.center;
+        return bounds;
     }
+
+    static Vector3 Centre(GameObject item) => BoundsOf(item).center;
 
     // The stand-in has no contact solving, so a part leaving the scrap tube falls through the floor:
     // the operator waits at the outlet and aims at the part as it drops out, to take it at once (E).
@@ -214,28 +216,46 @@ public class RepairTests
         var robot = Dropper.CurrentRobot;
         Assert.NotNull(robot.GetComponent<AurinkoDismantling>());
         Host.Wait(2f);
-        var headlights = robot.transform.Find("Headlights").GetComponent<AurinkoModule>();
-        WalkTo(8f, 4.4f);
-        Play.Aim(Centre(headlights.gameObject));
-        Assert.Contains("Fasteners to loosen: 2", Screen);
+        var modules = robot.GetComponentsInChildren<AurinkoModule>();
+        Assert.Equal(8, modules.Length);
 
-        Belt(1);
-        Assert.Equal(Fastener.Screw, ((RepairWrench)RepairCarryable.Current).drives);
-        foreach (var screw in headlights.GetComponentsInChildren<RepairBolt>()) Turn(screw, false);
-        Play.Aim(Centre(headlights.gameObject));
-        Assert.Contains("[E] Remove module", Screen);
-        Host.Key("E");
-        Assert.True(headlights.Removed);
-        Assert.IsType<RepairPartProp>(RepairCarryable.Current);
-        Assert.Contains("1/8", robot.GetComponent<AurinkoDismantling>().Status);
-
-        // The seven other modules come off the same way: the console's dismantle removes them.
-        Play.Console("dismantle");
+        // Every module comes off by hand: the front ones from before the robot, the rear ones from behind it (round
+        // its west side). Aimed at, its fasteners come loose with the wrench (nuts) or the screwdriver (screws), then
+        // E takes it in hand (the tool goes back on the belt) and G tosses it away.
+        int removed = 0, holder = 0; // the belt's chosen holder: 0 the wrench, 1 the screwdriver
+        float middle = Centre(robot.gameObject).z;
+        foreach (float side in new[] { 1f, -1f })
+        {
+            if (side < 0f) { WalkTo(6.6f, 4.2f); WalkTo(6.6f, 1.8f); }
+            WalkTo(8f, side > 0f ? 4.2f : 1.8f);
+            Host.Press("LeftCtrl"); // crouched, the low fasteners are within the wrench's reach
+            Host.Wait(0.5f);
+            foreach (var module in modules.Where(m => (Centre(m.gameObject).z - middle) * side > 0f).ToList())
+            {
+                var face = Centre(module.gameObject); // the middle of its face turned to the operator
+                face.z = side > 0f ? BoundsOf(module.gameObject).max.z : BoundsOf(module.gameObject).min.z;
+                Play.Aim(face);
+                Assert.Contains("Fasteners to loosen", Screen);
+                var bolts = module.GetComponentsInChildren<RepairBolt>();
+                int tool = bolts[0].Kind == Fastener.Nut ? 0 : 1;
+                Belt(tool - holder);
+                holder = tool;
+                foreach (var bolt in bolts) Turn(bolt, false);
+                Play.Aim(face);
+                Assert.Contains("[E] Remove module", Screen);
+                Host.Key("E");
+                Assert.True(module.Removed, module.name + " did not come off");
+                Assert.IsType<RepairPartProp>(RepairCarryable.Current);
+                if (++removed < 8) Assert.Contains(removed + "/8", robot.GetComponent<AurinkoDismantling>().Status);
+                Host.Key("G");
+                Host.Wait(0.5f);
+            }
+            Host.Release("LeftCtrl");
+        }
         Assert.True(robot.GetComponent<AurinkoDismantling>().Complete);
         Host.Wait(1f);
         Assert.Contains("Thank you", Screen);
 
-        Host.Key("G"); // tosses the headlights away
         WalkTo(6.5f, 0.2f);
         Play.Aim(GameObject.Find("Button").transform.position);
         Assert.Contains("[E] Call crane", Screen);

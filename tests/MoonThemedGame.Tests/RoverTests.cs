@@ -142,7 +142,7 @@ namespace MoonThemedGame.Tests
         }
 
         [Fact]
-        public void WithTheArmBoughtTheRoverPullsTheLeverAndTheGateOpens()
+        public void WithTheArmBoughtTheRoverPullsTheLeverAndPressesTheButtonTheGateOpensAndTheBridgeLowers()
         {
             var terminal = Play.LogIn();
             terminal.SetCredits(25);
@@ -172,6 +172,23 @@ namespace MoonThemedGame.Tests
             Assert.True(lever.on);
             WaitFor(() => gate.IsOpen, 3f, "the gate did not open");
             Assert.True(gate.transform.position.y > 4f);
+
+            // The bridge's push button stands 33 m south: the rover is set down two metres before it, facing it.
+            var button = GameObject.Find("Bridge Button").GetComponent<RobotLever>();
+            var bridge = Object.FindAnyObjectByType<LocationBridge>();
+            link.Drive.PlaceAt(button.transform.position + new Vector3(-1.2f, -0.35f, 2.2f), Quaternion.Euler(0f, 180f, 0f));
+            Host.Wait(0.5f);
+            Assert.Equal(button, link.NearLever);
+            for (int i = 0; i < 12 && !link.ArmCanReach(button); i++)
+            {
+                Play.Hold("W", 0.15f);
+                Play.Hold("Space", 0.6f);
+            }
+            Assert.Contains("[E] PRESS BUTTON - BRIDGE", Screen);
+            Assert.Equal(80f, Quaternion.Angle(bridge.transform.rotation, Quaternion.identity), 1);
+            Host.Key("E");
+            WaitFor(() => bridge.IsLowered, 4f, "the bridge did not lower");
+            Assert.Equal(0f, Quaternion.Angle(bridge.transform.rotation, Quaternion.identity), 1);
         }
 
         [Fact]

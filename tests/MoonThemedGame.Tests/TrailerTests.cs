@@ -1,28 +1,20 @@
 using MoonThemedGame.Computer;
 using UnityEngine;
-using UnityEngine.UIElements;
 using Xunit;
 
-// Job 32: the trailer boot sequence, placed on a monitor with its serialized references.
+// Job 32: the trailer boot sequence, placed on the station PC's screen with its serialized references.
 public class TrailerTests
 {
     [Fact]
     public void BootTextThenCompletedThenLogoAndWelcome()
     {
-        Placements.Boot("MENU");
+        Placements.Boot("Operator");
         Host.Frame(2);
-        var monitor = GameObject.CreatePrimitive(PrimitiveType.Quad);
-        monitor.SetActive(false);
-        monitor.transform.position = new Vector3(3f, 1.5f, 0f);
-        var trailer = monitor.AddComponent<TrailerBootSequence>();
-        var crt = Resources.Load<Material>("Materials/CrtScreen");
-        trailer.screenRenderer = monitor.GetComponent<MeshRenderer>();
-        trailer.screenMaterial = crt;
-        trailer.stripedLogoMaterial = crt;
-        trailer.logoRimMaterial = crt;
-        trailer.font = Resources.Load<Font>("Fonts/StationMono");
-        trailer.theme = Resources.Load<ThemeStyleSheet>("UI/StationTheme");
-        monitor.SetActive(true);
+        // Placed on the station PC's screen and kept disabled; the one recording the trailer switches it on.
+        var trailer = Object.FindAnyObjectByType<TrailerBootSequence>();
+        Assert.False(trailer.enabled);
+        Assert.Same(Object.FindAnyObjectByType<PcMonitorTerminal>().screenRenderer, trailer.screenRenderer);
+        trailer.enabled = true;
 
         Host.Wait(3f);
         Assert.Equal("INITIALIZING", trailer.Phase);
