@@ -141,15 +141,7 @@ namespace UnityEngine
         internal void Collide()
         {
             if (isKinematic || m_Sleeping) return;
-            var own = new List<Collider>();
-            Vector3 mn = Vector3.zero, mx = Vector3.zero;
-            foreach (var col in GetComponentsInChildren<Collider>())
-            {
-                if (!col.enabled || col.isTrigger || col.attachedRigidbody != this) continue;
-                var s = col.GetShape(); if (s == null || s.kind == ShapeKind.None) continue;
-                if (own.Count == 0) { mn = s.min; mx = s.max; } else { mn = PhysicsGeometry.Min(mn, s.min); mx = PhysicsGeometry.Max(mx, s.max); }
-                own.Add(col);
-            }
+            var own = SolidColliders(out Vector3 mn, out Vector3 mx);
             var touching = new Dictionary<Collider, Collision>();
             if (own.Count > 0)
                 foreach (var other in Physics.Candidates(Physics.AllLayers, QueryTriggerInteraction.Ignore, mn, mx, true))
@@ -204,15 +196,24 @@ namespace UnityEngine
                 PlayerLoop.Call(script, PlayerLoop.FindMessage(script.GetType(), message, typeof(Collision)), new object[] { collision });
         }
 
-        Vector3 ComputedCenterOfMass()
+        // The body's enabled non-trigger colliders that have a shape, and the world bounds round them (zero when none).
+        List<Collider> SolidColliders(out Vector3 mn, out Vector3 mx)
         {
-            bool any = false; Vector3 mn = Vector3.zero, mx = Vector3.zero;
+            var own = new List<Collider>();
+            mn = mx = Vector3.zero;
             foreach (var col in GetComponentsInChildren<Collider>())
             {
                 if (!col.enabled || col.isTrigger || col.attachedRigidbody != this) continue;
                 var s = col.GetShape(); if (s == null || s.kind == ShapeKind.None) continue;
-                if (!any) { mn = s.min; mx = s.max; any = true; } else { mn = PhysicsGeometry.Min(mn, s.min); mx = PhysicsGeometry.Max(mx, s.max); }
+                if (own.Count == 0) { mn = s.min; mx = s.max; } else { mn = PhysicsGeometry.Min(mn, s.min); mx = PhysicsGeometry.Max(mx, s.max); }
+                own.Add(col);
             }
+            return own;
+        }
+
+        Vector3 ComputedCenterOfMass()
+        {
+            bool any = SolidColliders(out Vector3 mn, out Vector3 mx).Count > 0;
             if (!any) return Vector3.zero;
             return Quaternion.Inverse(transform.rotation) * ((mn + mx) * 0.5f - transform.position);
         }
@@ -220,13 +221,7 @@ namespace UnityEngine
         // Inertia of a solid box the size of the colliders' bounds (in the body's axes, roughly).
         Vector3 ComputedInertia()
         {
-            bool any = false; Vector3 mn = Vector3.zero, mx = Vector3.zero;
-            foreach (var col in GetComponentsInChildren<Collider>())
-            {
-                if (!col.enabled || col.isTrigger || col.attachedRigidbody != this) continue;
-                var s = col.GetShape(); if (s == null || s.kind == ShapeKind.None) continue;
-                if (!any) { mn = s.min; mx = s.max; any = true; } else { mn = PhysicsGeometry.Min(mn, s.min); mx = PhysicsGeometry.Max(mx, s.max); }
-            }
+            bool any = SolidColliders(out Vector3 mn, out Vector3 mx).Count > 0;
             Vector3 e = any ? mx - mn : Vector3.one;
             float k = m_Mass / 12f;
             return new Vector3(Mathf.Max(1e-4f, k * (e.y * e.y + e.z * e.z)), Mathf.Max(1e-4f, k * (e.x * e.x + e.z * e.z)), Mathf.Max(1e-4f, k * (e.x * e.x + e.y * e.y)));
