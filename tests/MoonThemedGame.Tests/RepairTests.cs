@@ -316,6 +316,16 @@ public class RepairTests
         Assert.False(robot.IsBeingCollected);
     }
 
+    // A part set down where no collider lies below it is stood on the floor height it was given and stays there.
+    [Fact]
+    public void PartSettledOverNoColliderRestsOnItsFloor()
+    {
+        Placements.Boot("Operator");
+        var part = RepairPartProp.Create(Resources.Load<GameObject>("Prefabs/Parts/Battery"), new Vector3(400f, 0f, 0f), 0f);
+        Host.Wait(1f);
+        Assert.InRange(part.RendererBounds().min.y, -0.01f, 0.01f);
+    }
+
     // Endless mode (unlocked by an earlier finale): the contract can be rerolled, and a repaired one pays
     // two credits a part and is replaced by a new contract.
     [Fact]

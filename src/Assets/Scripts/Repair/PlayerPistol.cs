@@ -166,7 +166,7 @@ namespace MoonThemedGame.Repair
             }
             PistolEffects.Shot(origin, transform.rotation, PlayerBody.Scale, effectMaterial, casingMaterial);
             GameAudio.PistolShot(shotSound, origin);
-            kick += new Vector3(muzzleKick * Mathf.Lerp(1, .85f, AimAmount), Random.Range(-1.6f, 1.6f), Random.Range(-3, 3));
+            kick += new Vector3(muzzleKick * Mathf.Lerp(1, .85f, AimAmount), Random.Range(-1.6f, 1.6f), Random.Range(-3f, 3f));
             kick = Vector3.Min(kick, new Vector3(24, 8, 8)); kickVelocity = Vector3.zero;
             Vector2 viewKick = Vector2.Lerp(hipCameraKick, aimCameraKick, AimAmount);
             player.AddViewKick(Random.Range(viewKick.x, viewKick.y), Random.Range(-.55f, .55f));

@@ -74,8 +74,10 @@ namespace MoonThemedGame.Repair
         {
             Init();
             transform.position = position;
-            bool debris = Physics.Raycast(position + Vector3.up * 0.2f, Vector3.down, 4f, ~0,
-                QueryTriggerInteraction.Ignore);
+            bool debris = false;
+            foreach (var hit in Physics.RaycastAll(position + Vector3.up * 0.2f, Vector3.down, 4f, ~0,
+                QueryTriggerInteraction.Ignore))
+                debris |= hit.rigidbody != body && !hit.transform.IsChildOf(transform);
             if (!debris)
             {
                 transform.position += Vector3.up * (floor - RendererBounds().min.y);
@@ -231,7 +233,10 @@ namespace MoonThemedGame.Repair
             {
                 // An item that fell far below where it rested is put back.
                 if (!body.isKinematic && transform.position.y < homePosition.y - 15f)
+                {
+                    body.linearVelocity = Vector3.zero;
                     Settle(homePosition, homeFloor);
+                }
             }
         }
 

@@ -79,7 +79,8 @@ namespace MoonThemedGame.Repair
             hips.localPosition = hipsRest;
             CrouchBlend = Mathf.MoveTowards(CrouchBlend, crouch, dt * 5); AirBlend = Mathf.MoveTowards(AirBlend, grounded ? 0 : 1, dt * 5);
             if (!grounded) airTime += dt;
-            if (grounded && !wasGrounded && airTime > .12f) { landing = Mathf.Clamp01(Mathf.Abs(lastVertical) * .08f); airTime = 0; }
+            if (grounded && !wasGrounded && airTime > .12f) landing = Mathf.Clamp01(Mathf.Abs(lastVertical) * .08f);
+            if (grounded) airTime = 0;
             wasGrounded = grounded; lastVertical = vertical; landing = Mathf.MoveTowards(landing, 0, dt * 3);
             var unit = root.lossyScale.y;
             hips.localPosition += hips.parent.InverseTransformVector(-root.up * ((CrouchBlend * .58f + landing * .09f) * unit) - root.forward * (CrouchBlend * .07f * unit));
