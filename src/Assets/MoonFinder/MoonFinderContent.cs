@@ -140,7 +140,7 @@ namespace MoonThemedGame.Computer
 
         Vector3 ApplePosition()
         {
-            Vector3 fallback = transform.position;
+            Vector3? fallback = null;
             const int rings = 5, samples = 12;
             for (int ring = 0; ring < rings; ring++)
             for (int i = 0; i < (ring == 0 ? 1 : samples); i++)
@@ -154,7 +154,7 @@ namespace MoonThemedGame.Computer
                 foreach (RaycastHit hit in hits)
                 {
                     if (hit.normal.y < 0.6f) continue;
-                    if (ring == 0) fallback = hit.point;
+                    if (ring == 0) fallback ??= hit.point;
                     // Only the LAND terrain counts as floor.
                     if (!string.Equals(hit.collider.name, "LAND", StringComparison.OrdinalIgnoreCase)) continue;
                     bool occupied = false;
@@ -167,7 +167,7 @@ namespace MoonThemedGame.Computer
                     if (!occupied) return hit.point;
                 }
             }
-            return fallback;
+            return fallback ?? transform.position;
         }
     }
 }
