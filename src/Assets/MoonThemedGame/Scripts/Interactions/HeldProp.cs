@@ -267,6 +267,7 @@ namespace MoonThemedGame.Interactions
 
         protected override void OnDisable()
         {
+            if (collisionRestore != null) { StopCoroutine(collisionRestore); collisionRestore = null; RestorePlayerCollisions(); }
             Drop(false);
             base.OnDisable();
         }
