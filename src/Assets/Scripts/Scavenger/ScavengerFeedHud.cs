@@ -302,7 +302,7 @@ namespace MoonThemedGame.Scavenger
         private void OnUplinkChanged(UplinkStatus status)
         {
             if (!link.Connected) { return; }
-            AddLog(Loc.Russian ? "СОЕДИНЕНИЕ УСТАНОВЛЕНО" : "CONNECTION ESTABLISHED");
+            AddLog(status != UplinkStatus.Ok ? Reason(status) : Loc.Russian ? "СОЕДИНЕНИЕ УСТАНОВЛЕНО" : "CONNECTION ESTABLISHED");
         }
 
         private void OnHandover(Satellite satellite)

@@ -449,7 +449,8 @@ namespace MoonThemedGame.Scavenger
                     geometry.AddComponent<MeshFilter>().sharedMesh = baked;
                 }
 
-                ShopApp.Wireframe frame = BuildWireframe(preview);
+                ShopApp.Wireframe frame = BuildWireframe(preview,
+                    t => !t.TryGetComponent(out SkinnedMeshRenderer skin) || skin.enabled);
                 return frame;
             }
             finally

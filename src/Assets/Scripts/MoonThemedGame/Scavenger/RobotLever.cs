@@ -173,6 +173,7 @@ namespace MoonThemedGame.Scavenger
                 pressed = Mathf.MoveTowards(pressed, 1f, Time.deltaTime / 0.35f);
                 // 0 -> away 1 -> back out, a poke and a spring.
                 transform.position = rest + pressAxis * (pressDepth * Mathf.Sin(pressed * Mathf.PI));
+                Apply();
                 return;
             }
             var target = on ? onAngle : offAngle;
