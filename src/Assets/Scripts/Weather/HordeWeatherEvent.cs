@@ -133,6 +133,11 @@ namespace MoonThemedGame.Weather
             return false;
         }
 
+        private void OnEnable()
+        {
+            if (weather) Changed(weather.Current);
+        }
+
         private void OnDisable()
         {
             running = false;
