@@ -23,10 +23,10 @@ namespace MoonThemedGame.Weather
             if (!ComfortSettings.CameraShake) return;
             foreach (Camera camera in Camera.allCameras)
             {
-                float distance = 1f - Vector3.Distance(camera.transform.position, impact) / Mathf.Max(1f, range);
-                if (distance <= 0f || camera.cameraType != CameraType.Game) continue;
+                float closeness = 1f - Vector3.Distance(camera.transform.position, impact) / Mathf.Max(1f, range);
+                if (closeness <= 0f || camera.cameraType != CameraType.Game) continue;
                 if (!camera.TryGetComponent(out MeteorCameraShake shake)) shake = camera.gameObject.AddComponent<MeteorCameraShake>();
-                shake.strength = Mathf.Max(shake.strength, distance * 0.045f);
+                shake.strength = Mathf.Max(shake.strength, closeness * 0.045f);
                 shake.until = Time.time + 0.55f;
             }
         }
