@@ -440,14 +440,14 @@ namespace MoonThemedGame.Weather
                 if (IsBaseFootprint(candidate, 3f)) continue; float top = Mathf.Max(map.max.y, candidate.y) + 100f;
                 int count = Physics.RaycastNonAlloc(new Vector3(candidate.x, top, candidate.z), Vector3.down,
                     groundHits, Mathf.Max(500f, top - map.min.y + 100f), groundLayers, QueryTriggerInteraction.Ignore);
-                float distance_to_hit = float.MaxValue; int selected = -1;
+                float nearestDistance = float.MaxValue; int selected = -1;
                 for (int i = 0; i < count; i++)
                 {
                     var hit = groundHits[i];
                     // Take the highest walkable surface, ignoring robots and the player.
                     if (hit.normal.y < .65f || hit.collider.GetComponentInParent<ScavengerRobotState>()
-                        || hit.collider.GetComponentInParent<FirstPersonController>() || hit.distance >= distance_to_hit) continue;
-                    distance_to_hit = hit.distance; selected = i;
+                        || hit.collider.GetComponentInParent<FirstPersonController>() || hit.distance >= nearestDistance) continue;
+                    nearestDistance = hit.distance; selected = i;
                 }
                 if (selected >= 0) { point = groundHits[selected].point; normal = groundHits[selected].normal; return true; }
             }
