@@ -304,7 +304,7 @@ public class FirstPersonController : MonoBehaviour
         var flags = controller.Move(motion * dt);
 
         // Discard upward velocity when a ceiling cancels the jump.
-        if (((int)flags & (int)CollisionFlags.Above) != 0 && verticalVelocity > 0f)
+        if ((flags & CollisionFlags.Above) != 0 && verticalVelocity > 0f)
         {
             verticalVelocity = 0f;
         }
