@@ -163,9 +163,9 @@ public class FirstPersonController : MonoBehaviour
         float transitionTime = Mathf.Lerp(crouchDuration, Mathf.Max(crouchDuration, repeatedCrouchDuration), crouchFatigue);
 
         bool mustCrouch = CrouchAmount > 0f && !HasStandingRoom();
-        float wasCrouching = CrouchAmount;
+        float previousCrouchAmount = CrouchAmount;
         CrouchAmount = Mathf.MoveTowards(CrouchAmount, (requested || mustCrouch) ? 1f : 0f, dt / Mathf.Max(0.01f, transitionTime));
-        if (Mathf.Approximately(wasCrouching, CrouchAmount)) return;
+        if (Mathf.Approximately(previousCrouchAmount, CrouchAmount)) return;
 
         float crouchHeight = Mathf.Max(controller.radius * 2f, standingHeight * crouchHeightRatio);
         float height = Mathf.Lerp(standingHeight, crouchHeight, Mathf.SmoothStep(0f, 1f, CrouchAmount));
@@ -248,10 +248,10 @@ public class FirstPersonController : MonoBehaviour
     private void UpdateMovement()
     {
         var input = GameControls.Movement;
-        var gamepad = moveAction.action.activeControl;
+        var activeControl = moveAction.action.activeControl;
         // Add analogue input from non-keyboard devices, then clamp the
         // combined vector to unit length.
-        if (gamepad != null && !(gamepad.device is Keyboard)) input += moveAction.action.ReadValue<Vector2>();
+        if (activeControl != null && !(activeControl.device is Keyboard)) input += moveAction.action.ReadValue<Vector2>();
         input = Vector2.ClampMagnitude(input, 1f);
         Move(input, GameControls.Pressed(GameCommand.Jump), Time.deltaTime);
     }
