@@ -175,7 +175,7 @@ public sealed class FirstPersonCameraEffects : MonoBehaviour
         if (fullLateral > 0.0001f)
             foreach (var hit in Physics.SphereCastAll(transform.position, 0.1f * scale, leanOffset / fullLateral, fullLateral, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
                 if (!hit.transform.IsChildOf(player.transform)) allowed = Mathf.Min(allowed, Mathf.Max(0f, hit.distance - 0.02f * scale));
-        float scaledLateral = fullLateral > 0.0001f ? allowed / fullLateral : 1f; transform.position += leanOffset * scaledLateral; transform.localRotation = restRotation * Quaternion.Euler(0f, 0f, tilt - lean * leanAngle * scaledLateral + weaponRoll);
+        float allowedFraction = fullLateral > 0.0001f ? allowed / fullLateral : 1f; transform.position += leanOffset * allowedFraction; transform.localRotation = restRotation * Quaternion.Euler(0f, 0f, tilt - lean * leanAngle * allowedFraction + weaponRoll);
     }
 
     public void AddWeaponImpulse(float roll, float push)
