@@ -158,10 +158,10 @@ namespace MoonThemedGame.ValleyHollow
         {
             var size = Mathf.Max(0.1f, Length * 0.4f);
             ImmersionFx.Burst(transform, tip.position, transform.up, size, 8,
-                              autoPullAccent: false, autoPullIncome: false);
+                              accent: false, sparks: false);
             if (joints.Count > 1)
                 ImmersionFx.Burst(transform, joints[1].position, transform.up, size, 6,
-                                  autoPullAccent: false, autoPullIncome: false);
+                                  accent: false, sparks: false);
         }
 
         private static float Smooth(float t)
