@@ -88,19 +88,19 @@ namespace MoonThemedGame.Computer
             float alpha = 1f - Mathf.SmoothStep(0, 1f, Mathf.Clamp01(focus * 3f));
             captionGroup.style.opacity = alpha;
             holder.SetActive(alpha > .001f);
-            float step = Mathf.Min(dt, .04f), interas = Mathf.Max(1, Screen.height) * .19f;
+            float step = Mathf.Min(dt, .04f), pushRadius = Mathf.Max(1, Screen.height) * .19f;
             Letter hovered = null;
             foreach (var letter in letters)
             {
                 var screen = camera.WorldToScreenPoint(letter.transform.position);
                 Vector2 offset = new Vector2(screen.x, screen.y) - pointer;
                 float distance = offset.magnitude;
-                if (pointerActive && focus < .05f && screen.z > 0 && distance < interas)
+                if (pointerActive && focus < .05f && screen.z > 0 && distance < pushRadius)
                 {
                     Vector2 direction = distance > .5f ? offset / distance : new Vector2(Mathf.Cos(letter.phase), Mathf.Sin(letter.phase));
                     Vector3 worldAway = camera.transform.right * direction.x + camera.transform.up * direction.y;
-                    if (distance < interas * .5f) hovered = letter;
-                    float strength = 1f - distance / interas;
+                    if (distance < pushRadius * .5f) hovered = letter;
+                    float strength = 1f - distance / pushRadius;
                     letter.velocity += holder.transform.InverseTransformDirection(worldAway) * strength * height * (click ? 5.3f : 8f * step);
                     letter.velocity.z += strength * height * (click ? .8f : .25f * step);
                     letter.angularVelocity += new Vector3(-direction.y * 45f, direction.x * 65f, direction.x * 75f) * strength * (click ? 1f : step);
