@@ -66,8 +66,8 @@ namespace MoonThemedGame.Computer
                 if (incoming.sqrMagnitude < 1e-6f) incoming = outgoing;
                 if (outgoing.sqrMagnitude < 1e-6f) outgoing = incoming;
                 incoming.Normalize(); outgoing.Normalize();
-                Vector2 tangent = (incoming + outgoing).normalized, normal = new(-tangent.y, tangent.x), incomingNormal = new(-outgoing.y, outgoing.x);
-                float miter = Mathf.Min(2.2f, 1f / Mathf.Max(.2f, Vector2.Dot(normal, incomingNormal)));
+                Vector2 tangent = (incoming + outgoing).normalized, normal = new(-tangent.y, tangent.x), outgoingNormal = new(-outgoing.y, outgoing.x);
+                float miter = Mathf.Min(2.2f, 1f / Mathf.Max(.2f, Vector2.Dot(normal, outgoingNormal)));
                 for (int j = 0; j < 8; j++) { var point = path[i] + normal * (cross[j].x * miter); rings[i, j] = new Vector3(point.x, point.y, cross[j].y); }
             }
             int count = closed ? path.Length : path.Length - 1;
