@@ -15,8 +15,8 @@ namespace MoonThemedGame.Computer
 
         PcMonitorTerminal terminal;
         VisualElement overlay, cursor;
-        Label userField, password, status;
-        string user = "", typed = "";
+        Label userField, passwordField, status;
+        string user = "", password = "";
         Stage stage;
         bool editingPassword;
         float stageTime;
@@ -80,7 +80,7 @@ namespace MoonThemedGame.Computer
         {
             if (!Accepting || char.IsControl(c) || MoonThemedGame.Interactions.DeveloperConsole.BlockGameplayInput) return;
             GameAudio.Ui(Sound.Keyboard);
-            if (editingPassword) { if (typed.Length < maxLength) typed += c; }
+            if (editingPassword) { if (password.Length < maxLength) password += c; }
             else if (user.Length < maxLength) user += c;
             status.text = "";
         }
@@ -111,7 +111,7 @@ namespace MoonThemedGame.Computer
                     {
                         if (back)
                         {
-                            if (editingPassword && typed.Length > 0) typed = typed[..^1];
+                            if (editingPassword && password.Length > 0) password = password[..^1];
                             else if (editingPassword) editingPassword = false;
                             else if (user.Length > 0) user = user[..^1];
                         }
@@ -124,7 +124,7 @@ namespace MoonThemedGame.Computer
                         else if (enter)
                         {
                             if (user.Length == 0) { editingPassword = false; SetStatus(Loc.T("USER REQUIRED"), Alarm); }
-                            else if (typed.Length == 0) SetStatus(Loc.T("PASSWORD REQUIRED"), Alarm);
+                            else if (password.Length == 0) SetStatus(Loc.T("PASSWORD REQUIRED"), Alarm);
                             else { SetStage(Stage.Verifying); SetStatus(Loc.T("VERIFYING"), Muted); }
                         }
                     }
@@ -142,7 +142,7 @@ namespace MoonThemedGame.Computer
                         {
                             SetStage(Stage.Waiting);
                             SetStatus(Loc.T("ACCESS DENIED - INVALID USER OR PASSWORD"), Alarm);
-                            typed = "";
+                            password = "";
                             editingPassword = true;
                         }
                     }
@@ -154,12 +154,12 @@ namespace MoonThemedGame.Computer
 
             bool beat = stage == Stage.Waiting && Mathf.Repeat(Time.time * 2f, 1f) < .5f;
             userField.text = user + (beat && !editingPassword ? "_" : " ");
-            password.text = new string('*', typed.Length) + (beat && editingPassword ? "_" : " ");
+            passwordField.text = new string('*', password.Length) + (beat && editingPassword ? "_" : " ");
             userField.style.color = editingPassword ? Muted : Text;
-            password.style.color = editingPassword ? Text : Muted;
+            passwordField.style.color = editingPassword ? Text : Muted;
         }
 
-        bool Valid => string.Equals(user.Trim(), "Apple", StringComparison.OrdinalIgnoreCase) && typed == "12345";
+        bool Valid => string.Equals(user.Trim(), "Apple", StringComparison.OrdinalIgnoreCase) && password == "12345";
 
         void SetStage(Stage value) { stage = value; stageTime = 0; }
         void SetStatus(string value, Color color)
@@ -188,8 +188,8 @@ namespace MoonThemedGame.Computer
             overlay.Add(Space(14));
             userField = MakeLabel("_", 18, Text);
             overlay.Add(Field("USER", userField));
-            password = MakeLabel(" ", 18, Muted);
-            overlay.Add(Field("PASSWORD", password));
+            passwordField = MakeLabel(" ", 18, Muted);
+            overlay.Add(Field("PASSWORD", passwordField));
             overlay.Add(Space(18));
             overlay.Add(MakeLabel("[ENTER] NEXT / LOG IN    [TAB] SWITCH FIELD", 13, Muted));
             overlay.Add(Space(10));
