@@ -117,15 +117,15 @@ namespace MoonThemedGame.Computer
             // Gameplay input is blocked while the developer console is open.
             if (DeveloperConsole.BlockGameplayInput) return;
             if (!viewing || !viewCamera) return;
-            bool left = false; Vector2 drag = Vector2.zero;
+            bool leave = false; Vector2 drag = Vector2.zero;
             if (Keyboard.current != null)
-                left = GameControls.Pressed(GameCommand.Interact) || Keyboard.current.escapeKey.wasPressedThisFrame;
+                leave = GameControls.Pressed(GameCommand.Interact) || Keyboard.current.escapeKey.wasPressedThisFrame;
             if (Mouse.current != null)
             {
-                left |= Mouse.current.rightButton.wasPressedThisFrame;
+                leave |= Mouse.current.rightButton.wasPressedThisFrame;
                 drag = Mouse.current.delta.ReadValue() * 0.05f;
             }
-            if (left && direction > 0f && transition > 0f) direction = -1f;
+            if (leave && direction > 0f && transition > 0f) direction = -1f;
 
             // Manual LookAround only begins after the handoff is complete.
             if (direction > 0f && transition >= 1f)
