@@ -159,10 +159,10 @@ namespace MoonThemedGame.Computer
                     if (!string.Equals(hit.collider.name, "LAND", StringComparison.OrdinalIgnoreCase)) continue;
                     bool occupied = false;
                     // Overlap the apple's full bounds, not just its centre.
-                    Vector3 bounds = new(appleHeight * 0.5f, appleHeight * 0.49f, appleHeight * 0.5f);
+                    Vector3 halfExtents = new(appleHeight * 0.5f, appleHeight * 0.49f, appleHeight * 0.5f);
                     foreach (Collider other in Physics.OverlapBox(
                                  hit.point + Vector3.up * (appleHeight * 0.5f + 0.15f),
-                                 bounds, Quaternion.identity, ~0, QueryTriggerInteraction.Ignore))
+                                 halfExtents, Quaternion.identity, ~0, QueryTriggerInteraction.Ignore))
                         if (other != hit.collider) { occupied = true; break; }
                     if (!occupied) return hit.point;
                 }
