@@ -290,7 +290,7 @@ namespace MoonThemedGame.Computer
             var rect = chart.contentRect; if (rect.width < 2f || rect.height < 2f) return;
             var closes = Market.Quotes[selected].history; double min = double.MaxValue, max = 0;
             foreach (double close in closes) { min = Math.Min(min, close); max = Math.Max(max, close); }
-            double padding = Math.Max(.1, max - min); min -= padding * .1; max += padding * .1;
+            double range = Math.Max(.1, max - min); min -= range * .1; max += range * .1;
             var painter = context.painter2D;
             painter.lineWidth = 1f; painter.strokeColor = new Color(.2f, .3f, .25f);
             for (int i = 1; i < 4; i++) { float y = rect.height * i / 4f; painter.BeginPath(); painter.MoveTo(new Vector2(0, y)); painter.LineTo(new Vector2(rect.width, y)); painter.Stroke(); }
