@@ -391,8 +391,8 @@ namespace MoonThemedGame.Computer
 			overlay.style.backgroundColor = new Color(0f, 0f, 0f, .82f); overlay.style.alignItems = Align.Center; overlay.style.justifyContent = Justify.Center;
 			banner = Text("crazy-banner", 29, overlay);
 			message = Text("crazy-message", 17, overlay); message.style.marginTop = 14f; message.style.whiteSpace = WhiteSpace.Normal; message.style.maxWidth = 780f; message.style.unityTextAlign = TextAnchor.MiddleCenter;
-			var buttons = ActionButton("crazy-primary", overlay, out primaryText, Primary);
-			buttons.style.marginTop = 22f;
+			var primaryButton = ActionButton("crazy-primary", overlay, out primaryText, Primary);
+			primaryButton.style.marginTop = 22f;
 			ActionButton("crazy-exit", overlay, out exitText, Close);
 			controls = Text("crazy-controls", 13, window);
 			controls.style.marginLeft = 14f; controls.style.marginTop = 10f;
