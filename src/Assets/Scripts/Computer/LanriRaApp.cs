@@ -59,7 +59,6 @@ namespace MoonThemedGame.Computer
 		public int AliveCount { get { var count = 0; foreach (var enemy in enemies) if (enemy && !enemy.IsDead) count++; return count; } }
 		public int RetryRemaining { get { return lockout?.Remaining ?? 0; } }
 		public bool GameplayActive { get { return State == LanriRaState.Playing && IsOpen && terminal && terminal.IsFocused && !terminal.IsTransitioning && !GameSettingsMenu.BlockGameplayInput; } }
-		public bool CapturingInput { get { return GameplayActive; } }
 		public bool FireInputReady { get { return Time.frameCount > captureFrame; } }
 		public float ArenaFloor { get { return arena ? arena.transform.position.y : 0f; } }
 		public LanriRaPlayer Player { get { return player; } }

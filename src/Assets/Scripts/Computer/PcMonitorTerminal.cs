@@ -231,7 +231,7 @@ namespace MoonThemedGame.Computer
                     return;
                 }
                 var crazy = GetComponent<LanriRaApp>();
-                if (crazy?.CapturingInput == true)
+                if (crazy?.GameplayActive == true)
                 {
                     HidePointer();
                     Cursor.lockState = CursorLockMode.Locked;
