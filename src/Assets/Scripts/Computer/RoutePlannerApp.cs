@@ -128,10 +128,10 @@ namespace MoonThemedGame.Computer
                     var materials = renderer.sharedMaterials;
                     for (int part = 0; part < filter.sharedMesh.subMeshCount; part++)
                     {
-                        var visible = materials.Length > 0 ? materials[Mathf.Min(part, materials.Length - 1)] : null;
-                        if (visible && visible.renderQueue < 3000 &&
-                            (!visible.HasProperty("_BaseColor") || visible.GetColor("_BaseColor").a > 0.001f) &&
-                            (!visible.HasProperty("_Color") || visible.GetColor("_Color").a > 0.001f))
+                        var partMaterial = materials.Length > 0 ? materials[Mathf.Min(part, materials.Length - 1)] : null;
+                        if (partMaterial && partMaterial.renderQueue < 3000 &&
+                            (!partMaterial.HasProperty("_BaseColor") || partMaterial.GetColor("_BaseColor").a > 0.001f) &&
+                            (!partMaterial.HasProperty("_Color") || partMaterial.GetColor("_Color").a > 0.001f))
                             commands.DrawMesh(filter.sharedMesh, filter.transform.localToWorldMatrix, material, part);
                     }
                 }
