@@ -146,7 +146,7 @@ namespace MoonThemedGame.Computer
                     : T("Quotes update every ", "Обновление котировок: ") + content.quoteInterval.ToString("0.#", CultureInfo.InvariantCulture) + T("s. Market runs while the app is closed.", " с. Рынок работает и при закрытом приложении.");
             }
             object hover = iconOver ? icon : null;
-            if (IsOpen && focused) foreach (var item in actions) if (item.element.enabledSelf && item.element.worldBound.Contains(at)) hover = string.IsNullOrEmpty(item.element.name) ? (object)item.element : item.element.name;
+            if (IsOpen && focused) foreach (var item in actions) if (item.element.enabledSelf && item.element.worldBound.Contains(at)) hover = string.IsNullOrEmpty(item.element.name) ? item.element : item.element.name;
             GameAudio.Hover(this, hover, Sound.Icon);
             if (hover != null && focused && UnityEngine.InputSystem.Mouse.current != null && UnityEngine.InputSystem.Mouse.current.leftButton.wasPressedThisFrame) GameAudio.Ui(Sound.Icon, 1f);
             if (!focused || UnityEngine.InputSystem.Mouse.current == null || !UnityEngine.InputSystem.Mouse.current.leftButton.wasPressedThisFrame) return;

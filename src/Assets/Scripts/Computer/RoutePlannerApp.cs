@@ -244,7 +244,7 @@ namespace MoonThemedGame.Computer
             object? hover = overIcon ? icon : null;
             if (IsOpen && interactive) foreach (var (element, _) in actions)
                     if (element!.worldBound.Contains(point))
-                        hover = !string.IsNullOrEmpty(element.name) ? element.name : (object)element;
+                        hover = !string.IsNullOrEmpty(element.name) ? element.name : element;
             GameAudio.Hover(this, hover, Sound.Icon);
             if (hover != null && interactive && Mouse.current != null && Mouse.current.leftButton.wasPressedThisFrame)
                 GameAudio.Ui(Sound.Icon);
