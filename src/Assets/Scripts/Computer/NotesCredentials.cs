@@ -33,8 +33,8 @@ namespace MoonThemedGame.Computer
             content == NoteContent.Auto &&
             base.name.Replace(" ", "").Equals("Notes(1)", System.StringComparison.OrdinalIgnoreCase);
         public string BodyText => IsRepairGuide ? (tutorial ? tutorial.Guide : (Loc.Russian
-            ? "ПАМЯТКА ОПЕРАТОРА\n\n1  ПК > СООБЩЕНИЯ.\n   Примите заказ.\n2  Откройте СБОРЩИК.\n   Соберите детали\n   по меткам. Груз: 2.\n3  Вернитесь на базу\n   и выгрузите груз.\n4  Установите детали.\n   Колёсные модули\n   подбейте молотком.\n5  Зажмите TAB: тулбокс.\n   Ключ: ЛКМ + вправо.\n   Отвёртка: ЛКМ + круг\n   по часовой стрелке.\n6  Затяните крепления.\n   Проверьте бота.\n   После проверки: кран."
-            : "REPAIR ORDERS\n\n1  PC > MESSAGES.\n   Accept an order.\n2  Open SCAVENGER.\n   Collect marked parts.\n   Cargo: 2 parts.\n3  Return to base and\n   unload your cargo.\n4  Fit the missing parts.\n   Hammer wheel modules in.\n5  Hold TAB: toolbox.\n   Wrench: LMB + drag right.\n   Screwdriver: LMB +\n   clockwise circles.\n6  Tighten all fasteners.\n   Run the final test.\n   Crane collects after test.")) : Text;
+            ? OperatorTutorialContent.DefaultRussianGuide
+            : OperatorTutorialContent.DefaultEnglishGuide)) : Text;
 
         public static string Text => Loc.F(
             "Login: {0}\nPassword: {1}\n\nDon't forget to change\nyour password after\nlogging in.", Login, Password);
