@@ -31,7 +31,7 @@ namespace MoonThemedGame.Computer
         public bool IsRepairGuide =>
             content == NoteContent.RepairGuide ||
             content == NoteContent.Auto &&
-            base.name.Replace(" ", "").Equals("Notes(1)", System.StringComparison.OrdinalIgnoreCase);
+            name.Replace(" ", "").Equals("Notes(1)", System.StringComparison.OrdinalIgnoreCase);
         public string BodyText => IsRepairGuide ? (tutorial ? tutorial.Guide : (Loc.Russian
             ? OperatorTutorialContent.DefaultRussianGuide
             : OperatorTutorialContent.DefaultEnglishGuide)) : Text;
