@@ -348,7 +348,7 @@ namespace MoonThemedGame.Computer
             previousLock = Cursor.lockState;
             SuspendPlayer(focusedCamera);
             focusCursorVisible = hovering ? previousCursorVisible : Cursor.visible;
-            float half = Mathf.Tan(21f * Mathf.Deg2Rad);
+            float half = Mathf.Tan(FocusFov * 0.5f * Mathf.Deg2Rad);
             float distanceForHeight = screenSize.y / (2f * half);
             float distanceForWidth = screenSize.x / (2f * half * focusedCamera.aspect);
             float distance = Mathf.Max(distanceForHeight, distanceForWidth) * 1.2f;
