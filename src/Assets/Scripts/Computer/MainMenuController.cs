@@ -525,9 +525,8 @@ namespace MoonThemedGame.Computer
                 anchorRight * (overviewDistance * halfHeight * viewCamera.aspect * 0.47f);
             var fromRotation = useAuthoredCamera ? authoredRotation :
                 Quaternion.LookRotation(-anchorNormal, anchorUp);
-            const float fov = FocusFov;
-            var distance = Mathf.Max(screenSize.y / (2f * Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad)),
-                screenSize.x / (2f * Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad) * viewCamera.aspect)) * 1.36f;
+            var distance = Mathf.Max(screenSize.y / (2f * Mathf.Tan(FocusFov * 0.5f * Mathf.Deg2Rad)),
+                screenSize.x / (2f * Mathf.Tan(FocusFov * 0.5f * Mathf.Deg2Rad) * viewCamera.aspect)) * 1.36f;
             var center = surface.transform.TransformPoint(screenLocalCenter);
             var normal = surface.transform.TransformDirection(screenLocalNormal).normalized;
             var up = surface.transform.TransformDirection(screenLocalUp).normalized;
