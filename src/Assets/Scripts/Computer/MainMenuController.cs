@@ -378,14 +378,14 @@ namespace MoonThemedGame.Computer
         private void BuildApples()
         {
             if (!assets.applePrefab) return;
-            var roots = new GameObject("Menu / drifting apples");
-            roots.transform.SetParent(transform, false);
-            roots.SetActive(false);
-            appleRoot = roots.transform;
+            var root = new GameObject("Menu / drifting apples");
+            root.transform.SetParent(transform, false);
+            root.SetActive(false);
+            appleRoot = root.transform;
             Vector3[] points = { new Vector3(0.08f, 0.31f, 2.3f), new Vector3(0.87f, 0.79f, 2.8f), new Vector3(0.84f, 0.20f, 2.5f) };
             for (var i = 0; i < points.Length; i++)
                 CreateApple(viewCamera.ViewportToWorldPoint(points[i]), assets.appleDiameter + i * 0.065f);
-            roots.SetActive(true);
+            root.SetActive(true);
         }
 
         private MenuZeroGravity CreateApple(Vector3 position, float diameter)
