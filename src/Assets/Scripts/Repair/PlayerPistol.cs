@@ -188,7 +188,7 @@ namespace MoonThemedGame.Repair
         {
             if (!CanOperate) return;
             string status = IsReloading ? Loc.T("RELOADING") : Ammo == 0 ? Loc.T("EMPTY") : IsObstructed ? Loc.T("MUZZLE BLOCKED") : Loc.T("PISTOL");
-            InteractionHud.Prompt(Screen.width - 160, Screen.height - 145, status + "  " + Ammo + " / 8", 18, 1f);
+            InteractionHud.Prompt(Screen.width - 160, Screen.height - 145, status + "  " + Ammo + " / " + MagazineSize, 18, 1f);
             InteractionHud.Footer(Loc.F("[LMB] Fire   [RMB HOLD] Aim   [{0}] Reload", GameControls.Label(GameCommand.Reload)));
             InteractionHud.Prompt(Screen.width / 2f, Screen.height - 120, Loc.F("[{0}/{1}] Lean   [{2}] Interact", GameControls.Label(GameCommand.LeanLeft), GameControls.Label(GameCommand.LeanRight), GameControls.Label(GameCommand.Interact)), 14, 1f);
         }

@@ -36,6 +36,6 @@ namespace MoonThemedGame.Repair
         }
         protected override string CarryHint => !target ? Loc.T("Aim at a part that sticks out")
             : robot.SpecialStep && robot.SpecialStep.PendingFor(target) ? robot.SpecialStep.Instruction
-            : Loc.F("LMB — knock the part in  {0}/{1}", 3 - robot.HitsLeft(target), 3);
+            : Loc.F("LMB — knock the part in  {0}/{1}", RepairRobotTarget.HammerHits - robot.HitsLeft(target), RepairRobotTarget.HammerHits);
     }
 }
