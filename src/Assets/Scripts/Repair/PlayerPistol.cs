@@ -91,7 +91,7 @@ namespace MoonThemedGame.Repair
         void PoseWeapon()
         {
             float aim = Mathf.SmoothStep(0, 1, AimAmount);
-            Vector3 rear = rearSight ? rearSight.localPosition : new Vector3(0, .075f * 1f, 0);
+            Vector3 rear = rearSight ? rearSight.localPosition : new Vector3(0, .075f, 0);
             Vector3 aiming = Vector3.Lerp(HoldOffset, new Vector3(-rear.x, -rear.y, .45f), aim);
             float speed = player ? new Vector2(player.GetComponent<CharacterController>().velocity.x, player.GetComponent<CharacterController>().velocity.z).magnitude / PlayerBody.Scale : 0;
             float bob = Mathf.Clamp01(speed / 5f) * (1 - aim * .85f); aiming += new Vector3(Mathf.Sin(Time.time * 8) * .009f, Mathf.Sin(Time.time * 16) * .006f, 0) * bob;
