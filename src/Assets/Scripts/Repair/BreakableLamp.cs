@@ -95,12 +95,12 @@ namespace MoonThemedGame.Repair
             glassCollider = glass.GetComponent<Collider>();
             if (!glassCollider && glass.TryGetComponent<MeshFilter>(out var filter) && filter.sharedMesh) {
                 var box = glass.gameObject.AddComponent<BoxCollider>(); var bounds = filter.sharedMesh.bounds;
-                var parent = glass.transform.lossyScale; box.center = bounds.center;
+                var scale = glass.transform.lossyScale; box.center = bounds.center;
                 // Flat glass can bound as a zero-thickness slab. Always keep a minimum
                 // shootable thickness, compensating for per-axis scale.
-                box.size = new Vector3(Mathf.Max(bounds.size.x, .025f / Mathf.Max(.001f, Mathf.Abs(parent.x))),
-                    Mathf.Max(bounds.size.y, .025f / Mathf.Max(.001f, Mathf.Abs(parent.y))),
-                    Mathf.Max(bounds.size.z, .025f / Mathf.Max(.001f, Mathf.Abs(parent.z))));
+                box.size = new Vector3(Mathf.Max(bounds.size.x, .025f / Mathf.Max(.001f, Mathf.Abs(scale.x))),
+                    Mathf.Max(bounds.size.y, .025f / Mathf.Max(.001f, Mathf.Abs(scale.y))),
+                    Mathf.Max(bounds.size.z, .025f / Mathf.Max(.001f, Mathf.Abs(scale.z))));
                 glassCollider = box;
             }
         }

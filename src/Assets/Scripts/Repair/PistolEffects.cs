@@ -44,9 +44,9 @@ namespace MoonThemedGame.Repair
 			// onto the surface as the shot gets flatter, so a glancing round throws
 			// up a low scatter of dust down the wall instead of a head-on burst.
 			float glancing=incoming.sqrMagnitude>0?1-Mathf.Abs(Vector3.Dot(incoming.normalized,hit.normal)):0;
-			var throw_=(hit.normal*(1-glancing*0.65f)+Vector3.ProjectOnPlane(incoming.normalized,hit.normal)*glancing).normalized;
-			Rendering.ImmersionFx.Burst(hit.transform,hit.point+hit.normal*0.008f*scale,throw_,scale,metal?4:12,false,false,concrete);
-			if(metal)Rendering.ImmersionFx.Burst(hit.transform,hit.point+hit.normal*.008f*scale,throw_,scale,5,false,true,false);
+			var ricochet=(hit.normal*(1-glancing*0.65f)+Vector3.ProjectOnPlane(incoming.normalized,hit.normal)*glancing).normalized;
+			Rendering.ImmersionFx.Burst(hit.transform,hit.point+hit.normal*0.008f*scale,ricochet,scale,metal?4:12,false,false,concrete);
+			if(metal)Rendering.ImmersionFx.Burst(hit.transform,hit.point+hit.normal*.008f*scale,ricochet,scale,5,false,true,false);
 			var mark=GameObject.CreatePrimitive(PrimitiveType.Quad);
 			mark.name="Pistol / bullet impact";mark.layer=hit.collider.gameObject.layer;
 			Object.Destroy(mark.GetComponent<Collider>());

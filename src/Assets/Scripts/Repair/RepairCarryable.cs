@@ -74,17 +74,17 @@ namespace MoonThemedGame.Repair
         {
             Init();
             transform.position = position;
-            bool debris = false;
+            bool somethingBelow = false;
             foreach (var hit in Physics.RaycastAll(position + Vector3.up * 0.2f, Vector3.down, 4f, ~0,
                 QueryTriggerInteraction.Ignore))
-                debris |= hit.rigidbody != body && !hit.transform.IsChildOf(transform);
-            if (!debris)
+                somethingBelow |= hit.rigidbody != body && !hit.transform.IsChildOf(transform);
+            if (!somethingBelow)
             {
                 transform.position += Vector3.up * (floor - RendererBounds().min.y);
             }
             homePosition = transform.position;
             homeFloor = floor;
-            body.isKinematic = !debris;
+            body.isKinematic = !somethingBelow;
         }
 
         public void ReleaseFromDelivery(Vector3 velocity)
@@ -131,8 +131,8 @@ namespace MoonThemedGame.Repair
             var controller = hand.GetComponentInParent<FirstPersonController>();
             playerColliders = controller ? controller.GetComponentsInChildren<Collider>() : new Collider[0];
             foreach (var part in colliders)
-            foreach (var own in playerColliders)
-                if (part && own) Physics.IgnoreCollision(part, own, true);
+            foreach (var playerCollider in playerColliders)
+                if (part && playerCollider) Physics.IgnoreCollision(part, playerCollider, true);
             foreach (var part in colliders) if (part) part.enabled = false;
             SetHighlighted(false);
             GameAudio.Carried(this, false);
@@ -266,8 +266,8 @@ namespace MoonThemedGame.Repair
         {
             if (playerColliders == null || IsCarried) return;
             foreach (var part in colliders)
-            foreach (var own in playerColliders)
-                if (part && own) Physics.IgnoreCollision(part, own, false);
+            foreach (var playerCollider in playerColliders)
+                if (part && playerCollider) Physics.IgnoreCollision(part, playerCollider, false);
         }
 
         protected virtual void OnGUI()

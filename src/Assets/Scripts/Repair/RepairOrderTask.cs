@@ -241,10 +241,10 @@ namespace MoonThemedGame.Repair
         internal void CancelToLegacy()
         {
             bool restore = Part && !Complete && fittedFrame >= 0;
-            var finished = Part;
+            var part = Part;
             float amount = Kind == RepairOrderTaskKind.Casing ? 1f - (float)Hits / RequiredHits : 1f;
             ResetTask();
-            if (restore && owner && !owner.IsDismantling) owner.RestoreNormalSeat(finished, amount);
+            if (restore && owner && !owner.IsDismantling) owner.RestoreNormalSeat(part, amount);
         }
 
         internal bool Aimed(Camera camera) => CanUse(camera);
@@ -255,7 +255,7 @@ namespace MoonThemedGame.Repair
                 !Part.activeSelf || !camera || !camera.isActiveAndEnabled ||
                 GameSettingsMenu.BlockGameplayInput || PlayerBody.BeltOpen ||
                 HeldProp.Holding || Time.frameCount <= fittedFrame) return false;
-            if (Part.TryGetComponent(out RepairPartMount parentMount) && parentMount.IsInstalling) return false;
+            if (Part.TryGetComponent(out RepairPartMount mount) && mount.IsInstalling) return false;
             var player = camera.GetComponentInParent<FirstPersonController>();
             if (!player || !player.enabled || player.Noclip) return false;
             if (RepairCarryable.Current)

@@ -126,9 +126,9 @@ namespace MoonThemedGame.Repair
                 float measured = Mathf.Clamp(startBounds.size.magnitude / Mathf.Max(0.001f,
                     geometry.size.magnitude), 0.2f, 5f);
                 startScale = homeScale * measured;
-                Vector3 startCenterWorld = transform.parent
+                Vector3 startCenterLocal = transform.parent
                     ? transform.parent.InverseTransformPoint(startBounds.center) : startBounds.center;
-                startPosition = startCenterWorld - startRotation * Vector3.Scale(center, startScale);
+                startPosition = startCenterLocal - startRotation * Vector3.Scale(center, startScale);
             }
             ApplyFlight(0f);
         }

@@ -83,12 +83,12 @@ namespace MoonThemedGame.Repair
                 if (best)
                 {
                     var size = best.sharedMesh.bounds.size;
-                    var module = Mathf.Min(size.x, Mathf.Min(size.y, size.z));
+                    var thickness = Mathf.Min(size.x, Mathf.Min(size.y, size.z));
                     var across = Mathf.Max(size.x, Mathf.Max(size.y, size.z));
                     var local = size.x <= size.y && size.x <= size.z ? Vector3.right : size.y <= size.z ? Vector3.up : Vector3.forward;
                     gear.pivot = best.transform.TransformPoint(best.sharedMesh.bounds.center);
                     gear.axis = best.transform.TransformDirection(local).normalized;
-                    gear.longModule = across > (size.x + size.y + size.z - module - across) * 2.25f;
+                    gear.longModule = across > (size.x + size.y + size.z - thickness - across) * 2.25f;
                 }
                 gearFrames.Add(gear);
             }

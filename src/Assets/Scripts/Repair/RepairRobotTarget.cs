@@ -90,11 +90,11 @@ namespace MoonThemedGame.Repair
                 for (int i = 0; i < counts.Length; i++) if (counts[i] > 0) sb.Append('\n').Append(SalvageField.PartName(definitions[i].prefab)).Append(" ×").Append(counts[i]);
                 if (proud.Count > 0) sb.Append('\n').Append(Loc.F("Knock in with the hammer: {0} parts", proud.Count));
                 if (SpecialStep && SpecialStep.Pending) sb.Append('\n').Append(SpecialStep.Instruction);
-                int turnable = 0, screws = 0;
+                int nuts = 0, screws = 0;
                 foreach (var entry in loose)
                     foreach (RepairBolt bolt in entry.Value)
-                        if (bolt && !bolt.Tight) { if (bolt.Kind == Fastener.Nut) turnable++; else screws++; }
-                if (turnable > 0) sb.Append('\n').Append(Loc.F("Bolts to tighten with the wrench: {0}", turnable));
+                        if (bolt && !bolt.Tight) { if (bolt.Kind == Fastener.Nut) nuts++; else screws++; }
+                if (nuts > 0) sb.Append('\n').Append(Loc.F("Bolts to tighten with the wrench: {0}", nuts));
                 if (screws > 0) sb.Append('\n').Append(Loc.F("Screws to drive with the screwdriver: {0}", screws));
                 if (Accepts) sb.Append('\n').Append(run);
                 return sb.ToString();

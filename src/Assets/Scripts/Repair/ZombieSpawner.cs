@@ -27,8 +27,8 @@ public static class ZombieSpawner {
         var definition = prefab ? prefab.GetComponent<ZombieActor>() : null;
         if (!op || !definition) return null;
         float scale = Mathf.Max(0.1f, PlayerBody.Scale);
-        var probe = op.GetComponent<CharacterController>();
-        var eye = probe ? probe.bounds.center : op.transform.position + Vector3.up * scale;
+        var controller = op.GetComponent<CharacterController>();
+        var eye = controller ? controller.bounds.center : op.transform.position + Vector3.up * scale;
         var forward = Vector3.ProjectOnPlane(op.transform.forward, Vector3.up).normalized;
         if (forward.sqrMagnitude < 0.1f) forward = Vector3.forward;
         float[] distances = { 4f, 6f, 2.5f };
