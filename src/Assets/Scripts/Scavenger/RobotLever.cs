@@ -255,9 +255,9 @@ namespace MoonThemedGame.Scavenger
             {
                 Destroy(obj.GetComponent<Collider>());
             }
-            var material = Shader.Find("Old Tech/Retro Cel Lit");
-            obj.GetComponent<Renderer>().sharedMaterial = new Material(material
-                ? material : Shader.Find("Universal Render Pipeline/Lit"))
+            var shader = Shader.Find("Old Tech/Retro Cel Lit");
+            obj.GetComponent<Renderer>().sharedMaterial = new Material(shader
+                ? shader : Shader.Find("Universal Render Pipeline/Lit"))
             { color = color };
             if (obj.GetComponent<Renderer>().sharedMaterial.HasProperty("_BaseColor"))
             {

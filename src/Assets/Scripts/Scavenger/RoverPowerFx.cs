@@ -94,14 +94,14 @@ namespace MoonThemedGame.Scavenger
                 }
                 return;
             }
-            var charge = state.TimeLeft;
+            var timeLeft = state.TimeLeft;
             if (state.Status != RobotStatus.Failing)
             {
-                charge = 0f;
+                timeLeft = 0f;
             }
             var flicker = Mathf.PerlinNoise(Time.time * 21f, 3f);
-            beam.enabled = charge > 0.35f && (charge > 2.6f || flicker > 0.32f);
-            beam.intensity = nominal * Mathf.Lerp(0.18f, 1f, Mathf.Clamp01(charge / 2.6f));
+            beam.enabled = timeLeft > 0.35f && (timeLeft > 2.6f || flicker > 0.32f);
+            beam.intensity = nominal * Mathf.Lerp(0.18f, 1f, Mathf.Clamp01(timeLeft / 2.6f));
             for (var i = 0; i < faces.Count; i++)
             {
                 var face = faces[i];
@@ -111,9 +111,9 @@ namespace MoonThemedGame.Scavenger
                 }
                 // The first lamp faces die last; later ones cut out earlier.
                 var cutAt = 0.65f + Mathf.Min(i, 5) * 0.2f;
-                var lit = charge > 2.6f
+                var lit = timeLeft > 2.6f
                     ? 1f
-                    : charge < cutAt
+                    : timeLeft < cutAt
                         ? 0f
                         : Mathf.PerlinNoise(Time.time * 17f, i * 3f) > 0.28f
                             ? 1f
