@@ -337,10 +337,10 @@ namespace MoonThemedGame.Scavenger
 					}
 				}
 				var observe = control ? control.GripPosition : piece.PickupPosition;
-				var point = Length(candidate) + (control ? Vector3.Distance(observe, piece.PickupPosition) : 0);
-				if (point < best)
+				var score = Length(candidate) + (control ? Vector3.Distance(observe, piece.PickupPosition) : 0);
+				if (score < best)
 				{
-					best = point;
+					best = score;
 					Target = piece;
 					AccessControl = control;
 					corners = candidate.corners;
@@ -352,31 +352,31 @@ namespace MoonThemedGame.Scavenger
 			{
 				return;
 			}
-			SalvagePiece localized = null;
-			var localizedDistance = float.PositiveInfinity;
+			SalvagePiece nearest = null;
+			var nearestDistance = float.PositiveInfinity;
 			foreach (var piece in targets)
 			{
 				if (piece && !piece.Collected)
 				{
 					var d = (piece.PickupPosition - start).sqrMagnitude;
-					if (d < localizedDistance)
+					if (d < nearestDistance)
 					{
-						localized = piece;
-						localizedDistance = d;
+						nearest = piece;
+						nearestDistance = d;
 					}
 				}
 			}
-			if (!localized)
+			if (!nearest)
 			{
 				return;
 			}
-			Plan(start, localized.PickupPosition, path);
-			var destination = path.corners;
-			if (destination.Length == 0)
+			Plan(start, nearest.PickupPosition, path);
+			var routeCorners = path.corners;
+			if (routeCorners.Length == 0)
 			{
 				return;
 			}
-			var observationPoint = destination[destination.Length - 1];
+			var observationPoint = routeCorners[routeCorners.Length - 1];
 			best = float.PositiveInfinity;
 			foreach (var control in RobotLever.All)
 			{
@@ -386,16 +386,16 @@ namespace MoonThemedGame.Scavenger
 				}
 				// Prefer the closed mechanism nearest to where the route to the part
 				// ends, weighing in the route length to its lever only slightly.
-				var stationGap = Vector3.Distance(control.Mechanism.transform.position, observationPoint);
-				if (stationGap > 35 || !PlanToControl(start, control, candidate))
+				var mechanismGap = Vector3.Distance(control.Mechanism.transform.position, observationPoint);
+				if (mechanismGap > 35 || !PlanToControl(start, control, candidate))
 				{
 					continue;
 				}
-				var routeScore = stationGap + Length(candidate) * 0.1f;
+				var routeScore = mechanismGap + Length(candidate) * 0.1f;
 				if (routeScore < best)
 				{
 					best = routeScore;
-					Target = localized;
+					Target = nearest;
 					AccessControl = control;
 					corners = candidate.corners;
 				}
@@ -437,10 +437,10 @@ namespace MoonThemedGame.Scavenger
 				for (int sample = 0; sample <= 6; sample++)
 				{
 					var amount = sample / 6f;
-					var control = (1 - amount) * (1 - amount) * entry
+					var curvePoint = (1 - amount) * (1 - amount) * entry
 						+ 2 * (1 - amount) * amount * corners[index]
 						+ amount * amount * exit;
-					if (!NavMesh.SamplePosition(control, out var sampled, 0.8f, Filter)
+					if (!NavMesh.SamplePosition(curvePoint, out var sampled, 0.8f, Filter)
 						|| NavMesh.Raycast(last, sampled.position, out _, Filter))
 					{
 						ok = false;
@@ -527,7 +527,7 @@ namespace MoonThemedGame.Scavenger
 			var opacity = TrailOpacity(Time.time);
 			var period = dashLength + dashGap;
 			var remainingLength = visualDistances[visualDistances.Count - 1];
-			var listEnd = Mathf.Min(remainingLength, visibleDistance);
+			var drawEnd = Mathf.Min(remainingLength, visibleDistance);
 			var first = -Mathf.Repeat(-remainingLength, period);
 			// If the rover is in the middle of a gap, let the front fragment of the
 			// already-visible dash continue rather than popping out a full period later.
@@ -535,16 +535,16 @@ namespace MoonThemedGame.Scavenger
 			{
 				first += period;
 			}
-			for (var batchStart = first; batchStart < listEnd; batchStart += period)
+			for (var dashStart = first; dashStart < drawEnd; dashStart += period)
 			{
-				var batchEnd = Mathf.Min(batchStart + dashLength, listEnd);
-				if (batchEnd <= 0 || batchStart >= listEnd)
+				var dashEnd = Mathf.Min(dashStart + dashLength, drawEnd);
+				if (dashEnd <= 0 || dashStart >= drawEnd)
 				{
 					continue;
 				}
-				for (var start = Mathf.Max(0, batchStart); start < batchEnd; start += 0.5f)
+				for (var start = Mathf.Max(0, dashStart); start < dashEnd; start += 0.5f)
 				{
-					var end = Mathf.Min(batchEnd, start + 0.5f);
+					var end = Mathf.Min(dashEnd, start + 0.5f);
 					var world0 = VisualPoint(start);
 					var world1 = VisualPoint(end);
 					if (Vector3.Distance(world0, link.robot.position) < Mathf.Max(2, link.Drive ? link.Drive.Length : 2))
