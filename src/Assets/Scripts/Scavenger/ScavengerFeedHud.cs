@@ -78,8 +78,8 @@ namespace MoonThemedGame.Scavenger
             foreach (SalvagePiece piece in SalvagePiece.All)
             {
                 if (!piece || piece.Collected || piece.gameObject.scene != gameObject.scene ||
-                    !piece.prefab || !neededParts.TryGetValue(piece.prefab, out int supply) ||
-                    supply <= 0)
+                    !piece.prefab || !neededParts.TryGetValue(piece.prefab, out int needed) ||
+                    needed <= 0)
                 {
                     continue;
                 }
@@ -313,17 +313,17 @@ namespace MoonThemedGame.Scavenger
 
         public static string Reason(UplinkStatus status)
         {
-            string text_;
+            string key;
             switch (status)
             {
-                case UplinkStatus.Intercepted: text_ = "SIGNAL HIJACKED BY RIVAL SATELLITE"; break;
-                case UplinkStatus.Hopping: text_ = "RECEIVER RETUNING TO NEW CHANNEL"; break;
-                case UplinkStatus.OutOfRange: text_ = "SATELLITE OUT OF RANGE"; break;
-                case UplinkStatus.NoSatellite: text_ = "NO SATELLITE SELECTED"; break;
-                default: text_ = ""; break;
+                case UplinkStatus.Intercepted: key = "SIGNAL HIJACKED BY RIVAL SATELLITE"; break;
+                case UplinkStatus.Hopping: key = "RECEIVER RETUNING TO NEW CHANNEL"; break;
+                case UplinkStatus.OutOfRange: key = "SATELLITE OUT OF RANGE"; break;
+                case UplinkStatus.NoSatellite: key = "NO SATELLITE SELECTED"; break;
+                default: key = ""; break;
             }
 
-            return Loc.T(text_);
+            return Loc.T(key);
         }
 
         private void AddLog(string line)
@@ -374,17 +374,17 @@ namespace MoonThemedGame.Scavenger
 
             // Forecast warning: once per approaching front, when a different weather is less than
             // twenty seconds away.
-            MoonThemedGame.Weather.MoonWeatherSystem clock = MoonThemedGame.Weather.MoonWeatherSystem.Active;
-            if (clock)
+            MoonThemedGame.Weather.MoonWeatherSystem weather = MoonThemedGame.Weather.MoonWeatherSystem.Active;
+            if (weather)
             {
-                MoonThemedGame.Weather.WeatherForecast next = clock.Forecast(0);
+                MoonThemedGame.Weather.WeatherForecast next = weather.Forecast(0);
                 bool frontNearby = next.kind != MoonThemedGame.Weather.WeatherKind.Sunny
-                    && next.kind != clock.Current && clock.Remaining < 20f;
+                    && next.kind != weather.Current && weather.Remaining < 20f;
                 if (frontNearby && !frontWarned)
                 {
                     AddLog(Loc.F("WARN WEATHER FRONT - {0} IN {1}s",
                         Loc.T(MoonThemedGame.Weather.MoonWeatherSystem.Name(next.kind)),
-                        Mathf.CeilToInt(clock.Remaining)));
+                        Mathf.CeilToInt(weather.Remaining)));
                 }
                 frontWarned = frontNearby;
             }
@@ -681,11 +681,11 @@ namespace MoonThemedGame.Scavenger
             float width = 238f * scale;
             GUI.color = Color.white;
             Color ink = state.LowCharge || !link.Powered ? warning : phosphor;
-            dd(new Rect(x, y, width, 38f * scale),
+            ShadowLabel(new Rect(x, y, width, 38f * scale),
                (Loc.Russian ? "ЗАРЯД " : "CHARGE ") + Mathf.CeilToInt(state.Normalized * 100f).ToString("000") + "%",
                chargeText, ink);
-            dd(new Rect(x, y + 35f * scale, width, 30f * scale), Bar(state.Normalized, 16), chargeCells, ink);
-            dd(new Rect(x, y + 66f * scale, width, 23f * scale),
+            ShadowLabel(new Rect(x, y + 35f * scale, width, 30f * scale), Bar(state.Normalized, 16), chargeCells, ink);
+            ShadowLabel(new Rect(x, y + 66f * scale, width, 23f * scale),
                (Loc.Russian ? "ГРУЗ " : "CARGO ") + state.Cargo + "/" + state.cargoCapacity,
                cargoText, phosphor);
             GUI.color = oldColor;
@@ -717,20 +717,20 @@ namespace MoonThemedGame.Scavenger
 
         private static string StatusText(ScavengerRobotState state)
         {
-            string text_;
-            if (state.Charging) { text_ = "CHARGING"; }
+            string key;
+            if (state.Charging) { key = "CHARGING"; }
             else
             {
                 switch (state.Status)
                 {
-                    case RobotStatus.Online: text_ = state.LowCharge ? "LOW CHARGE" : "ONLINE"; break;
-                    case RobotStatus.Failing: text_ = "CRITICAL"; break;
-                    case RobotStatus.Offline: text_ = "OFFLINE"; break;
-                    default: text_ = "EVACUATING"; break;
+                    case RobotStatus.Online: key = state.LowCharge ? "LOW CHARGE" : "ONLINE"; break;
+                    case RobotStatus.Failing: key = "CRITICAL"; break;
+                    case RobotStatus.Offline: key = "OFFLINE"; break;
+                    default: key = "EVACUATING"; break;
                 }
             }
 
-            return Loc.T(text_);
+            return Loc.T(key);
         }
         
         // A big banner on a dark backing with a faint pulsing halo, drawn without glyph wear.
@@ -789,12 +789,12 @@ namespace MoonThemedGame.Scavenger
             }
 
             // Per-line brightness flicker.
-            float svc = worn ? 0.88f + 0.12f * Hash(salt, tick, 3) : 1f;
+            float brightness = worn ? 0.88f + 0.12f * Hash(salt, tick, 3) : 1f;
 
             if (worn) { Backing(rect, message, style); }
             CopyLayout(style);
 
-            ghost.normal.textColor = new Color(color.r, color.g, color.b, 0.12f * svc);
+            ghost.normal.textColor = new Color(color.r, color.g, color.b, 0.12f * brightness);
             GUI.Label(new Rect(rect.x + 2f, rect.y, rect.width, rect.height), message, ghost);
             GUI.Label(new Rect(rect.x - 1f, rect.y + 1f, rect.width, rect.height), message, ghost);
 
@@ -812,10 +812,10 @@ namespace MoonThemedGame.Scavenger
                 }
 
                 // A fixed share of glyphs (`wear`) is dimmed; noise dims every glyph further.
-                float schar = worn && Hash(salt * 17 + i, 0, 6) < wear ? 0.35f + 0.25f * Hash(i, salt, 7) : 1f;
-                schar *= svc * (1f - 0.6f * noise * Hash(i, tick, 8));
+                float glyphAlpha = worn && Hash(salt * 17 + i, 0, 6) < wear ? 0.35f + 0.25f * Hash(i, salt, 7) : 1f;
+                glyphAlpha *= brightness * (1f - 0.6f * noise * Hash(i, tick, 8));
 
-                builder.Append("<color=#").Append(ColorUtility.ToHtmlStringRGBA(new Color(color.r, color.g, color.b, schar)))
+                builder.Append("<color=#").Append(ColorUtility.ToHtmlStringRGBA(new Color(color.r, color.g, color.b, glyphAlpha)))
                        .Append('>').Append(c).Append("</color>");
             }
 
@@ -834,7 +834,7 @@ namespace MoonThemedGame.Scavenger
         }
 
         // Label with a one-pixel black drop shadow.
-        internal static void dd(Rect rect, string value, GUIStyle style, Color ink)
+        internal static void ShadowLabel(Rect rect, string value, GUIStyle style, Color ink)
         {
             style.normal.textColor = Color.black;
             GUI.Label(new Rect(rect.x + 1, rect.y + 1, rect.width, rect.height), value, style);
