@@ -170,7 +170,7 @@ namespace MoonThemedGame.Scavenger
             var panel = new Rect((Screen.width - panelWidth) * 0.5f,
                                  (Screen.height - panelHeight) * 0.5f,
                                  panelWidth, panelHeight);
-            float Row(float mv) => panel.y + line * mv;
+            float Row(float row) => panel.y + line * row;
             var inner = panelWidth * 0.04f;
 
             // -------------------------------------------------------- geometry
@@ -269,12 +269,12 @@ namespace MoonThemedGame.Scavenger
 
             var flash = Mathf.Clamp01(1f - (Time.unscaledTime - cablePulse) / 0.8f);
             var tunerJack = Color.Lerp(ready ? phosphor : plugged < 0 ? dim : warning, pulseColor, flash);
-            var tag2 = ready ? "[OK]" : plugged < 0 ? "[--]" : "[!!]";
+            var tunerTag = ready ? "[OK]" : plugged < 0 ? "[--]" : "[!!]";
             var state = plugged < 0 ? Loc.T("EMPTY")
                       : net.IsJammed(plugged) ? Loc.F("CH{0} JAMMED", plugged + 1)
                       : Loc.F("CH{0} FREE", plugged + 1);
             Print(new Rect(tuner.x - panelWidth * 0.3f, tuner.y + line * 0.7f, panelWidth * 0.6f, line),
-                  Loc.F("{0} TUNER  {1}", tag2, state), tunerJack, 30, center);
+                  Loc.F("{0} TUNER  {1}", tunerTag, state), tunerJack, 30, center);
             Jack(tuner, line, plugged >= 0, held >= 0 && Vector2.Distance(mouse, tuner) < reach * 1.5f, phosphor);
 
             if (plugged >= 0) Cable(outputs[plugged], tuner, line, phosphor * 0.75f);
@@ -291,11 +291,11 @@ namespace MoonThemedGame.Scavenger
             center.normal.textColor = ready ? new Color(0.01f, 0.03f, 0.02f) : dim;
             GUI.Label(lockButton, Loc.T("[ TAKE OVER BOT ]"), center);
 
-            var away = new Rect(panel.x + inner, lockButton.y, panelWidth * 0.6f, lockButton.height);
+            var messageRect = new Rect(panel.x + inner, lockButton.y, panelWidth * 0.6f, lockButton.height);
             if (message != null && Time.time < messageUntil)
-                Print(away, message, messageAlarm ? warning : phosphor, 50, text);
+                Print(messageRect, message, messageAlarm ? warning : phosphor, 50, text);
             else
-                Print(away, Loc.T("> CLICK A CHANNEL, THEN THE TUNER"), dim, 51, text);
+                Print(messageRect, Loc.T("> CLICK A CHANNEL, THEN THE TUNER"), dim, 51, text);
 
             // Scanlines and a slow sweep over the whole panel.
             for (float y = panel.y; y < panel.yMax; y += SCANLINE_GAP)
