@@ -278,9 +278,9 @@ namespace MoonThemedGame.Scavenger
                 // corners instead of sliding sideways. Gated on being grounded and not overturned, like the forces above.
                 if (grounded >= 2 && Vector3.Dot(up, Vector3.up) > .5f)
                 {
-                    float coupleSpeed = Mathf.Clamp01(Vector3.ProjectOnPlane(body.linearVelocity, Vector3.up).magnitude
+                    float speedRatio = Mathf.Clamp01(Vector3.ProjectOnPlane(body.linearVelocity, Vector3.up).magnitude
                         / Mathf.Max(.01f, MaximumForwardSpeed));
-                    body.AddForce(-up * gravity * speedDownforce * coupleSpeed * coupleSpeed, ForceMode.Acceleration);
+                    body.AddForce(-up * gravity * speedDownforce * speedRatio * speedRatio, ForceMode.Acceleration);
                 }
             }
         }

@@ -471,13 +471,13 @@ namespace MoonThemedGame.Scavenger
             var source = new List<int>();
             int sourceCount = 0;
             Matrix4x4 root = model.transform.worldToLocalMatrix;
-            var mesh = new List<(Mesh mesh, Transform transform)>();
+            var meshes = new List<(Mesh mesh, Transform transform)>();
             foreach (MeshFilter filter in model.GetComponentsInChildren<MeshFilter>(true))
-                if (include == null || include(filter.transform)) mesh.Add((filter.sharedMesh, filter.transform));
+                if (include == null || include(filter.transform)) meshes.Add((filter.sharedMesh, filter.transform));
             foreach (SkinnedMeshRenderer renderer in model.GetComponentsInChildren<SkinnedMeshRenderer>(true))
                 if (include == null || include(renderer.transform))
-                    mesh.Add((renderer.sharedMesh, renderer.transform));
-            foreach ((Mesh shared, Transform transform) in mesh)
+                    meshes.Add((renderer.sharedMesh, renderer.transform));
+            foreach ((Mesh shared, Transform transform) in meshes)
             {
                 if (!shared || !shared.isReadable) continue;
                 Matrix4x4 toModel = root * transform.localToWorldMatrix;
