@@ -424,7 +424,7 @@ namespace MoonThemedGame.Scavenger
             }
         }
 
-        static ShopApp.Wireframe BuildCosmonautWireframe()
+        static Wireframe BuildCosmonautWireframe()
         {
             CosmonautBodyAssets assets = Resources.Load<CosmonautBodyAssets>("CosmonautBodyAssets");
             if (!assets || !assets.model) return null;
@@ -449,9 +449,8 @@ namespace MoonThemedGame.Scavenger
                     geometry.AddComponent<MeshFilter>().sharedMesh = baked;
                 }
 
-                ShopApp.Wireframe frame = BuildWireframe(preview,
+                return BuildWireframe(preview,
                     t => !t.TryGetComponent(out SkinnedMeshRenderer skin) || skin.enabled);
-                return frame;
             }
             finally
             {
@@ -460,7 +459,7 @@ namespace MoonThemedGame.Scavenger
             }
         }
 
-        internal static ShopApp.Wireframe BuildWireframe(GameObject model,
+        internal static Wireframe BuildWireframe(GameObject model,
             System.Predicate<Transform> include = null)
         {
             var fromPoints = new List<Vector3>();
@@ -537,7 +536,7 @@ namespace MoonThemedGame.Scavenger
                 bounds.Encapsulate(toPoints[i]);
             }
             float scale = 1f / Mathf.Max(bounds.extents.magnitude, 1e-5f);
-            var frame = new ShopApp.Wireframe
+            var frame = new Wireframe
             {
                 from = new Vector3[fromPoints.Count], to = new Vector3[toPoints.Count],
                 normalA = sideA.ToArray(), normalB = sideB.ToArray(),
