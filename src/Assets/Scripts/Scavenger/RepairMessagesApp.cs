@@ -4,7 +4,6 @@ using MoonThemedGame.Interactions;
 using MoonThemedGame.Repair;
 using UnityEngine;
 using UnityEngine.UIElements;
-using AudioSound = MoonThemedGame.Audio.Sound;
 using MoonThemedGame.Audio;
 
 namespace MoonThemedGame.Scavenger
@@ -187,8 +186,8 @@ namespace MoonThemedGame.Scavenger
                 else if (accept.worldBound.Contains(pointer)) hovered = accept;
                 else foreach (var row in rows) if (row.worldBound.Contains(pointer)) hovered = row;
             }
-            GameAudio.Hover(this, hovered, AudioSound.Icon);
-            if (hovered != null && interactive && ShopApp.Clicked()) GameAudio.Ui(AudioSound.Icon);
+            GameAudio.Hover(this, hovered, Sound.Icon);
+            if (hovered != null && interactive && ShopApp.Clicked()) GameAudio.Ui(Sound.Icon);
 
             RefreshAction();
             if (terminal.IsFocused)
@@ -333,7 +332,7 @@ namespace MoonThemedGame.Scavenger
             delivery = dropper.TryDropOrder(orders[selected].missingSlots, orders[selected].robot);
             if (!delivery) return;
             accepted = orders[selected];
-            GameAudio.Ui(AudioSound.Confirm);
+            GameAudio.Ui(Sound.Confirm);
             if (accepted.dismantle)
             {
                 GetComponent<ScavengerLink>()?.Salvage?.ClearOrderSupply();

@@ -37,7 +37,7 @@ namespace MoonThemedGame.Scavenger
         [Min(0f)] public float airPitchSpeed = 300f;
         [Min(0f)] public float airYawSpeed = 150f;
         [Min(.1f)] public float airRotationResponse = 8f;
-        readonly System.Collections.Generic.List<Wheel> wheels = new System.Collections.Generic.List<Wheel>();
+        readonly List<Wheel> wheels = new List<Wheel>();
         float throttle, steer, length, wheelBase, stiffness, damper, overturnedFor;
         float driftSign = 1f;
         float drift;
