@@ -424,7 +424,7 @@ namespace MoonThemedGame.Scavenger
             }
         }
 
-        static ShopApp.Wireframe BuildCosmonautWireframe()
+        static Wireframe BuildCosmonautWireframe()
         {
             CosmonautBodyAssets assets = Resources.Load<CosmonautBodyAssets>("CosmonautBodyAssets");
             if (!assets || !assets.model) return null;
@@ -449,9 +449,8 @@ namespace MoonThemedGame.Scavenger
                     geometry.AddComponent<MeshFilter>().sharedMesh = baked;
                 }
 
-                ShopApp.Wireframe frame = BuildWireframe(preview,
+                return BuildWireframe(preview,
                     t => !t.TryGetComponent(out SkinnedMeshRenderer skin) || skin.enabled);
-                return frame;
             }
             finally
             {
@@ -460,7 +459,7 @@ namespace MoonThemedGame.Scavenger
             }
         }
 
-        internal static ShopApp.Wireframe BuildWireframe(GameObject model,
+        internal static Wireframe BuildWireframe(GameObject model,
             System.Predicate<Transform> include = null)
         {
             var fromPoints = new List<Vector3>();
@@ -471,13 +470,13 @@ namespace MoonThemedGame.Scavenger
             var source = new List<int>();
             int sourceCount = 0;
             Matrix4x4 root = model.transform.worldToLocalMatrix;
-            var mesh = new List<(Mesh mesh, Transform transform)>();
+            var meshes = new List<(Mesh mesh, Transform transform)>();
             foreach (MeshFilter filter in model.GetComponentsInChildren<MeshFilter>(true))
-                if (include == null || include(filter.transform)) mesh.Add((filter.sharedMesh, filter.transform));
+                if (include == null || include(filter.transform)) meshes.Add((filter.sharedMesh, filter.transform));
             foreach (SkinnedMeshRenderer renderer in model.GetComponentsInChildren<SkinnedMeshRenderer>(true))
                 if (include == null || include(renderer.transform))
-                    mesh.Add((renderer.sharedMesh, renderer.transform));
-            foreach ((Mesh shared, Transform transform) in mesh)
+                    meshes.Add((renderer.sharedMesh, renderer.transform));
+            foreach ((Mesh shared, Transform transform) in meshes)
             {
                 if (!shared || !shared.isReadable) continue;
                 Matrix4x4 toModel = root * transform.localToWorldMatrix;
@@ -537,7 +536,7 @@ namespace MoonThemedGame.Scavenger
                 bounds.Encapsulate(toPoints[i]);
             }
             float scale = 1f / Mathf.Max(bounds.extents.magnitude, 1e-5f);
-            var frame = new ShopApp.Wireframe
+            var frame = new Wireframe
             {
                 from = new Vector3[fromPoints.Count], to = new Vector3[toPoints.Count],
                 normalA = sideA.ToArray(), normalB = sideB.ToArray(),

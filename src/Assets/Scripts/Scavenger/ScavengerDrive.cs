@@ -37,7 +37,7 @@ namespace MoonThemedGame.Scavenger
         [Min(0f)] public float airPitchSpeed = 300f;
         [Min(0f)] public float airYawSpeed = 150f;
         [Min(.1f)] public float airRotationResponse = 8f;
-        readonly System.Collections.Generic.List<Wheel> wheels = new System.Collections.Generic.List<Wheel>();
+        readonly List<Wheel> wheels = new List<Wheel>();
         float throttle, steer, length, wheelBase, stiffness, damper, overturnedFor;
         float driftSign = 1f;
         float drift;
@@ -278,9 +278,9 @@ namespace MoonThemedGame.Scavenger
                 // corners instead of sliding sideways. Gated on being grounded and not overturned, like the forces above.
                 if (grounded >= 2 && Vector3.Dot(up, Vector3.up) > .5f)
                 {
-                    float coupleSpeed = Mathf.Clamp01(Vector3.ProjectOnPlane(body.linearVelocity, Vector3.up).magnitude
+                    float speedRatio = Mathf.Clamp01(Vector3.ProjectOnPlane(body.linearVelocity, Vector3.up).magnitude
                         / Mathf.Max(.01f, MaximumForwardSpeed));
-                    body.AddForce(-up * gravity * speedDownforce * coupleSpeed * coupleSpeed, ForceMode.Acceleration);
+                    body.AddForce(-up * gravity * speedDownforce * speedRatio * speedRatio, ForceMode.Acceleration);
                 }
             }
         }
