@@ -331,9 +331,9 @@ namespace MoonThemedGame.Audio
         void Update()
         {
             var scene = SceneManager.GetActiveScene();
-            if (musicScene != (int)scene.handle)
+            if (musicScene != scene.handle)
             {
-                musicScene = (int)scene.handle; link = null; pc = null; weather = null; operatorRoom = null;
+                musicScene = scene.handle; link = null; pc = null; weather = null; operatorRoom = null;
                 hovered.Clear(); hoverFrames.Clear(); resolveAt = 0f;
                 foreach (var source in voices) if (source) source.Stop();
                 StopNetwork();
