@@ -300,8 +300,8 @@ namespace MoonThemedGame.Audio
             if (player)
             {
                 var delta = zombie.transform.position - player.transform.position;
-                float distance = Mathf.Clamp01(1f - delta.magnitude / 40f);
-                var source = Ui(sound, distance);
+                float gain = Mathf.Clamp01(1f - delta.magnitude / 40f);
+                var source = Ui(sound, gain);
                 if (source) source.panStereo = Mathf.Clamp(Vector3.Dot(delta.normalized, player.transform.right) * .7f, -.7f, .7f);
             }
             else At(sound, zombie.transform.position);
