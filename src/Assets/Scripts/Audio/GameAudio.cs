@@ -331,9 +331,9 @@ namespace MoonThemedGame.Audio
         void Update()
         {
             var scene = SceneManager.GetActiveScene();
-            if (musicScene != scene.handle)
+            if (sceneHandle != scene.handle)
             {
-                musicScene = scene.handle; link = null; pc = null; weather = null; operatorRoom = null;
+                sceneHandle = scene.handle; link = null; pc = null; weather = null; operatorRoom = null;
                 hovered.Clear(); hoverFrames.Clear(); resolveAt = 0f;
                 foreach (var source in voices) if (source) source.Stop();
                 StopNetwork();
@@ -497,7 +497,7 @@ namespace MoonThemedGame.Audio
         readonly HashSet<VisualElement> wired = new HashSet<VisualElement>();
         int lossSatellite = -1;
         float toolGain = .5f;
-        int musicScene = -1;
+        int sceneHandle = -1;
         float OperatorRoomWeight(Vector3 position)
         {
             if (!operatorRoom || !operatorRoom.isActiveAndEnabled || float.IsInfinity(position.x)) return 0f;
