@@ -43,8 +43,8 @@ namespace MoonThemedGame.Audio
             if (distance < 0.85f * scale || Time.time < next) return;
 
             // Walking and sprinting get distinct paces; scaled bodies keep step timing in sync.
-            float stride = motor.velocity.magnitude / scale;
-            next = Time.time + (stride > 5f ? 0.34f : 0.5f);
+            float speed = motor.velocity.magnitude / scale;
+            next = Time.time + (speed > 5f ? 0.34f : 0.5f);
             distance = 0;
             if (pcGame) { GameAudio.Ui(Sound.GameStep, 0.7f); return; }
             GameAudio.At(Sound.Step1 + step, transform.position, 0.7f);
