@@ -300,8 +300,8 @@ namespace MoonThemedGame.Audio
             if (player)
             {
                 var delta = zombie.transform.position - player.transform.position;
-                float distance = Mathf.Clamp01(1f - delta.magnitude / 40f);
-                var source = Ui(sound, distance);
+                float gain = Mathf.Clamp01(1f - delta.magnitude / 40f);
+                var source = Ui(sound, gain);
                 if (source) source.panStereo = Mathf.Clamp(Vector3.Dot(delta.normalized, player.transform.right) * .7f, -.7f, .7f);
             }
             else At(sound, zombie.transform.position);
@@ -331,9 +331,9 @@ namespace MoonThemedGame.Audio
         void Update()
         {
             var scene = SceneManager.GetActiveScene();
-            if (musicScene != (int)scene.handle)
+            if (sceneHandle != scene.handle)
             {
-                musicScene = (int)scene.handle; link = null; pc = null; weather = null; operatorRoom = null;
+                sceneHandle = scene.handle; link = null; pc = null; weather = null; operatorRoom = null;
                 hovered.Clear(); hoverFrames.Clear(); resolveAt = 0f;
                 foreach (var source in voices) if (source) source.Stop();
                 StopNetwork();
@@ -497,7 +497,7 @@ namespace MoonThemedGame.Audio
         readonly HashSet<VisualElement> wired = new HashSet<VisualElement>();
         int lossSatellite = -1;
         float toolGain = .5f;
-        int musicScene = -1;
+        int sceneHandle = -1;
         float OperatorRoomWeight(Vector3 position)
         {
             if (!operatorRoom || !operatorRoom.isActiveAndEnabled || float.IsInfinity(position.x)) return 0f;
