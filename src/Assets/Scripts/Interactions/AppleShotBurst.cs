@@ -122,7 +122,7 @@ public sealed class AppleStation : Interactable {
         var instance = Instantiate(assets.applePrefab);
         instance.name = "Suspicious Apple";
         SceneManager.MoveGameObjectToScene(instance, gameObject.scene);
-        var bounds = instance.GetComponent<Renderer>(); instance.transform.position += DropPosition - bounds.bounds.center;
+        var renderer = instance.GetComponent<Renderer>(); instance.transform.position += DropPosition - renderer.bounds.center;
         apple = instance.GetComponent<HeldProp>();
         dispensed.Add(apple);
         nextDispense = Time.time + dispenseCooldown;
@@ -143,7 +143,7 @@ public sealed class AppleStation : Interactable {
             yield return new WaitForSeconds(delay);
             if (!body) yield break;
             body.gameObject.SetActive(true);
-            var bounds = body.GetComponent<Renderer>(); body.transform.position += DropPosition - bounds.bounds.center;
+            var renderer = body.GetComponent<Renderer>(); body.transform.position += DropPosition - renderer.bounds.center;
         }
         yield return null;
         if (!body || body.isKinematic) yield break;
