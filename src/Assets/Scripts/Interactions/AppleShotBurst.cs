@@ -18,12 +18,12 @@ public sealed class AppleShotBurst : MonoBehaviour {
         burst.fragmentMaterial.name = "Apple / fragment material";
         burst.fragmentMaterial.SetTexture("_BaseMap", Texture2D.whiteTexture);
         burst.fragmentMaterial.SetColor("_BaseColor", Color.white);
-        float apple = Mathf.Clamp(bounds.size.magnitude / Mathf.Sqrt(3f), 0.06f, 2f); count = Mathf.Clamp(count, 8, 128); lifetime = Mathf.Clamp(lifetime, 0.5f, 4f);
+        float appleSize = Mathf.Clamp(bounds.size.magnitude / Mathf.Sqrt(3f), 0.06f, 2f); count = Mathf.Clamp(count, 8, 128); lifetime = Mathf.Clamp(lifetime, 0.5f, 4f);
         var particles = host.AddComponent<ParticleSystem>();
         particles.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
         var main = particles.main; main.loop = false; main.playOnAwake = false; main.duration = 0.05f;
         main.simulationSpace = ParticleSystemSimulationSpace.World; main.startSpeed = 0f;
-        main.startSize = new ParticleSystem.MinMaxCurve(apple * 0.045f, apple * 0.100f);
+        main.startSize = new ParticleSystem.MinMaxCurve(appleSize * 0.045f, appleSize * 0.100f);
         main.startLifetime = new ParticleSystem.MinMaxCurve(lifetime * 0.65f, lifetime);
         main.gravityModifier = 0.06f; main.maxParticles = count; main.startRotation3D = true;
         var emission = particles.emission; emission.enabled = false;
@@ -50,7 +50,7 @@ public sealed class AppleShotBurst : MonoBehaviour {
                 : Color.Lerp(new Color(0.72f, 0.64f, 0.36f), new Color(1f, 0.94f, 0.7f), Random.value);
             particles.Emit(new ParticleSystem.EmitParams {
                 position = bounds.center + Vector3.Scale(Random.insideUnitSphere, bounds.extents) * 0.65f,
-                velocity = inheritedVelocity + random * Random.Range(0.8f, 2.2f) * apple + direction.normalized * (apple * 0.65f),
+                velocity = inheritedVelocity + random * Random.Range(0.8f, 2.2f) * appleSize + direction.normalized * (appleSize * 0.65f),
                 startColor = color,
                 rotation3D = Random.insideUnitSphere * 180f
             }, 1);
