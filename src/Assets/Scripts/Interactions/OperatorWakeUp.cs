@@ -118,9 +118,9 @@ namespace MoonThemedGame.Interactions
             standingPosition = standingPlayerPosition + headDelta;
             standingRotation = Quaternion.Euler(standingPitch, yaw, 0f);
 
-            Vector3 long2 = b.size.x >= b.size.z ? Vector3.right : Vector3.forward;
+            Vector3 longAxis = b.size.x >= b.size.z ? Vector3.right : Vector3.forward;
             float half = Mathf.Max(b.extents.x, b.extents.z);
-            Vector3 pillow = b.center - long2 * (half * .52f);
+            Vector3 pillow = b.center - longAxis * (half * .52f);
             float toCenter = 1f / Mathf.Max(Mathf.Abs(fromBed.x) / Mathf.Max(.01f, b.extents.x), Mathf.Abs(fromBed.z) / Mathf.Max(.01f, b.extents.z));
             Vector3 side = b.center + fromBed * toCenter * .82f;
             MeshCollider surface = bed.GetComponent<MeshCollider>();
