@@ -27,7 +27,7 @@ namespace MoonThemedGame.Interactions
 
         FirstPersonController player;
         bool restorePlayer;
-        bool visible;
+        bool cursorVisible;
         bool returningToMenu;
         CursorLockMode cursorLock;
         float timeScale;
@@ -125,7 +125,7 @@ namespace MoonThemedGame.Interactions
                 player = FindFirstObjectByType<FirstPersonController>();
                 restorePlayer = player && player.enabled;
                 cursorLock = Cursor.lockState;
-                visible = Cursor.visible;
+                cursorVisible = Cursor.visible;
                 timeScale = Time.timeScale;
                 if (restorePlayer) player.enabled = false;
                 if (root == null) BuildUI();
@@ -151,7 +151,7 @@ namespace MoonThemedGame.Interactions
             Time.timeScale = timeScale;
             if (restorePlayer && player) player.enabled = true;
             Cursor.lockState = cursorLock;
-            Cursor.visible = visible;
+            Cursor.visible = cursorVisible;
             PlayerPrefs.Save();
         }
 
@@ -226,7 +226,7 @@ namespace MoonThemedGame.Interactions
                 bindingButtons[command] = key;
                 row.Add(key);
             }
-            var text = Box("text-actions"); controlsPanel.Add(text);
+            var controlsActions = Box("text-actions"); controlsPanel.Add(controlsActions);
             var reset = ActionButton("RESTORE DEFAULTS", () =>
             {
                 capturing = null;
@@ -234,10 +234,10 @@ namespace MoonThemedGame.Interactions
                 bindStatus.text = Loc.T("Default keys restored.");
             }, "reset-keys");
             reset.AddToClassList("small-action");
-            text.Add(reset);
+            controlsActions.Add(reset);
             var back = ActionButton("BACK", () => ShowPage(Page.Home), "back-controls");
             back.AddToClassList("small-action");
-            text.Add(back);
+            controlsActions.Add(back);
 
             comfortPanel = Box("settings-preferences"); comfortPanel.name = "settings-preferences";
             homePanel.Insert(2, comfortPanel);
