@@ -269,10 +269,10 @@ namespace MoonThemedGame.Interactions
 
             elapsed += Time.deltaTime;
             float t = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(elapsed / Mathf.Max(0.1f, eatDuration)));
-            Camera held = prop.HoldingCamera;
-            Vector3 mouthPosition = held.transform.position + held.transform.forward * 0.12f - held.transform.up * 0.18f;
+            Camera holdingCamera = prop.HoldingCamera;
+            Vector3 mouthPosition = holdingCamera.transform.position + holdingCamera.transform.forward * 0.12f - holdingCamera.transform.up * 0.18f;
             transform.position = Vector3.Lerp(transform.position, mouthPosition, t);
-            transform.rotation = Quaternion.AngleAxis(t * 35f, held.transform.right) * transform.rotation;
+            transform.rotation = Quaternion.AngleAxis(t * 35f, holdingCamera.transform.right) * transform.rotation;
             transform.localScale = originalScale * Mathf.Lerp(1f, 0.3f, t);
 
             if (elapsed < eatDuration) return;
