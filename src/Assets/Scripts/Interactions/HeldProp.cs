@@ -227,7 +227,7 @@ namespace MoonThemedGame.Interactions
             body.isKinematic = false;
             body.linearVelocity = toss ? throwDir * throwSpeed : Vector3.zero;
             thrown = toss;
-            if (toss && base.gameObject.activeInHierarchy) collisionRestore = StartCoroutine(RestoreAfterThrow());
+            if (toss && gameObject.activeInHierarchy) collisionRestore = StartCoroutine(RestoreAfterThrow());
             else RestorePlayerCollisions();
         }
 
